@@ -1,0 +1,145 @@
+using System.Diagnostics;
+using System.Text.RegularExpressions;
+using Microsoft.Extensions.Logging;
+using OCI = OutlookCalendarSync;
+
+namespace OutlookCalendarSync;
+
+public partial class Main : Form
+{
+    private static readonly TimeSpan OutlookModalWatcherStartupBurstDuration = TimeSpan.FromSeconds(30);
+    private static readonly TimeSpan OutlookModalWatcherStartupPollInterval = TimeSpan.FromMilliseconds(500);
+    private static readonly TimeSpan OutlookModalWatcherBackgroundPollInterval = TimeSpan.FromSeconds(10);
+
+    private bool MatchesIgnorePattern(string text, List<string> ignorePatterns, bool dontIgnoreCanceledEvents = false)
+    {
+        return ignorePatterns.Any(pattern =>
+        {
+            try
+            {
+                bool isMatch = false;
+
+                //regex pattern
+                isMatch = Regex.IsMatch(text, pattern);
+
+                //Canceled events are ignored unless they should explicitly be kept
+                if (!dontIgnoreCanceledEvents)
+                {
+                    var canceledPattern = "^(Canceled|Abgesagt|Annulé|Cancelado|キャンセル|已取消)";
+                    if (Regex.IsMatch(text, canceledPattern))
+                    {
+                        isMatch = true;
+                    }
+                }
+
+                return isMatch;
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(f($"Error occurred while processing the ignore pattern '{pattern}': {ex.Message}"));
+                return false;
+            }
+        });
+    }
+
+    internal static bool AreSameOutlookEvent(dynamic? changedEvent, dynamic? candidateEvent)
+    {
+        try
+        {
+            var changedStableId = CalendarHelpers.GetStableEventIdForOutlookAppointment(changedEvent);
+            var candidateStableId = CalendarHelpers.GetStableEventIdForOutlookAppointment(candidateEvent);
+
+            if (
+                !string.IsNullOrEmpty(changedStableId) &&
+                !string.IsNullOrEmpty(candidateStableId) &&
+                CalendarHelpers.StableIdsHaveSameNonRecurringCreationTime(changedStableId, candidateStableId)
+            )
+            {
+                return true;
+            }
+        }
+        catch
+        {
+        }
+
+        //Fallback only.
+        try
+        {
+            string changedSubject = ((string)(changedEvent.Subject ?? string.Empty))
+                .Trim();
+            string candidateSubject = ((string)(candidateEvent.Subject ?? string.Empty))
+                .Trim();
+
+            DateTime changedCreationTime = changedEvent.CreationTime;
+            DateTime candidateCreationTime = candidateEvent.CreationTime;
+
+            return
+                changedCreationTime == candidateCreationTime &&
+                changedSubject.Equals(candidateSubject, StringComparison.Ordinal);
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
+    // Asks the user whether to install the available update, then downloads and runs its setup.
+    // Parameters: None.
+    // Return: Task.
+    private async Task PromptAndInstallUpdateAsync()
+    {
+        if (FlexibleMessageBox.ShowAsync(this, OutlookCalendarSync.Resources.UserInterfaceStrings.ANewVersionOfThisApplicationIsAvailableWouldYouLikeToDownloadAndInstallTheUpdateNow + Environment.NewLine + Environment.NewLine + OCI.Resources.UserInterfaceStrings.NoteTheUpdateWillRestartTheApplication, "Outlook Calendar Sync", MessageBoxButtons.YesNo, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1) == DialogResult.Yes)
+        {
+            _logger.LogInformation(f($"User accepted the update installation"));
+            try
+            {
+                string tempDir = Path.GetTempPath();
+                Directory.CreateDirectory(tempDir);
+
+                string downloadUrl = Program.UpdateSetupFileUrl.Replace("$(VERSION)", Program.ProductVersionUpdateAvailable);
+                string setupExecutable = Path.Combine(tempDir, Path.GetFileName(downloadUrl));
+
+                _logger.LogInformation(f($"Downloading update setup executable from {downloadUrl} to {setupExecutable} ..."));
+
+                using (HttpClient httpclient = new())
+                {
+                    HttpResponseMessage response = await httpclient.GetAsync(downloadUrl, HttpCompletionOption.ResponseHeadersRead);
+                    response.EnsureSuccessStatusCode();
+                    await using FileStream fs = new(setupExecutable, FileMode.Create, FileAccess.Write, FileShare.None);
+                    {
+                        await using Stream stream = await response.Content.ReadAsStreamAsync();
+                        {
+                            await stream.CopyToAsync(fs);
+                        }
+                    }
+                }
+
+                _logger.LogInformation(f($"Update setup executable downloaded successfully. Starting now..."));
+                _ = Process.Start(setupExecutable);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(f($"The setup executable couldn’t be downloaded or run. You can either download it manually from the homepage or use WinGet for manual installation.\n\nError: {ex.Message}"));
+                _ = FlexibleMessageBox.ShowAsync(this, OCI.Resources.UserInterfaceStrings.SetupExecutableCouldnTBeDownloadedOrRun, "Outlook Calendar Sync", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
+            }
+            finally
+            {
+                _exitAfterSync = true;
+                _cancelSyncRequested = true;
+            }
+        }
+        else
+        {
+            _logger.LogInformation(f($"User declined the update installation"));
+        }
+    }
+
+    private void SetWindowIcons()
+    {
+        IntPtr smallHandle = Icon.Handle;
+        _ = SendMessage(Handle, 0x0080, (IntPtr)0, smallHandle);
+
+        IntPtr bigHandle = Icon.Handle;
+        _ = SendMessage(Handle, 0x0080, (IntPtr)1, bigHandle);
+    }
+}
