@@ -126,7 +126,7 @@ namespace TorteTix.VendorCommon
         public static bool VerifyTokenSignature(string tokenString, string publicKeyPem, out string reason)
         {
             var rsa = RSA.Create();
-            rsa.ImportFromPem(publicKeyPem.ToCharArray());
+            rsa.ImportParameters(Org.BouncyCastle.Security.DotNetUtilities.ToRSAParameters((Org.BouncyCastle.Crypto.Parameters.RsaKeyParameters)new Org.BouncyCastle.OpenSsl.PemReader(new StringReader(publicKeyPem)).ReadObject()));
 
             var tokenValidationParameters = new TokenValidationParameters
             {
