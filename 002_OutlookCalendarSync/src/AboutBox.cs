@@ -25,7 +25,7 @@ namespace OutlookCalendarSync
 			InitializeComponent();
 			var productVersion = Program.ProductVersion;
 			// Reads the licence state without showing the licence form.
-			var licInfo = Program.CheckLicense(showLicenseForm: false, false, false);
+			var licInfo = Program.CheckLicense();
 			string licStatus;
 			switch (licInfo.Status)
 			{
@@ -35,14 +35,14 @@ namespace OutlookCalendarSync
 				case LicenseCheckResult.Invalid:
 					licStatus = UserInterfaceStrings.Invalid;
 					break;
-				case LicenseCheckResult.Valid:
+				case LicenseCheckResult.Paid:
 					licStatus = UserInterfaceStrings.Valid;
 					break;
-				case LicenseCheckResult.TrialStart:
-				case LicenseCheckResult.TrialContinue:
+				case LicenseCheckResult.NewTrial:
+				case LicenseCheckResult.Trial:
 					licStatus = UserInterfaceStrings.Trial;
 					break;
-				case LicenseCheckResult.IsFree:
+				case LicenseCheckResult.Free:
 					licStatus = UserInterfaceStrings.Free;
 					break;
 				default:

@@ -37,6 +37,7 @@ public static class AppDataHelper
     {
         // A zero length and a null buffer only probe for a package path. Any result other than
         // 15700 counts as packaged.
+        if (Environment.OSVersion.Platform != PlatformID.Win32NT) return false;
         int length = 0;
         uint rc = GetCurrentPackagePath(ref length, null);
         return rc != 15700L;

@@ -8,7 +8,5 @@ internal static class ApplicationConfiguration
 	{
 		System.Windows.Forms.Application.EnableVisualStyles();
 		System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
-		System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.SystemAware);
-		System.Windows.Forms.Application.SetDefaultFont(new System.Drawing.Font(new System.Drawing.FontFamily("Segoe UI"), 10f, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point));
 	}
 }

@@ -11,7 +11,6 @@ using System.Text;
 using System.Windows.Forms;
 
 using OutlookCalendarSync.Resources;
-using OutlookCalendarSync.Utilities;
 
 using Timer = System.Timers.Timer;
 

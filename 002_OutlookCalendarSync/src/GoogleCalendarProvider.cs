@@ -221,10 +221,10 @@ public class GoogleCalendarProvider : ICalendarProvider, IDisposable
 
         return true;
     }
-    catch (Google.GoogleApiException ex) when (ex.HttpStatusCode == System.Net.HttpStatusCode.TooManyRequests ||
+    catch (Google.GoogleApiException ex) when (ex.HttpStatusCode == (System.Net.HttpStatusCode)429 ||
                                                ex.HttpStatusCode == System.Net.HttpStatusCode.Forbidden ||
                                                ex.HttpStatusCode == System.Net.HttpStatusCode.Conflict ||
-                                               ex.HttpStatusCode == System.Net.HttpStatusCode.Locked ||
+                                               ex.HttpStatusCode == (System.Net.HttpStatusCode)423 ||
                                                ex.HttpStatusCode == System.Net.HttpStatusCode.ServiceUnavailable ||
                                                ex.HttpStatusCode == System.Net.HttpStatusCode.InternalServerError ||
                                                ex.Message?.Contains("Rate Limit Exceeded", StringComparison.OrdinalIgnoreCase) == true)
@@ -322,10 +322,10 @@ public async Task<bool> CreateCalendarAsync(string calendarName)
       .Handle<Google.GoogleApiException>(ex =>
           ex.HttpStatusCode != System.Net.HttpStatusCode.Gone &&
           // Common transient HTTP status codes and errors to retry on
-          (ex.HttpStatusCode == System.Net.HttpStatusCode.TooManyRequests ||
+          (ex.HttpStatusCode == (System.Net.HttpStatusCode)429 ||
           ex.HttpStatusCode == System.Net.HttpStatusCode.Forbidden ||
           ex.HttpStatusCode == System.Net.HttpStatusCode.Conflict ||
-          ex.HttpStatusCode == System.Net.HttpStatusCode.Locked ||
+          ex.HttpStatusCode == (System.Net.HttpStatusCode)423 ||
           ex.HttpStatusCode == System.Net.HttpStatusCode.ServiceUnavailable ||
           ex.HttpStatusCode == System.Net.HttpStatusCode.InternalServerError ||
           ex.Message?.Contains("Rate Limit Exceeded", StringComparison.OrdinalIgnoreCase) == true))
@@ -355,7 +355,7 @@ public async Task<bool> CreateCalendarAsync(string calendarName)
             
             // Adjust delay based on error type
             if (exception is Google.GoogleApiException gex &&
-                gex.HttpStatusCode == System.Net.HttpStatusCode.TooManyRequests ||
+                gex.HttpStatusCode == (System.Net.HttpStatusCode)429 ||
                 exception.Message?.Contains("Rate Limit Exceeded", StringComparison.OrdinalIgnoreCase) == true)
             {
               // Rate limiting - increase delay more aggressively
@@ -795,7 +795,7 @@ public async Task<bool> CreateCalendarAsync(string calendarName)
       catch (OperationCanceledException ex) when (ex.Message.Contains("Rate limit exceeded"))
       {
         _logger.LogWarning(f($"Sync operation cancelled due to rate limiting. Will retry later."));
-        return SyncResult.RateLimited;
+        return SyncResult.RateLimitExceeded;
       }
       catch (Exception ex)
       {
@@ -864,10 +864,10 @@ public async Task<bool> CreateCalendarAsync(string calendarName)
         var retryPolicy = Polly.Policy
           .Handle<Google.GoogleApiException>(ex =>
               // Common transient HTTP status codes and errors to retry on
-              ex.HttpStatusCode == System.Net.HttpStatusCode.TooManyRequests ||
+              ex.HttpStatusCode == (System.Net.HttpStatusCode)429 ||
               ex.HttpStatusCode == System.Net.HttpStatusCode.Forbidden ||
               ex.HttpStatusCode == System.Net.HttpStatusCode.Conflict ||
-              ex.HttpStatusCode == System.Net.HttpStatusCode.Locked ||
+              ex.HttpStatusCode == (System.Net.HttpStatusCode)423 ||
               ex.HttpStatusCode == System.Net.HttpStatusCode.ServiceUnavailable ||
               ex.HttpStatusCode == System.Net.HttpStatusCode.InternalServerError ||
               ex.Message?.Contains("Rate Limit Exceeded", StringComparison.OrdinalIgnoreCase) == true)
@@ -1112,10 +1112,10 @@ public async Task<bool> CreateCalendarAsync(string calendarName)
               .Handle<Google.GoogleApiException>(ex => 
                 ex.HttpStatusCode != System.Net.HttpStatusCode.Gone &&
                 // Common transient HTTP status codes and errors to retry on
-                (ex.HttpStatusCode == System.Net.HttpStatusCode.TooManyRequests ||
+                (ex.HttpStatusCode == (System.Net.HttpStatusCode)429 ||
                 ex.HttpStatusCode == System.Net.HttpStatusCode.Forbidden ||
                 ex.HttpStatusCode == System.Net.HttpStatusCode.Conflict ||
-                ex.HttpStatusCode == System.Net.HttpStatusCode.Locked ||
+                ex.HttpStatusCode == (System.Net.HttpStatusCode)423 ||
                 ex.HttpStatusCode == System.Net.HttpStatusCode.ServiceUnavailable ||
                 ex.HttpStatusCode == System.Net.HttpStatusCode.InternalServerError ||
                 ex.Message?.Contains("Rate Limit Exceeded", StringComparison.OrdinalIgnoreCase) == true))

@@ -114,5 +114,9 @@ public enum SyncResult
     /// <summary>
     /// Fallback for all other errors.
     /// </summary>
-    Failed
+    Failed,
+    /// <summary>
+    /// Sync successful; the target calendar was out of sync and has been brought up to date.
+    /// </summary>
+    CalendarUpdated
 }

@@ -23,7 +23,7 @@ public partial class Main : Form
             // exit immediately without doing any work
             if (_pauseSyncUntil > DateTime.Now)
             {
-                _logger.LogDebug(F($"Sync worker exiting immediately - pause is active until {_pauseSyncUntil:g}"));
+                _logger.LogDebug(WithThreadId($"Sync worker exiting immediately - pause is active until {_pauseSyncUntil:g}"));
                 return false;
             }
 
@@ -65,7 +65,7 @@ public partial class Main : Form
                     // Keyed by GlobalAppointmentID, so several change notifications for the same
                     // appointment collapse into one entry, the last one winning.
                     foreach (var ev in _changedOutlookEvents.Values)
-                        outlookCalendarItemsToSync.AddOrUpdate(ev.GlobalAppointmentID, ev,
+                        outlookCalendarItemsToSync.AddOrUpdate((string)((dynamic)ev).GlobalAppointmentID, ev,
                             (key, oldValue) => ev);
 
                     // Only the copied entries are removed, so events added to
@@ -96,7 +96,7 @@ public partial class Main : Form
             // up and returns false.
             if (!WaitForTaskCompletion(validateCalendarNameTask, TimeSpan.FromSeconds(30)))
             {
-                _logger.LogError(F("Calendar validation timed out"));
+                _logger.LogError(WithThreadId("Calendar validation timed out"));
                 return false;
             }
 
@@ -110,7 +110,7 @@ public partial class Main : Form
             // Check for cancellation before expensive operations
             if (_pauseSyncUntil > DateTime.Now || _cancelSyncRequested)
             {
-                _logger.LogDebug(F("Sync worker exiting - pause or cancellation detected before license check"));
+                _logger.LogDebug(WithThreadId("Sync worker exiting - pause or cancellation detected before license check"));
                 return false;
             }
 
@@ -121,12 +121,12 @@ public partial class Main : Form
             // The "checking license" status is shown only when a check is really expected: on an
             // earlier error, a missing file or a pending purchase, and not during recovery.
             // displayedCheckingLicense later decides whether "license is valid" gets reported.
-            if (_licenseInfo.Status == LicenseCheckResult.CheckError ||
+            if (_licenseInfo.Status == LicenseCheckResult.Error ||
                 _licenseInfo.Status == LicenseCheckResult.NoLicenseFile ||
                 purchaseActivationPending != null)
                 if (!_licenseRecoveryWorkflowInProgress)
                 {
-                    _logger.LogInformation(F("Check validity of license..."));
+                    _logger.LogInformation(WithThreadId("Check validity of license..."));
                     UpdateStatusText(Resources.UserInterfaceStrings.CheckValidityOfLicense, false);
 
                     displayedCheckingLicense = true;
@@ -149,16 +149,16 @@ public partial class Main : Form
                 // force is only set while a purchase is pending outside a recovery workflow, so a
                 // new activation is picked up without waiting. Recovery asks CheckLicense to
                 // recover previous versions instead.
-                _licenseInfo = Program.CheckLicense(force: purchaseActivationPending != null &&
+                _licenseInfo = Program.CheckLicense(forceOnlineCheck: purchaseActivationPending != null &&
                                                            !_licenseRecoveryWorkflowInProgress,
-                    freeVersion: false, recoverPreviousVersions: _licenseRecoveryWorkflowInProgress);
+                    activateFreeVersion: false);
             }
 
             // No local license found at all — require explicit recovery.
             // If recovery fails, abort and do nothing else.
             if (_licenseInfo.RecoveryRequired || _licenseInfo.Status == LicenseCheckResult.NoLicenseFile)
             {
-                _logger.LogError(F("License check failed, no local license found. License recovery is required."));
+                _logger.LogError(WithThreadId("License check failed, no local license found. License recovery is required."));
 
                 // Preserve the latched state and inform the user once
                 if (_licenseRecoveryRequired == false)
@@ -180,7 +180,7 @@ public partial class Main : Form
             // Handle messages for user from the license server before any other status/license handling
             if (_licenseInfo.IsMessageForUser)
             {
-                _logger.LogError(F(_licenseInfo.Message));
+                _logger.LogError(WithThreadId(_licenseInfo.Message));
                 UpdateStatusText(_licenseInfo.Message, true, true);
 
                 // show the message to the user only once
@@ -201,10 +201,10 @@ public partial class Main : Form
 
             // Expired_ValidationOnly is handled like a check error: the pass stops quietly and
             // retries later, without offering renewal.
-            if (_licenseInfo.Status == LicenseCheckResult.CheckError ||
-                _licenseInfo.Status == LicenseCheckResult.Expired_ValidationOnly)
+            if (_licenseInfo.Status == LicenseCheckResult.Error ||
+                _licenseInfo.Status == LicenseCheckResult.Invalid || _licenseInfo.Status == LicenseCheckResult.None)
             {
-                _logger.LogError(F("License check failed, will try again later"));
+                _logger.LogError(WithThreadId("License check failed, will try again later"));
                 UpdateStatusText(Resources.UserInterfaceStrings.ErrorLicenseCheckFailed, false);
                 return false;
             }
@@ -225,7 +225,7 @@ public partial class Main : Form
                 }
                 else
                 {
-                    _logger.LogError(F("License expired"));
+                    _logger.LogError(WithThreadId("License expired"));
                     UpdateStatusText(Resources.UserInterfaceStrings.ErrorLicenseExpired, false);
 
                     // Offer the user to switch to the free version or prolong the license!
@@ -243,24 +243,24 @@ public partial class Main : Form
 
                         if (answer == DialogResult.No)
                         {
-                            _logger.LogInformation(F("Switching to the free version..."));
+                            _logger.LogInformation(WithThreadId("Switching to the free version..."));
                             UpdateStatusText(Resources.UserInterfaceStrings.SwitchingToTheFreeVersion, false);
 
                             // The pass continues only if the status switches to
                             // Expired_IsFreeVersion. Any other result returns false and retries on
                             // a later pass.
                             _licenseInfo = Program.CheckLicense(true, true);
-                            if (_licenseInfo.Status != LicenseCheckResult.Expired_IsFreeVersion)
+                            if (_licenseInfo.Status != LicenseCheckResult.Free)
                             {
                                 _logger.LogError(
-                                    F("Activation of the free version failed, will try again later"));
+                                    WithThreadId("Activation of the free version failed, will try again later"));
                                 UpdateStatusText(
                                     Resources.UserInterfaceStrings.ErrorActivationOfTheFreeVersionFailed,
                                     false);
                                 return false;
                             }
 
-                            _logger.LogInformation(F("The free version was successfully activated"));
+                            _logger.LogInformation(WithThreadId("The free version was successfully activated"));
                             UpdateStatusText(Resources.UserInterfaceStrings.FreeVersionWasActivated,
                                 false, true);
                         }
@@ -272,7 +272,7 @@ public partial class Main : Form
                         }
                         else if (answer == DialogResult.Cancel)
                         {
-                            _logger.LogInformation(F("The user canceled the license renewal"));
+                            _logger.LogInformation(WithThreadId("The user canceled the license renewal"));
                             UpdateStatusText(
                                 Resources.UserInterfaceStrings
                                     .SynchronizationStoppedUntilNextSuccessfulLicenseCheck, false, true);
@@ -282,15 +282,15 @@ public partial class Main : Form
                 }
             }
 
-            if (_licenseInfo.Status == LicenseCheckResult.InTrialPeriod)
+            if (_licenseInfo.Status == LicenseCheckResult.NewTrial)
             {
-                _logger.LogInformation(F("The trial period has started"));
+                _logger.LogInformation(WithThreadId("The trial period has started"));
                 UpdateStatusText(Resources.UserInterfaceStrings.TrialPeriodStarted, false);
             }
 
-            if (_licenseInfo.Status == LicenseCheckResult.Expired_IsFreeVersion)
+            if (_licenseInfo.Status == LicenseCheckResult.Free)
             {
-                _logger.LogInformation(F(
+                _logger.LogInformation(WithThreadId(
                     "This free version of the product will only sync the current day and the next day's events!"));
 
                 // The free mode range is written into both settings objects, and LoadSettings then
@@ -312,20 +312,20 @@ public partial class Main : Form
 
             if (displayedCheckingLicense)
             {
-                _logger.LogInformation(F("The license is valid"));
+                _logger.LogInformation(WithThreadId("The license is valid"));
                 UpdateStatusText(Resources.UserInterfaceStrings.LicenseIsValid, false, true);
             }
 
             if (_calendarProvider?.IsReadyToSyncEvents == true)
             {
-                _logger.LogInformation(F("The synchronization is in progress..."));
+                _logger.LogInformation(WithThreadId("The synchronization is in progress..."));
                 UpdateStatusText(Resources.UserInterfaceStrings.SynchronizationIsInProgressStatusText, false);
             }
 
             // Check for cancellation before expensive Outlook operations
             if (_pauseSyncUntil > DateTime.Now || _cancelSyncRequested)
             {
-                _logger.LogDebug(F("Sync worker exiting - pause or cancellation detected before Outlook initialization"));
+                _logger.LogDebug(WithThreadId("Sync worker exiting - pause or cancellation detected before Outlook initialization"));
                 return false;
             }
 
@@ -336,7 +336,7 @@ public partial class Main : Form
                 if (!InitializeOutlookComObjects())
                 {
                     _logger.LogInformation(
-                        F("Outlook connection failed, cancelling sync and retrying later..."));
+                        WithThreadId("Outlook connection failed, cancelling sync and retrying later..."));
                     UpdateStatusText(Resources.UserInterfaceStrings
                         .ErrorOutlookAccessFailedTryingAgainLater);
                     // Returns true rather than false after an Outlook connection failure, marking
@@ -346,7 +346,7 @@ public partial class Main : Form
             }
             else
             {
-                _logger.LogDebug(F("Outlook is running and connected"));
+                _logger.LogDebug(WithThreadId("Outlook is running and connected"));
             }
 
             // backup settings to have them consistent for the whole sync process
@@ -373,7 +373,7 @@ public partial class Main : Form
             // Only fetch Outlook calendar items if the target calendar provider is ready
             if (_calendarProvider?.IsReadyToSyncEvents == true)
             {
-                _logger.LogInformation(F("Get Outlook calendar items with filter"));
+                _logger.LogInformation(WithThreadId("Get Outlook calendar items with filter"));
 
                 // The filter uses the "g" format in the current culture, and Restrict parses it
                 // the same way. Recurring items are always included because their master may end
@@ -381,16 +381,16 @@ public partial class Main : Form
                 var isoStart = startDate.ToString("g");
 
                 var filter = "([End] >= '" + isoStart + "' OR [IsRecurring] = 'Yes')";
-                _logger.LogDebug(F("Outlook filter: " + filter));
+                _logger.LogDebug(WithThreadId("Outlook filter: " + filter));
 
                 _calendarItems = _calendarFolder.Items.Restrict(filter);
 
                 if (!clearTargetCalendarEventsAndExit)
                 {
-                    _logger.LogInformation(F("Iterate through all Outlook calendar items..."));
+                    _logger.LogInformation(WithThreadId("Iterate through all Outlook calendar items..."));
                     if (_calendarItems == null || _calendarItems.Count == 0)
                     {
-                        _logger.LogInformation(F("No calendar items could be retrieved"));
+                        _logger.LogInformation(WithThreadId("No calendar items could be retrieved"));
                         // No items counts as a finished pass. It returns before the target
                         // calendar is touched, so nothing gets removed.
                         return true;
@@ -407,7 +407,7 @@ public partial class Main : Form
                             if (displayedDelayLog == false)
                             {
                                 _logger.LogInformation(
-                                    F($"Pausing the sync until the user has been inactive in Outlook for {_outlookUserInactivityTimeSpan.TotalSeconds} seconds"));
+                                    WithThreadId($"Pausing the sync until the user has been inactive in Outlook for {_outlookUserInactivityTimeSpan.TotalSeconds} seconds"));
                                 displayedDelayLog = true;
                             }
 
@@ -423,7 +423,7 @@ public partial class Main : Form
                         // Use immediate return to prevent any further work from being done
                         if (_pauseSyncUntil > DateTime.Now || _cancelSyncRequested)
                         {
-                            _logger.LogDebug(F("Sync worker exiting - pause or cancellation detected during Outlook item processing"));
+                            _logger.LogDebug(WithThreadId("Sync worker exiting - pause or cancellation detected during Outlook item processing"));
                             return false;
                         }
                         
@@ -436,7 +436,7 @@ public partial class Main : Form
                         // object, but one for the change and one for the event itself
                         if (outlookCalendarItemsToSync.Count > 0 &&
                             !outlookCalendarItemsToSync.ContainsKey(outlookItem.GlobalAppointmentID) &&
-                            !outlookCalendarItemsToSync.Values.Any(ev => IsSameOutlookItem(ev, outlookItem)))
+                            !outlookCalendarItemsToSync.Values.Any(ev => AreSameOutlookEvent(ev, outlookItem)))
                             continue;
 
                         try
@@ -445,24 +445,24 @@ public partial class Main : Form
                             var itemOrganizer = outlookItem.Organizer ?? string.Empty;
 
                             // Apply subject ignore patterns
-                            if (RegexMatchesAny(itemSubject, subjectIgnorePatterns))
+                            if (MatchesIgnorePattern(itemSubject, subjectIgnorePatterns))
                             {
                                 // A recurring item whose master subject matches is not dropped as
                                 // a whole. Its occurrences are filtered one by one below, so an
                                 // occurrence with a different subject can still sync.
                                 if (!outlookItem.IsRecurring)
                                 {
-                                    _logger.LogInformation(F($"Ignoring calender item '{itemSubject}' (subject matches ignore list)"));
+                                    _logger.LogInformation(WithThreadId($"Ignoring calender item '{itemSubject}' (subject matches ignore list)"));
                                     continue;
                                 }
 
-                                _logger.LogInformation(F($"Ignoring occurrences of calender item '{itemSubject}' individually (subject matches ignore list)"));
+                                _logger.LogInformation(WithThreadId($"Ignoring occurrences of calender item '{itemSubject}' individually (subject matches ignore list)"));
                             }
 
                             // Apply organizer ignore patterns
-                            if (RegexMatchesAny(itemOrganizer, organizerIgnorePatterns))
+                            if (MatchesIgnorePattern(itemOrganizer, organizerIgnorePatterns))
                             {
-                                _logger.LogInformation(F($"Ignoring calender item '{itemSubject}' (organizer matches ignore list)"));
+                                _logger.LogInformation(WithThreadId($"Ignoring calender item '{itemSubject}' (organizer matches ignore list)"));
                                 continue;
                             }
 
@@ -470,11 +470,11 @@ public partial class Main : Form
                             // make sure no events from outside the range end up in the google calendar
                             if (outlookItem.IsRecurring)
                             {
-                                _logger.LogInformation(F($"Get recurrence pattern for '{outlookItem.Subject}'"));
+                                _logger.LogInformation(WithThreadId($"Get recurrence pattern for '{outlookItem.Subject}'"));
                                 dynamic pattern = outlookItem.GetRecurrencePattern();
 
                                 // AppointmentItem representing all instances in the recurrence series
-                                _logger.LogInformation(F("Calculating occurrences..."));
+                                _logger.LogInformation(WithThreadId("Calculating occurrences..."));
 
                                 // Materialize occurrences on a background task to avoid blocking the STA thread
                                 var calFolder = _calendarFolder;
@@ -484,7 +484,7 @@ public partial class Main : Form
                                 var recurrenceTask = Task.Run(() => RecurrencePatternHelpers.GetOccurrences(pattern, outlookItem, startDate, endDate, null, calFolder));
                                 if (!WaitForTaskCompletion(recurrenceTask, TimeSpan.FromMinutes(2)))
                                 {
-                                    _logger.LogWarning(F($"Recurrence calculation timed out for '{outlookItem.Subject}'"));
+                                    _logger.LogWarning(WithThreadId($"Recurrence calculation timed out for '{outlookItem.Subject}'"));
                                     continue;
                                 }
 
@@ -493,7 +493,7 @@ public partial class Main : Form
                                 // Iterate over the instances in the recurrence series
                                 foreach (dynamic instance in occurrences)
                                     // Apply subject ignore patterns to recurring instances
-                                    if (!RegexMatchesAny(instance.Subject ?? string.Empty, subjectIgnorePatterns))
+                                    if (!MatchesIgnorePattern(instance.Subject ?? string.Empty, subjectIgnorePatterns))
                                         calendarEvents.Add(instance);
                             }
                             // single events are only synced if they start inside the range
@@ -509,12 +509,12 @@ public partial class Main : Form
                             // only skips that item. Any other COM error ends the pass.
                             if (message.Contains("not") && message.Contains("match") && message.Contains("conflict"))
                             {
-                                _logger.LogWarning(F(ex.Message));
+                                _logger.LogWarning(WithThreadId(ex.Message));
                                 continue;
                             }
                             else
                             {
-                                _logger.LogError(F($"COMException occurred in SyncWorker: {ex.Message}"));
+                                _logger.LogError(WithThreadId($"COMException occurred in SyncWorker: {ex.Message}"));
                                 return false;
                             }
                         }
@@ -533,14 +533,14 @@ public partial class Main : Form
                             if (_partialSyncRequiredAfterCalendarEventChange)
                             {
                                 _logger.LogInformation(
-                                    F("New Outlook calendar change detected, will start partial sync right after completion"));
+                                    WithThreadId("New Outlook calendar change detected, will start partial sync right after completion"));
                                 break;
                             }
 
                             if (_fullSyncRequiredAfterCalendarEventRemoval)
                             {
                                 _logger.LogInformation(
-                                    F("New Outlook calendar item removal detected, will start full sync right after completion"));
+                                    WithThreadId("New Outlook calendar item removal detected, will start full sync right after completion"));
                                 break;
                             }
                         }
@@ -560,7 +560,7 @@ public partial class Main : Form
 
                     if (_restartRequiredAfterSettingsChange)
                     {
-                        _logger.LogInformation(F("Starting new sync after config change..."));
+                        _logger.LogInformation(WithThreadId("Starting new sync after config change..."));
                         return true;
                     }
 
@@ -572,13 +572,13 @@ public partial class Main : Form
                         (_partialSyncRequiredAfterCalendarEventChange ||
                          _fullSyncRequiredAfterCalendarEventRemoval))
                     {
-                        _logger.LogInformation(F("Starting new sync after Outlook calendar change..."));
+                        _logger.LogInformation(WithThreadId("Starting new sync after Outlook calendar change..."));
                         return true;
                     }
 
                     if (Program.ClearTargetCalendarEventsAndExitRequested)
                     {
-                        _logger.LogInformation(F("Cancelled sync after user request to clear all synchronized events"));
+                        _logger.LogInformation(WithThreadId("Cancelled sync after user request to clear all synchronized events"));
                         return true;
                     }
                 }
@@ -587,7 +587,7 @@ public partial class Main : Form
             // Check for cancellation before expensive target calendar operations
             if (_pauseSyncUntil > DateTime.Now || _cancelSyncRequested)
             {
-                _logger.LogDebug(F("Sync worker exiting - pause or cancellation detected before target calendar sync"));
+                _logger.LogDebug(WithThreadId("Sync worker exiting - pause or cancellation detected before target calendar sync"));
                 return false;
             }
 
@@ -599,22 +599,22 @@ public partial class Main : Form
                 // remove existing recurrence pattern from target calendar as well as single events with the same 
                 // subjects which fall inside the same date range
                 if (_calendarProvider?.IsReadyToSyncEvents == true)
-                    _logger.LogInformation(F("Removing all previously synched events from the target calendar..."));
+                    _logger.LogInformation(WithThreadId("Removing all previously synched events from the target calendar..."));
 
                 var clearEventsTask = _calendarProvider.ClearAllEventsAsync();
                 if (!WaitForTaskCompletion(clearEventsTask, TimeSpan.FromMinutes(5)))
                 {
-                    _logger.LogError(F("Clear events operation timed out"));
+                    _logger.LogError(WithThreadId("Clear events operation timed out"));
                     return false;
                 }
 
-                if (clearEventsTask.Result == SyncResult.Ok)
-                    _logger.LogInformation(F(
+                if (clearEventsTask.Result == SyncResult.Success)
+                    _logger.LogInformation(WithThreadId(
                         "All previously synched events have been removed from the Google calendar"));
 
                 if (clearTargetCalendarEventsAndExit)
                 {
-                    _logger.LogInformation(F("Stopping synchronization and exiting program..."));
+                    _logger.LogInformation(WithThreadId("Stopping synchronization and exiting program..."));
                     // Waits 3 seconds before setting the cancel and exit flags.
                     Program.WaitNonblocking(TimeSpan.FromSeconds(3));
                     _cancelSyncRequested = true;
@@ -644,7 +644,7 @@ public partial class Main : Form
             var syncEventsTask = _calendarProvider.SyncEventsAsync(calendarEvents, startDate, endDate, syncOptions, allowRemoveOnSync);
             if (!WaitForTaskCompletion(syncEventsTask, TimeSpan.FromMinutes(10)))
             {
-                _logger.LogError(F("Sync operation timed out"));
+                _logger.LogError(WithThreadId("Sync operation timed out"));
                 return false;
             }
 
@@ -657,7 +657,7 @@ public partial class Main : Form
                 syncResult == SyncResult.CalendarNotFound)
             {
                 // e.g., when the remote calendar was deleted
-                _logger.LogError(F("Calendar not existing or authentication failed, restarting sync..."));
+                _logger.LogError(WithThreadId("Calendar not existing or authentication failed, restarting sync..."));
                 UpdateStatusText(Resources.UserInterfaceStrings.ErrorCouldNotSyncAllEvents, true, true);
                 // Setting cancel here keeps the pass from counting as a successful sync, and the
                 // finally block then releases Outlook.
@@ -666,7 +666,7 @@ public partial class Main : Form
             else if (syncResult == SyncResult.RateLimitExceeded)
             {
                 _logger.LogInformation(
-                    F("Delaying due to target calendar provider API rate limits..."));
+                    WithThreadId("Delaying due to target calendar provider API rate limits..."));
                 UpdateStatusText(
                     "Delaying due to target calendar provider API rate limits...", true, true);
                 _delaySyncDueToApiRateLimitsRequested = true;
@@ -678,9 +678,9 @@ public partial class Main : Form
                 // is not recorded as done until a later pass.
                 _cancelSyncRequested = true;
             }
-            else if (syncResult != SyncResult.Ok)
+            else if (syncResult != SyncResult.Success && syncResult != SyncResult.CalendarUpdated)
             {
-                _logger.LogError(F("Failed to sync events to the target calendar"));
+                _logger.LogError(WithThreadId("Failed to sync events to the target calendar"));
                 UpdateStatusText(Resources.UserInterfaceStrings.ErrorCouldNotSyncAllEvents, true, true);
             }
 
@@ -691,7 +691,7 @@ public partial class Main : Form
             // sync that returned a failure but no cancel is still recorded.
             if (_cancelSyncRequested == false && _delaySyncDueToApiRateLimitsRequested == false)
             {
-                _logger.LogInformation(F("Sync completed" + Environment.NewLine));
+                _logger.LogInformation(WithThreadId("Sync completed" + Environment.NewLine));
                 _atLeastOneFullSyncWasPerformedAfterProgramStart = true;
                 _lastSuccessfulFullSyncTime = DateTime.Now;
             }
@@ -711,12 +711,12 @@ public partial class Main : Form
         }
         catch (COMException comException)
         {
-            _logger.LogError(F($"Outlook interaction failed (1): {comException.Message}"));
+            _logger.LogError(WithThreadId($"Outlook interaction failed (1): {comException.Message}"));
             return false;
         }
         catch (Microsoft.CSharp.RuntimeBinder.RuntimeBinderException runtimeBinderException)
         {
-            _logger.LogError(F($"Outlook interaction failed (2): {runtimeBinderException.Message}"));
+            _logger.LogError(WithThreadId($"Outlook interaction failed (2): {runtimeBinderException.Message}"));
             // This indicates that the required member(s) are not found on the Outlook items
             return false;
         }
@@ -729,7 +729,7 @@ public partial class Main : Form
             // Release Outlook object if pause or cancellation was requested
             if (_pauseSyncUntil > DateTime.Now || _cancelSyncRequested)
             {
-                _logger.LogDebug(F("Releasing Outlook COM objects due to sync pause or cancellation"));
+                _logger.LogDebug(WithThreadId("Releasing Outlook COM objects due to sync pause or cancellation"));
                 ReleaseOutlookComObjects();
             }
         }

@@ -159,7 +159,7 @@ namespace OutlookCalendarSync
             }
             if (paymentForm.LicenseRestored)
             {
-                _licenseInfo = Program.CheckLicense(forceOnlineVendorAccess: false, showLicenseDetail: false, isComparingComputers: false);
+                _licenseInfo = Program.CheckLicense(forceOnlineCheck: false);
                 _licenseRecoveryRequired = false;
                 _licenseUserMessageShown = false;
                 DisableControlsForFreeLicense(disabled: false);
@@ -183,16 +183,16 @@ namespace OutlookCalendarSync
                 var cancellationToken = GetCancellationToken(nameof(OnLicenseRecoveryApproved));
                 try
                 {
-                    await Program.ReplaceLicenseDataInVendorCommonRegistryEntry(e.LicenseData, e.CustomerEmailAddress, e.OrderNumber);
+                    _licenseInfo = Program.RecoverLicense(e.Email);
                     _licenseAcquiringCancelled = false;
                     _licenseInvalidForMoreThanGracePeriod = false;
-                    _licenseInfo = Program.CheckLicense(forceOnlineVendorAccess: true, showLicenseDetail: false, isComparingComputers: false);
+                    _licenseInfo = Program.CheckLicense(forceOnlineCheck: true);
                     _licenseRecoveryRequired = _licenseInfo.RecoveryRequired;
                     DateTime start = DateTime.Now;
-                    while (_licenseInfo.Status != VendorCommon.LicenseCheckResult.Ok && DateTime.Now - start < TimeSpan.FromMinutes(2) && !cancellationToken.IsCancellationRequested)
+                    while (_licenseInfo.Status != VendorCommon.LicenseCheckResult.Paid && DateTime.Now - start < TimeSpan.FromMinutes(2) && !cancellationToken.IsCancellationRequested)
                     {
                         await Task.Delay(5000, cancellationToken);
-                        _licenseInfo = Program.CheckLicense(forceOnlineVendorAccess: false, showLicenseDetail: false, isComparingComputers: false);
+                        _licenseInfo = Program.CheckLicense(forceOnlineCheck: false);
                         _licenseRecoveryRequired = _licenseInfo.RecoveryRequired;
                     }
                     _licenseUserMessageShown = false;
@@ -210,7 +210,7 @@ namespace OutlookCalendarSync
                 finally
                 {
                     SetFreeTrialMessageVisibility();
-                    DisposeCancellationToken(nameof(OnLicenseRecoveryApproved));
+                    DisposeAndRemoveCancellationToken(nameof(OnLicenseRecoveryApproved));
                 }
             });
         }
@@ -290,7 +290,7 @@ namespace OutlookCalendarSync
             if (!_delaySyncDueToApiRateLimitsRequested && !_wasDelaySyncDueToApiRateLimitsRequested)
             {
                 _logger.LogInformation($"Next scheduled sync will start at {nextScheduledSync.ToString("g")}");
-                UpdateStatusText(UserInterfaceStrings.NextSyncAtStatusText + nextScheduledSync.ToString("g"), isStatusOk: false);
+                UpdateStatusText(UserInterfaceStrings.NextSyncAtStatusText + nextScheduledSync.ToString("g"), isError: false);
             }
             Program.KeyPressedByUserInConsole = '\0';
             while (DateTime.Now < nextScheduledSync)
@@ -531,18 +531,18 @@ namespace OutlookCalendarSync
             BeginInvoke(new Action(() =>
             {
                 // Create a font and brush for drawing the text
-                var textBrush = _licenseInfo.Status == VendorCommon.LicenseCheckResult.Ok ? Brushes.White : (Regex.IsMatch(_textBoxEntryLicenseLevel.Text, "(free)", RegexOptions.IgnoreCase) ? Brushes.MediumSpringGreen : Brushes.OrangeRed);
+                var textBrush = _licenseInfo.Status == VendorCommon.LicenseCheckResult.Paid ? Brushes.White : (Regex.IsMatch(_textBoxEntryLicenseLevel.Text, "(free)", RegexOptions.IgnoreCase) ? Brushes.MediumSpringGreen : Brushes.OrangeRed);
                 using (var font = new System.Drawing.Font("Arial", 8, System.Drawing.FontStyle.Bold))
                 using (var overlayBmp = new Bitmap(base.Icon.Width, base.Icon.Height))
                 using (var overlayGraphics = Graphics.FromImage(overlayBmp))
                 {
                     // Draw the text onto the overlay bitmap
-                    if (_licenseInfo.Status == VendorCommon.LicenseCheckResult.Ok)
+                    if (_licenseInfo.Status == VendorCommon.LicenseCheckResult.Paid)
                     {
                         overlayGraphics.FillRectangle(new SolidBrush(System.Drawing.Color.DarkRed), 0, 0, overlayBmp.Width, overlayBmp.Height);
                     }
                     overlayGraphics.DrawString(
-                        _licenseInfo.Status == VendorCommon.LicenseCheckResult.Ok ? "＋" : "！",
+                        _licenseInfo.Status == VendorCommon.LicenseCheckResult.Paid ? "＋" : "！",
                         font,
                         textBrush,
                         new PointF(overlayBmp.Width / 2 + 2, overlayBmp.Height / 2 + 2),
@@ -815,12 +815,12 @@ namespace OutlookCalendarSync
 
         private void OnTrayMenuBuyLicenseClick(object sender, EventArgs e)
         {
-            if (_licenseInfo.Status != VendorCommon.LicenseCheckResult.Ok)
+            if (_licenseInfo.Status != VendorCommon.LicenseCheckResult.Paid)
             {
                 _logger.LogInformation($"Checking license...");
-                _licenseInfo = Program.CheckLicense(forceOnlineVendorAccess: false, showLicenseDetail: false, isComparingComputers: false);
+                _licenseInfo = Program.CheckLicense(forceOnlineCheck: false);
             }
-            if (_licenseInfo.Status == VendorCommon.LicenseCheckResult.Ok)
+            if (_licenseInfo.Status == VendorCommon.LicenseCheckResult.Paid)
             {
                 _logger.LogInformation($"A paid license is already active");
                 AboutBox.GetInstance().Show(Visible ? this : null);

@@ -19,26 +19,22 @@ namespace OutlookCalendarSync
             _licenseRecoveryWorkflowInProgress = true;
             if(
                 !_licenseRecoveryRequired &&
-                ( _licenseInfo.Status == LicenseCheckResult.ValidLicenseGracePeriod || _licenseInfo.Status == LicenseCheckResult.None))
+                _licenseInfo.Status == LicenseCheckResult.None)
             {
-                _logger.LogInformation(f("Checking license..."));
+                _logger.LogInformation(WithThreadId("Checking license..."));
 
                 //Re-check, if license is invalid, otherwise we would be skipping the refresh.
-                _licenseInfo = Program.CheckLicense(
-                    enableUI: false,
-                    proceedDespiteInvalidPurchase: false, //Do not proceed if not purchased. Otherwise the process will be closed right after.
-                    proceedDespiteInvalidLicenseAndProof: false
-                );
+                _licenseInfo = Program.CheckLicense();
             }
 
             //Enable proceeding regardless of check results
-            if(ShowPaymentForm(enableProceed: true))
+            if(ShowPaymentForm(useRecoveryWorkflow: true))
             {
                 _licenseRecoveryRequired = false;
                 Task.Run(() => FlexibleMessageBox.ShowAsync(this, UserInterfaceStrings.ProcessingOfTheLicenseMayTakeSeveralMinutesPreviouslyStillActive, "Outlook Calendar Sync"));
 
                 int sleepSeconds = 10;
-                _logger.LogInformation(f($"Starting new sync after {sleepSeconds} seconds to consider potential license change"));
+                _logger.LogInformation(WithThreadId($"Starting new sync after {sleepSeconds} seconds to consider potential license change"));
                 Program.WaitNonblocking(TimeSpan.FromSeconds(sleepSeconds)); //Short timeout to give the licensing service some time to process the update
 
                 _licenseInfo = new LicenseInfo();
@@ -67,7 +63,7 @@ namespace OutlookCalendarSync
                 _licenseRecoveryRequired = false;
                 _licenseUserMessageShown = false;
                 DisableControlsForFreeLicense(false);
-                _logger.LogInformation(f("A license file was imported successfully."));
+                _logger.LogInformation(WithThreadId("A license file was imported successfully."));
                 FlexibleMessageBox.ShowAsync(
                     this,
                     UserInterfaceStrings.LicenseFileImportedSuccessfully,
@@ -78,7 +74,7 @@ namespace OutlookCalendarSync
                 return;
             }
 
-            _logger.LogWarning(f($"License file import rejected: {importResult.Status}"));
+            _logger.LogWarning(WithThreadId($"License file import rejected: {importResult.Status}"));
             string message =
                 importResult.Status == LicenseFileImportStatus.DeviceMismatch ?
                 UserInterfaceStrings.LicenseFileIssuedForDifferentComputer :
@@ -264,7 +260,7 @@ namespace OutlookCalendarSync
             bool ready = _calendarProvider != null && _calendarProvider.ProviderType == providerType;
             if(!ready)
             {
-                _logger.LogError(f($"Calendar provider '{providerType}' is not ready"));
+                _logger.LogError(WithThreadId($"Calendar provider '{providerType}' is not ready"));
             }
             return ready;
         }
@@ -275,7 +271,7 @@ namespace OutlookCalendarSync
             {
                 try
                 {
-                    Task<HttpResponseMessage> sendRequestTask = Task.Run(() => Program.SendRequestAsync(HttpMethod.Get, Program.GetLicensingServiceEndpoint() + "/GetGoogleClientCredentials?code=" + Program.Decrypt(CodeEnGoo)));
+                    Task<HttpResponseMessage> sendRequestTask = Task.Run(() => Program.SendRequestAsync(HttpMethod.Get, Program.GetLicensingServiceEndpoint() + "/GetGoogleClientCredentials?code=" + Program.Decrypt(Program.GetGoogleClientCredentialsKey)));
                     while(!sendRequestTask.IsCompleted)
                     {
                         Program.WaitNonblocking(TimeSpan.FromMilliseconds(100));
@@ -292,7 +288,7 @@ namespace OutlookCalendarSync
                 }
                 catch(Exception)
                 {
-                    _logger.LogError(f("Error occurred while getting connection info for Google Calendar"));
+                    _logger.LogError(WithThreadId("Error occurred while getting connection info for Google Calendar"));
                     return false;
                 }
             }
@@ -307,33 +303,7 @@ namespace OutlookCalendarSync
         /// <returns>The transformed title</returns>
         private string ApplyTransformationPatterns(string title)
         {
-            string currentTitle = title;
-
-            //Modify the title if required
-            if(_calendarSyncSettings.TransformationPatterns.Count > 0)
-            {
-                foreach(TransformationPattern pattern in _calendarSyncSettings.TransformationPatterns)
-                {
-                    //If a custom pattern is set and the product is free, log a notice instead of applying it
-                    if(!pattern.Search.Equals("^.*$") && _licenseInfo.Status == LicenseCheckResult.NoValidLicenseFree)
-                    {
-                        _logger.LogInformation(f("This free version of the product doesn't support custom transformation patterns!"));
-                    }
-                    else
-                    {
-                        try
-                        {
-                            currentTitle = Regex.Replace(currentTitle, pattern.Search, pattern.Replace);
-                        }
-                        catch(Exception ex)
-                        {
-                            _logger.LogError(f($"Error occurred while applying the transformation pattern '{pattern.Search}' -> '{pattern.Replace}': {ex.Message}"));
-                        }
-                    }
-                }
-            }
-
-            return currentTitle;
+            return CalendarHelpers.ApplyTransformationPatterns(title, _calendarSyncSettings.TransformationPatterns, _licenseInfo.Status);
         }
 
         /// <summary>
@@ -443,7 +413,7 @@ namespace OutlookCalendarSync
             }
             else if(sender == _lnkNumPastDaysOneMonth)
             {
-                _numPastDays.Value = FutureSyncDaysWarningThreshold;
+                _numPastDays.Value = Constants.FutureSyncDaysWarningThreshold;
             }
             else if(sender == _lnkNumPastDaysSixMonths)
             {
@@ -465,7 +435,7 @@ namespace OutlookCalendarSync
             }
             else if(sender == _lnkNumFutureDaysOneMonth)
             {
-                _numFutureDays.Value = FutureSyncDaysWarningThreshold;
+                _numFutureDays.Value = Constants.FutureSyncDaysWarningThreshold;
             }
             else if(sender == _lnkNumFutureDaysSixMonths)
             {
@@ -518,7 +488,7 @@ namespace OutlookCalendarSync
                 }
                 catch(Exception ex)
                 {
-                    _logger.LogError(f("Error occurred while registering the task: " + ex.Message));
+                    _logger.LogError(WithThreadId("Error occurred while registering the task: " + ex.Message));
                     UpdateInputErrorStatus(_cbRegisterAsTask, UserInterfaceStrings.ErrorOccurredWhileRegisteringTheTask);
                     UpdateStatusText(string.Empty, false);
                     _cbRegisterAsTask.Checked = false;
@@ -536,7 +506,7 @@ namespace OutlookCalendarSync
                 }
                 catch(Exception ex)
                 {
-                    _logger.LogError(f("Error occurred while unregistering the task: " + ex.Message));
+                    _logger.LogError(WithThreadId("Error occurred while unregistering the task: " + ex.Message));
                     UpdateInputErrorStatus(_cbRegisterAsTask, UserInterfaceStrings.ErrorOccurredWhileUnregisteringTheTask);
                     UpdateStatusText(string.Empty, false);
                     _cbRegisterAsTask.Checked = true;
@@ -667,7 +637,7 @@ namespace OutlookCalendarSync
             new ToolTip().SetToolTip(_numFutureDays, UserInterfaceStrings.TheNumberOfFutureDaysToSyncEventsForToolTip + _numFutureDays.Value.ToString() + UserInterfaceStrings.Days);
 
             //Show a message box to inform the user about potential performance impacts when choosing periods that are too long.
-            if(_numFutureDays.Value > FutureSyncDaysWarningThreshold && !_syncLongPeriodWarningShown)
+            if(_numFutureDays.Value > Constants.FutureSyncDaysWarningThreshold && !_syncLongPeriodWarningShown)
             {
                 _syncLongPeriodWarningShown = true;
                 _ = Task.Run(() => Invoke(new MethodInvoker(() => FlexibleMessageBox.Show(UserInterfaceStrings.LongSyncPeriodSlowsProcessAndImpactsDataPrivacy, "Outlook Calendar Sync", icon: MessageBoxIcon.Warning))));

@@ -1,14 +1,11 @@
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Microsoft.Web.WebView2.Core;
-using OutlookCalendarSync.Properties;
 using OutlookCalendarSync.Resources;
-using OutlookLogging;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
-using static OutlookCalendarSync.SyncLogic;
 
 namespace OutlookCalendarSync
 {
@@ -126,10 +123,10 @@ namespace OutlookCalendarSync
         /// Updates the text in the status text box.
         /// </summary>
         /// <param name="text">The new status text.</param>
-        /// <param name="force">Determines whether to skip the login check.</param>
-        /// <param name="wait">Determines whether to wait for a certain time after updating the status.</param>
+        /// <param name="isError">Determines whether to skip the login check.</param>
+        /// <param name="isFinished">Determines whether to wait for a certain time after updating the status.</param>
         /// <param name="waitTime">Determines the status time to wait.</param>
-        private void UpdateStatusText(string text, bool force = false, bool wait = false, TimeSpan waitTime = default)
+        private void UpdateStatusText(string text, bool isError = false, bool isFinished = false, TimeSpan waitTime = default)
         {
             // A zero TimeSpan equals default, so an explicit zero wait is also replaced by two
             // seconds.
@@ -142,7 +139,7 @@ namespace OutlookCalendarSync
             {
                 // The re-posted call passes no waitTime, so on a background thread the wait falls
                 // back to the two second default.
-                BeginInvoke(new Action(() => { UpdateStatusText(text, force, wait); }));
+                BeginInvoke(new Action(() => { UpdateStatusText(text, isError, isFinished); }));
                 return;
             }
 
@@ -151,7 +148,7 @@ namespace OutlookCalendarSync
             // While login has definitely failed, only forced updates replace the visible text; the
             // tray tooltip above is still updated. A null value means login has not been decided
             // and does not block.
-            if (_calendarProviderLoginSuccessful.HasValue && !_calendarProviderLoginSuccessful.Value && !force)
+            if (_calendarProviderLoginSuccessful.HasValue && !_calendarProviderLoginSuccessful.Value && !isError)
             {
                 // Login failed, so no real status is visible
                 return;
@@ -169,7 +166,7 @@ namespace OutlookCalendarSync
 
             _txtStatusText.Text = text;
 
-            if (wait)
+            if (isFinished)
             {
                 Program.WaitNonblocking(waitTime);
             }
@@ -216,7 +213,7 @@ namespace OutlookCalendarSync
             // Settings already beyond a threshold mark the long-period warning as shown, so
             // loading them does not trigger it again.
             if (_calendarSyncSettings.PastDaysToSync > PastSyncDaysWarningThreshold) _syncLongPeriodWarningShown = true;
-            if (_calendarSyncSettings.FutureDaysToSync > FutureSyncDaysWarningThreshold) _syncLongPeriodWarningShown = true;
+            if (_calendarSyncSettings.FutureDaysToSync > Constants.FutureSyncDaysWarningThreshold) _syncLongPeriodWarningShown = true;
 
 
             // Kept to compare against the provider chosen later, when saving.
@@ -235,8 +232,8 @@ namespace OutlookCalendarSync
                 _numSyncInterval.Value = _calendarSyncSettings.SyncIntervalInMinutes;
                 // Only the time of day comes from settings; today's date is used because the
                 // picker needs a full DateTime.
-                _dtpSyncStartTime.Value = new DateTime(DateOnly.FromDateTime(DateTime.Now), _calendarSyncSettings.SyncStartTime);
-                _dtpSyncEndTime.Value = new DateTime(DateOnly.FromDateTime(DateTime.Now), _calendarSyncSettings.SyncEndTime);
+                _dtpSyncStartTime.Value = DateOnly.FromDateTime(DateTime.Now).ToDateTime(_calendarSyncSettings.SyncStartTime);
+                _dtpSyncEndTime.Value = DateOnly.FromDateTime(DateTime.Now).ToDateTime(_calendarSyncSettings.SyncEndTime);
                 _numPastDays.Value = _calendarSyncSettings.PastDaysToSync;
                 _cbDontRemoveOlderPastEvents.Checked = _calendarSyncSettings.DontRemoveOlderPastEvents;
                 _cbDontUpdatePastEventsAtAll.Checked = _calendarSyncSettings.DontUpdatePastEventsAtAll;
@@ -252,7 +249,7 @@ namespace OutlookCalendarSync
 
                 _cboCalendarProvider.SelectedItem = _cboCalendarProvider.Items.OfType<CalendarProviderTypeInfo>().FirstOrDefault(p => p.Type == _calendarSyncSettings.ProviderType);
 
-                if (_calendarSyncSettings.ProviderType == CalendarProviderType.ICloud)
+                if (_calendarSyncSettings.ProviderType == CalendarProviderType.Apple_iCloud)
                 {
                     _btnTargetCalendarLogin.Text = UserInterfaceStrings.ConfigureICloudLogin;
                 }

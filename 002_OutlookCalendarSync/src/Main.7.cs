@@ -10,7 +10,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Configuration.UserSecrets;
 using Microsoft.Extensions.Logging;
 using Microsoft.Web.WebView2.Core;
-using OutlookCalendarSync.CalendarProviders;
 using DateTime = System.DateTime;
 using Timer = System.Timers.Timer;
 #pragma warning disable CA1416 //WinForms desktop app running in Windows only
@@ -120,7 +119,7 @@ public partial class Main : Form
                 var outlookEvent = item; //Outlook AppointmentItem
 
                 _logger.LogInformation(WithThreadId(
-                    string.Format("Synching changed Outlook event: '{0}'", outlookEvent.Subject)));
+                    string.Format("Synching changed Outlook event: '{0}'", (string)outlookEvent.Subject)));
 
                 lock (_changedOutlookEvents) //mark item as changed, process later
                 {

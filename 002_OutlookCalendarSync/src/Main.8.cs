@@ -344,7 +344,6 @@ namespace OutlookCalendarSync
             _txtSubjectIgnore.Margin = new Padding(4, 2, 35, 10);
             _txtSubjectIgnore.Multiline = true;
             _txtSubjectIgnore.Name = "_txtSubjectIgnore";
-            _txtSubjectIgnore.PlaceholderText = UserInterfaceStrings.OneRegularExpressionPerLine;
             _txtSubjectIgnore.ScrollBars = ScrollBars.Vertical;
             _txtSubjectIgnore.Size = new Size(617, 178);
             _txtSubjectIgnore.TabIndex = 20;
@@ -374,7 +373,6 @@ namespace OutlookCalendarSync
             _txtOrganizerIgnore.Margin = new Padding(4, 2, 35, 10);
             _txtOrganizerIgnore.Multiline = true;
             _txtOrganizerIgnore.Name = "_txtOrganizerIgnore";
-            _txtOrganizerIgnore.PlaceholderText = UserInterfaceStrings.OneRegularExpressionPerLine;
             _txtOrganizerIgnore.ScrollBars = ScrollBars.Vertical;
             _txtOrganizerIgnore.Size = new Size(617, 115);
             _txtOrganizerIgnore.TabIndex = 21;

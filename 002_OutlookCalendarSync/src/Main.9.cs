@@ -13,33 +13,7 @@ public partial class Main : Form
 
     private bool MatchesIgnorePattern(string text, List<string> ignorePatterns, bool dontIgnoreCanceledEvents = false)
     {
-        return ignorePatterns.Any(pattern =>
-        {
-            try
-            {
-                bool isMatch = false;
-
-                //regex pattern
-                isMatch = Regex.IsMatch(text, pattern);
-
-                //Canceled events are ignored unless they should explicitly be kept
-                if (!dontIgnoreCanceledEvents)
-                {
-                    var canceledPattern = "^(Canceled|Abgesagt|Annulé|Cancelado|キャンセル|已取消)";
-                    if (Regex.IsMatch(text, canceledPattern))
-                    {
-                        isMatch = true;
-                    }
-                }
-
-                return isMatch;
-            }
-            catch (Exception ex)
-            {
-                _logger.LogError(f($"Error occurred while processing the ignore pattern '{pattern}': {ex.Message}"));
-                return false;
-            }
-        });
+        return CalendarHelpers.ShouldIgnore(text, ignorePatterns, dontIgnoreCanceledEvents);
     }
 
     internal static bool AreSameOutlookEvent(dynamic? changedEvent, dynamic? candidateEvent)
@@ -90,7 +64,7 @@ public partial class Main : Form
     {
         if (FlexibleMessageBox.ShowAsync(this, OutlookCalendarSync.Resources.UserInterfaceStrings.ANewVersionOfThisApplicationIsAvailableWouldYouLikeToDownloadAndInstallTheUpdateNow + Environment.NewLine + Environment.NewLine + OCI.Resources.UserInterfaceStrings.NoteTheUpdateWillRestartTheApplication, "Outlook Calendar Sync", MessageBoxButtons.YesNo, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1) == DialogResult.Yes)
         {
-            _logger.LogInformation(f($"User accepted the update installation"));
+            _logger.LogInformation(WithThreadId($"User accepted the update installation"));
             try
             {
                 string tempDir = Path.GetTempPath();
@@ -99,27 +73,27 @@ public partial class Main : Form
                 string downloadUrl = Program.UpdateSetupFileUrl.Replace("$(VERSION)", Program.ProductVersionUpdateAvailable);
                 string setupExecutable = Path.Combine(tempDir, Path.GetFileName(downloadUrl));
 
-                _logger.LogInformation(f($"Downloading update setup executable from {downloadUrl} to {setupExecutable} ..."));
+                _logger.LogInformation(WithThreadId($"Downloading update setup executable from {downloadUrl} to {setupExecutable} ..."));
 
                 using (HttpClient httpclient = new())
                 {
                     HttpResponseMessage response = await httpclient.GetAsync(downloadUrl, HttpCompletionOption.ResponseHeadersRead);
                     response.EnsureSuccessStatusCode();
-                    await using FileStream fs = new(setupExecutable, FileMode.Create, FileAccess.Write, FileShare.None);
+                    using FileStream fs = new(setupExecutable, FileMode.Create, FileAccess.Write, FileShare.None);
                     {
-                        await using Stream stream = await response.Content.ReadAsStreamAsync();
+                        using Stream stream = await response.Content.ReadAsStreamAsync();
                         {
                             await stream.CopyToAsync(fs);
                         }
                     }
                 }
 
-                _logger.LogInformation(f($"Update setup executable downloaded successfully. Starting now..."));
+                _logger.LogInformation(WithThreadId($"Update setup executable downloaded successfully. Starting now..."));
                 _ = Process.Start(setupExecutable);
             }
             catch (Exception ex)
             {
-                _logger.LogError(f($"The setup executable couldn’t be downloaded or run. You can either download it manually from the homepage or use WinGet for manual installation.\n\nError: {ex.Message}"));
+                _logger.LogError(WithThreadId($"The setup executable couldn’t be downloaded or run. You can either download it manually from the homepage or use WinGet for manual installation.\n\nError: {ex.Message}"));
                 _ = FlexibleMessageBox.ShowAsync(this, OCI.Resources.UserInterfaceStrings.SetupExecutableCouldnTBeDownloadedOrRun, "Outlook Calendar Sync", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
             }
             finally
@@ -130,7 +104,7 @@ public partial class Main : Form
         }
         else
         {
-            _logger.LogInformation(f($"User declined the update installation"));
+            _logger.LogInformation(WithThreadId($"User declined the update installation"));
         }
     }
 

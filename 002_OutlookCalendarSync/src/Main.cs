@@ -7,7 +7,6 @@ using OutlookCalendarSync.Resources;
 
 using TorteTix.VendorCommon;
 
-using static OutlookCalendarSync.MainCommonTimerBasedSync;
 
 using MessageBox = FlexibleMessageBox.FlexibleMessageBox;
 namespace OutlookCalendarSync;
@@ -159,7 +158,7 @@ public partial class Main : Form
 
       // The low word of WParam holds the activation state; bit 0 covers both WA_ACTIVE and
       // WA_CLICKACTIVE.
-      if ((m.WParam & 0x01) == 0x01) // WA_ACTIVE
+      if (((long)m.WParam & 0x01) == 0x01) // WA_ACTIVE
       {
 
         if (this.WindowState == FormWindowState.Minimized)
@@ -463,7 +462,7 @@ public partial class Main : Form
               // "finished" is shown.
               this._wasDelaySyncDueToApiRateLimitsRequested = this._delaySyncDueToApiRateLimitsRequested;
 
-              UpdateSyncMonitoringState(start: true, end: false, fullSync: false);
+              UpdateSyncMonitoringState(syncStarted: true, syncCompleted: false, isFullSync: false);
 
               bool finished = false;
               // SyncWorker runs on the UI thread through BeginInvoke; this thread polls the flag
@@ -496,7 +495,7 @@ public partial class Main : Form
                 var fullSync = _fullSyncInProgress || !_atLeastOneFullSyncWasPerformedAfterProgramStart ||
                 _fullSyncRequiredAfterCalendarEventRemoval;
 
-                UpdateSyncMonitoringState(start: false, end: true, fullSync: fullSync);
+                UpdateSyncMonitoringState(syncStarted: false, syncCompleted: true, isFullSync: fullSync);
 
               }
 

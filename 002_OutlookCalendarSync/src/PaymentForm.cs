@@ -338,7 +338,7 @@ public class PaymentForm : Form
 		var encProductName = UrlEncoder.Default.Encode(productName);
 		var encProductVersion = UrlEncoder.Default.Encode(ProductVersionString);
 		var encEmail = UrlEncoder.Default.Encode(email);
-		var encLicenseType = UrlEncoder.Default.Encode(Program.Decrypt(Constants.PRODUCT_CODE_PERSONAL_CIPHER));
+		var encLicenseType = UrlEncoder.Default.Encode(Program.Decrypt(Program.GetPaymentUIFunctionKey));
 		var url = $"{Program.GetLicensingServiceEndpoint()}/GetPaymentUI?locale={LocaleString}&deviceId={encDeviceId}&productName={encProductName}&productVersion={encProductVersion}&licenseType={LicenseType.Personal}&customerEmail={encEmail}&countryCodeAlpha2={RegionCodeAlpha2}&code={encLicenseType}";
 		// before navigating need to wait until CoreWebView2 is created
 		while (_webView.CoreWebView2 == null || !_webViewCoreWebView2Initialized) Program.WaitNonblocking(TimeSpan.FromMilliseconds(300));
@@ -497,19 +497,19 @@ public class PaymentForm : Form
 	private async Task RestoreExistingPaidLicenseAsync(string email)
 	{
 		_btnVerifyEmail.Enabled = false;
-		var restoreResult = await Task.Run(() => Program.RecoverLicense(email, isPaymentPortal: true));
+		var restoreResult = await Task.Run(() => Program.RecoverLicense(email, requirePaidLicense: true));
 		if (IsDisposed || Disposing)
 		{
 			return;
 		}
-		if (restoreResult.Status == LicenseCheckResult.Valid)
+		if (restoreResult.Status == LicenseCheckResult.Paid)
 		{
 			LicenseRestored = true;
 			DialogResult = DialogResult.Cancel;
 			Close();
 			return;
 		}
-		if (restoreResult.Status == LicenseCheckResult.ErrorOccured)
+		if (restoreResult.Status == LicenseCheckResult.Error)
 		{
 			var errorMessage = restoreResult.IsMessageForUser && !string.IsNullOrWhiteSpace(restoreResult.Message)
 				? restoreResult.Message

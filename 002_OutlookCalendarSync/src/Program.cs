@@ -283,7 +283,7 @@ namespace OutlookCalendarSync
 				FlexibleMessageBox.MAX_WIDTH_FACTOR = 0.2f;
 				FlexibleMessageBox.MAX_HEIGHT_FACTOR = 0.5;
 
-				if (Environment.OSVersion.Version < new Version(10, 0, 22621, 0))
+				if (Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version < new Version(10, 0, 22621, 0))
 				{
 					FlexibleMessageBox.Show(Resources.UserInterfaceStrings.ThisAppRequiresWin11v22H2b22621OrLater, ProgramFriendlyName, MessageBoxButtons.OK, MessageBoxIcon.Error);
 					return;
@@ -635,7 +635,8 @@ namespace OutlookCalendarSync
 					options.IncludeScopes = true;
 					options.SingleLine = true;
 					options.TimestampFormat = "[HH:mm:ss.fff] ";
-					options.ColorBehavior = LoggerColorBehavior.Enabled;
+					// Off Windows the formatter would write ANSI escapes; the console window colours "info:"/"fail:" itself.
+					options.ColorBehavior = Environment.OSVersion.Platform == PlatformID.Win32NT ? LoggerColorBehavior.Enabled : LoggerColorBehavior.Disabled;
 				})
 				.SetMinimumLevel(LogLevel.Information)
 				.AddFilter("System", LogLevel.Warning)
@@ -1027,7 +1028,7 @@ namespace OutlookCalendarSync
 			if (!string.IsNullOrWhiteSpace(currentLicenseToken) && !string.IsNullOrWhiteSpace(currentTokenSigningPublicKey)
 				&& ValidateLicenseToken(currentLicenseToken, currentTokenSigningPublicKey, deviceId, out LicenseInfo localLicenseInfo))
 			{
-				if (localLicenseInfo.Status == LicenseCheckResult.OK && !LocalLicenseStore.DeviceRegistrationConfirmed)
+				if (localLicenseInfo.Status == LicenseCheckResult.Paid && !LocalLicenseStore.DeviceRegistrationConfirmed)
 				{
 					pendingUnconfirmedLicense = localLicenseInfo;
 					forceOnlineCheck = true;
@@ -1038,7 +1039,7 @@ namespace OutlookCalendarSync
 				}
 			}
 
-			var computedLicenseInfo = new LicenseInfo() { Status = LicenseCheckResult.NotChecked };
+			var computedLicenseInfo = new LicenseInfo() { Status = LicenseCheckResult.None };
 
 			// attempt to check online
 			if (_checkLicenseRequestCounter >= 10 && !pendingPurchaseSinceUtc.HasValue)
@@ -1113,17 +1114,17 @@ namespace OutlookCalendarSync
 						LocalLicenseStore.SetLicense(
 							computedLicenseInfo.LicenseToken,
 							computedLicenseInfo.TokenSigningPublicKey,
-							computedLicenseInfo.Status == LicenseCheckResult.OK);
+							computedLicenseInfo.Status == LicenseCheckResult.Paid);
 
 						if (LocalLicenseStore.SaveToDisk()
 							&& pendingPurchaseSinceUtc.HasValue
-							&& computedLicenseInfo.Status == LicenseCheckResult.OK
+							&& computedLicenseInfo.Status == LicenseCheckResult.Paid
 							&& ValidateLicenseToken(
 								computedLicenseInfo.LicenseToken,
 								computedLicenseInfo.TokenSigningPublicKey,
 								deviceId,
 								out var savedLicenseInfo)
-							&& savedLicenseInfo.Status == LicenseCheckResult.OK)
+							&& savedLicenseInfo.Status == LicenseCheckResult.Paid)
 						{
 							LocalLicenseStore.ClearPendingPurchase(pendingPurchaseSinceUtc.Value);
 						}
@@ -1143,7 +1144,7 @@ namespace OutlookCalendarSync
 
 								switch (deserializedError.ErrorCode)
 								{
-									case LicenseCheckErrorCode.InternalError:
+									case LicenseCheckErrorCode.MissingInput:
 										_logger.LogError(Log("License check request failed (internal program error, contact the developer): " + deserializedError.Message));
 										computedLicenseInfo.Message = "Internal program error, please contact the developer.";
 										break;
@@ -1151,7 +1152,7 @@ namespace OutlookCalendarSync
 										_logger.LogError(Log("License check request failed (invalid input): " + deserializedError.Message));
 										computedLicenseInfo.Message = deserializedError.Message;
 										break;
-									case LicenseCheckErrorCode.DeviceLimitReached:
+									case LicenseCheckErrorCode.MaxNumberOfDevicesReached:
 										_logger.LogError(Log("License check request failed: " + deserializedError.Message));
 										LocalLicenseStore.SetLicense(string.Empty, string.Empty, false);
 										LocalLicenseStore.SaveToDisk();
@@ -1159,11 +1160,11 @@ namespace OutlookCalendarSync
 										computedLicenseInfo.IsMessageForUser = true;
 										computedLicenseInfo.RecoveryRequired = false;
 										break;
-									case LicenseCheckErrorCode.RateLimited:
+									case LicenseCheckErrorCode.RegistrationRateLimited:
 										_logger.LogWarning(Log("License check request was rate limited: " + deserializedError.Message));
 										computedLicenseInfo.Message = "The license service temporarily limited device registrations.";
 										break;
-									case LicenseCheckErrorCode.LicenseRecoveryNeeded:
+									case LicenseCheckErrorCode.RecoveryRequired:
 										_logger.LogError(Log("License check request failed: " + deserializedError.Message));
 										computedLicenseInfo.Message = deserializedError.Message;
 										computedLicenseInfo.RecoveryRequired = true;
@@ -1178,7 +1179,7 @@ namespace OutlookCalendarSync
 										computedLicenseInfo.Message = Resources.UserInterfaceStrings.TheProgramSLicenseOnThisComputerDoesNotMatchTheOneOnTheLicensingServer;
 										computedLicenseInfo.IsMessageForUser = true;
 										break;
-									case LicenseCheckErrorCode.NoMatchingLicensesFound:
+									case LicenseCheckErrorCode.NoMatchingLicenseFound:
 										_logger.LogError(Log("No matching license found: " + deserializedError.Message));
 										computedLicenseInfo.Message = Resources.UserInterfaceStrings.NoLicenseWasFoundForThisUser;
 										computedLicenseInfo.IsMessageForUser = true;
@@ -1261,7 +1262,7 @@ namespace OutlookCalendarSync
 				};
 			}
 
-			cachedPaidLicense.Status = LicenseCheckResult.OK;
+			cachedPaidLicense.Status = LicenseCheckResult.Paid;
 			return cachedPaidLicense;
 		}
 
@@ -1270,7 +1271,7 @@ namespace OutlookCalendarSync
 			// generate a specific fingerprint for the current computer (and user)
 			string deviceId = DeviceIdGenerator.GenerateDeviceId();
 			var pendingPurchaseSinceUtc = LocalLicenseStore.PendingPurchaseSinceUtc;
-			var computedLicenseInfo = new LicenseInfo { Status = LicenseCheckResult.NotChecked };
+			var computedLicenseInfo = new LicenseInfo { Status = LicenseCheckResult.None };
 			StringContent? payload = null;
 			try
 			{
@@ -1309,16 +1310,16 @@ namespace OutlookCalendarSync
 						LocalLicenseStore.SetLicense(
 							computedLicenseInfo.LicenseToken,
 							computedLicenseInfo.TokenSigningPublicKey,
-							computedLicenseInfo.Status == LicenseCheckResult.OK);
+							computedLicenseInfo.Status == LicenseCheckResult.Paid);
 						if (LocalLicenseStore.SaveToDisk()
 							&& pendingPurchaseSinceUtc.HasValue
-							&& computedLicenseInfo.Status == LicenseCheckResult.OK
+							&& computedLicenseInfo.Status == LicenseCheckResult.Paid
 							&& ValidateLicenseToken(
 								computedLicenseInfo.LicenseToken,
 								computedLicenseInfo.TokenSigningPublicKey,
 								deviceId,
 								out var recoveredLicenseInfo)
-							&& recoveredLicenseInfo.Status == LicenseCheckResult.OK)
+							&& recoveredLicenseInfo.Status == LicenseCheckResult.Paid)
 						{
 							LocalLicenseStore.ClearPendingPurchase(pendingPurchaseSinceUtc.Value);
 						}
@@ -1338,7 +1339,7 @@ namespace OutlookCalendarSync
 								var deserializedError = JsonSerializer.Deserialize<LicenseCheckError>(
 									response.Content.ReadAsStringAsync().Result,
 									new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.CamelCase });
-								if (deserializedError != null && deserializedError.ErrorCode == LicenseCheckErrorCode.DeviceLimitReached)
+								if (deserializedError != null && deserializedError.ErrorCode == LicenseCheckErrorCode.MaxNumberOfDevicesReached)
 								{
 									_logger.LogError(Log("License restoration refused because the device limit was reached."));
 									computedLicenseInfo.Message = Resources.UserInterfaceStrings.DeviceLimitReachedContactSupport;
@@ -1356,7 +1357,7 @@ namespace OutlookCalendarSync
 								computedLicenseInfo.Message = "Unknown error occurred in the licensing service.";
 							}
 							computedLicenseInfo.Status = response.StatusCode == HttpStatusCode.NotFound
-								? LicenseCheckResult.NotChecked
+								? LicenseCheckResult.None
 								: LicenseCheckResult.Error;
 							break;
 						case HttpStatusCode.InternalServerError:
@@ -1390,7 +1391,7 @@ namespace OutlookCalendarSync
 		internal static LicenseFileImportResult ImportLicenseFile(string filePath)
 		{
 			var importResult = LicenseFileImporter.Import(filePath, _logger);
-			if (importResult.Status != LicenseFileImportStatus.OK || importResult.LicenseInfo == null)
+			if (importResult.Status != LicenseFileImportStatus.Imported || importResult.LicenseInfo == null)
 			{
 				return importResult;
 			}
@@ -1417,7 +1418,7 @@ namespace OutlookCalendarSync
 			}
 
 			var pendingPurchaseSinceUtc = LocalLicenseStore.PendingPurchaseSinceUtc;
-			if (pendingPurchaseSinceUtc.HasValue && importedLicense.Status == LicenseCheckResult.OK)
+			if (pendingPurchaseSinceUtc.HasValue && importedLicense.Status == LicenseCheckResult.Paid)
 			{
 				LocalLicenseStore.ClearPendingPurchase(pendingPurchaseSinceUtc.Value);
 			}
@@ -1440,7 +1441,7 @@ namespace OutlookCalendarSync
 				throw new ArgumentException("deviceId is required");
 			}
 
-			licenseInfo = new LicenseInfo { Status = LicenseCheckResult.NotChecked };
+			licenseInfo = new LicenseInfo { Status = LicenseCheckResult.None };
 			// check JWT standard
 			if (TokenHelper.VerifyTokenSignature(localLicenseToken, tokenSigningPublicKey, out var failureMessage))
 			{
@@ -1485,7 +1486,7 @@ namespace OutlookCalendarSync
 							}
 							else if (TokenHelper.IsPaidLicenseType(parsedLicenseType))
 							{
-								status = LicenseCheckResult.OK;
+								status = LicenseCheckResult.Paid;
 							}
 							else
 							{

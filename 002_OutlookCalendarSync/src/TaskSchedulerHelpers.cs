@@ -330,7 +330,7 @@ namespace OutlookCalendarSync
 			{
 				// Waits up to 5 seconds and then checks the outcome whether or not the child has
 				// exited. A slower child can be judged as failed.
-				process.WaitForExit(TimeSpan.FromSeconds(5));
+				process.WaitForExit(5000);
 
 				// Success of register and unregister actions is checked against the real task
 				// state, not the child's exit.

@@ -60,10 +60,10 @@ public partial class iCloudCalendarProvider : ICalendarProvider
             // Create the retry policy with circuit breaker integration
             var retryPolicy = Policy
                 .Handle<ICloudApiException>(ex =>
-                ex.ResponseMessage.StatusCode == System.Net.HttpStatusCode.TooManyRequests ||
+                ex.ResponseMessage.StatusCode == (System.Net.HttpStatusCode)429 ||
                 ex.ResponseMessage.StatusCode == System.Net.HttpStatusCode.Forbidden ||
                 ex.ResponseMessage.StatusCode == System.Net.HttpStatusCode.Conflict ||
-                ex.ResponseMessage.StatusCode == System.Net.HttpStatusCode.Locked ||
+                ex.ResponseMessage.StatusCode == (System.Net.HttpStatusCode)423 ||
                 ex.ResponseMessage.StatusCode == System.Net.HttpStatusCode.ServiceUnavailable ||
                 ex.ResponseMessage.StatusCode == System.Net.HttpStatusCode.InternalServerError ||
                 ex.Message?.Contains("Rate Limit Exceeded", StringComparison.OrdinalIgnoreCase) == true)
@@ -98,7 +98,7 @@ public partial class iCloudCalendarProvider : ICalendarProvider
 
                         // Extra delay for rate limit errors
                         if (exception is ICloudApiException iCloudApiEx &&
-                            (iCloudApiEx.ResponseMessage.StatusCode == System.Net.HttpStatusCode.TooManyRequests ||
+                            (iCloudApiEx.ResponseMessage.StatusCode == (System.Net.HttpStatusCode)429 ||
                             iCloudApiEx.ResponseMessage.StatusCode == System.Net.HttpStatusCode.Forbidden ||
                             exception.Message?.Contains("Rate Limit Exceeded", StringComparison.OrdinalIgnoreCase) == true))
                         {
@@ -337,7 +337,7 @@ public partial class iCloudCalendarProvider : ICalendarProvider
                     }
 
                     // The check compares dates in UTC. An event starting today is still updated.
-                    if (options.DontUpdatePastEventsAtAll && matchingICloudEvent.Start.Date < DateOnly.FromDateTime(DateTime.UtcNow))
+                    if (options.DontUpdatePastEventsAtAll && DateOnly.FromDateTime(matchingICloudEvent.Start.Value) < DateOnly.FromDateTime(DateTime.UtcNow))
                     {
                         // do not update events in the past
                         continue;
@@ -349,7 +349,7 @@ public partial class iCloudCalendarProvider : ICalendarProvider
                         var didUpdate = false;
 
                         // Update start time if different
-                        var newStart = new Ical.Net.DataTypes.CalDateTime(outlookEvent.Start);
+                        var newStart = ToCalDateTime(outlookEvent.Start);
                         // Each field is compared first and written only when it differs, so an
                         // entry that is already in step causes no request.
                         if (!CalendarHelpers.DateTimesAreEqual(matchingICloudEvent.Start.Value, outlookEvent.Start))
@@ -359,7 +359,7 @@ public partial class iCloudCalendarProvider : ICalendarProvider
                         }
 
                         // Update end time if different
-                        var newEnd = new Ical.Net.DataTypes.CalDateTime(outlookEvent.End);
+                        var newEnd = ToCalDateTime(outlookEvent.End);
                         if (!CalendarHelpers.DateTimesAreEqual(matchingICloudEvent.End.Value, outlookEvent.End))
                         {
                             matchingICloudEvent.End = newEnd;
@@ -501,8 +501,8 @@ public partial class iCloudCalendarProvider : ICalendarProvider
 
                         var newEvent = new iCloud.Dav.Calendar.DataTypes.Event
                         {
-                            Start = new Ical.Net.DataTypes.CalDateTime(outlookEvent.Start),
-                            End = new Ical.Net.DataTypes.CalDateTime(outlookEvent.End),
+                            Start = ToCalDateTime(outlookEvent.Start),
+                            End = ToCalDateTime(outlookEvent.End),
                             Summary = subject,
                             Location = outlookEvent.Location != null && !options.ExcludeLocations ? outlookEvent.Location.Trim() : string.Empty,
                             Status = ((dynamic)outlookEvent).ResponseStatus == 3 ? "CONFIRMED" : "TENTATIVE",
@@ -699,14 +699,14 @@ public partial class iCloudCalendarProvider : ICalendarProvider
                     // entries starting on the 11th are kept and those starting on the 12th are
                     // deleted.
                     bool matchesIgnorePattern = CalendarHelpers.ShouldIgnore(iCloudEvent.Summary, options.SubjectIgnorePatterns, true);
-                    bool excludedByStartDate = options.DontRemoveOlderPastEvents && iCloudEvent.Start.Date < DateOnly.FromDateTime(startDate);
-                    bool excludedByStartUpdate = options.DontUpdatePastEventsAtAll && iCloudEvent.Start.Date < DateOnly.FromDateTime(DateTime.Now);
+                    bool excludedByStartDate = options.DontRemoveOlderPastEvents && DateOnly.FromDateTime(iCloudEvent.Start.Value) < DateOnly.FromDateTime(startDate);
+                    bool excludedByStartUpdate = options.DontUpdatePastEventsAtAll && DateOnly.FromDateTime(iCloudEvent.Start.Value) < DateOnly.FromDateTime(DateTime.Now);
 
                     // Determine if this event should be deleted:
                     // not matched with Outlook (unless excluded by date) or matching an ignore pattern, or outside the sync range
                     if (((!hasMatchingEvent && !excludedByStartDate && !excludedByStartUpdate) || matchesIgnorePattern) ||
-                        (iCloudEvent.Start.Date < DateOnly.FromDateTime(startDate) && !excludedByStartDate) ||
-                        (iCloudEvent.Start.Date > DateOnly.FromDateTime(endDate).AddDays(1)))
+                        (DateOnly.FromDateTime(iCloudEvent.Start.Value) < DateOnly.FromDateTime(startDate) && !excludedByStartDate) ||
+                        (DateOnly.FromDateTime(iCloudEvent.Start.Value) > DateOnly.FromDateTime(endDate).AddDays(1)))
                     {
                         // Build reason for logging
                         string reason = "unknown";
@@ -718,13 +718,13 @@ public partial class iCloudCalendarProvider : ICalendarProvider
                         {
                             reason = "matches ignore pattern";
                         }
-                        else if (iCloudEvent.Start.Date < DateOnly.FromDateTime(startDate) && !excludedByStartDate)
+                        else if (DateOnly.FromDateTime(iCloudEvent.Start.Value) < DateOnly.FromDateTime(startDate) && !excludedByStartDate)
                         {
-                            reason = $"event start {iCloudEvent.Start.Date:yyyy-MM-dd} is before sync range start {DateOnly.FromDateTime(startDate):yyyy-MM-dd}";
+                            reason = $"event start {iCloudEvent.Start.Value:yyyy-MM-dd} is before sync range start {DateOnly.FromDateTime(startDate):yyyy-MM-dd}";
                         }
-                        else if (iCloudEvent.Start.Date > DateOnly.FromDateTime(endDate).AddDays(1))
+                        else if (DateOnly.FromDateTime(iCloudEvent.Start.Value) > DateOnly.FromDateTime(endDate).AddDays(1))
                         {
-                            reason = $"event start {iCloudEvent.Start.Date:yyyy-MM-dd} is after sync range end {DateOnly.FromDateTime(endDate).AddDays(1):yyyy-MM-dd}";
+                            reason = $"event start {iCloudEvent.Start.Value:yyyy-MM-dd} is after sync range end {DateOnly.FromDateTime(endDate).AddDays(1):yyyy-MM-dd}";
                         }
 
                         _logger.LogInformation($"Removing calendar item '{iCloudEvent.Summary ?? string.Empty}' " +

@@ -22,6 +22,37 @@ namespace OutlookCalendarSync
     private static bool _rateLimitExceededFlag = false;
     private static DateTime _nextSyncTime = DateTime.MinValue;
 
+    /// <summary>
+    /// Counts an API error and slows the following requests down. The third error opens the
+    /// circuit breaker: syncing pauses for 1 to 13 minutes and the running operation is cancelled.
+    /// </summary>
+    private void RecordApiError()
+    {
+      Interlocked.Increment(ref _rateLimitErrorCount);
+
+      // Double the current delay, up to the maximum
+      _currentDelayMs = Math.Min(_currentDelayMs * 2, MAX_DELAY_MS);
+      _consecutiveSuccessfulOperations = 0;
+      _logger.LogWarning(LogWithThreadId($"API error, increasing delay to {_currentDelayMs}ms"));
+
+      if (_rateLimitErrorCount >= RATE_LIMIT_THRESHOLD)
+      {
+        var delayMinutes = Random.Shared.Next(1, 14);
+        _nextSyncTime = DateTime.Now.AddMinutes(delayMinutes);
+        _rateLimitExceededFlag = true;
+
+        _logger.LogWarning(LogWithThreadId($"Delaying sync for {delayMinutes} minutes due to API rate limit errors..."));
+        throw new OperationCanceledException("Rate limit exceeded, sync operation canceled");
+      }
+    }
+
+    /// <summary>
+    /// A floating (time-zone-less) iCalendar time, as Outlook's local times are written. Built from
+    /// the parts, since the compiler cannot bind CalDateTime's DateTime constructor here (its
+    /// overloads name the DateOnly of a package replaced in stubs/).
+    /// </summary>
+    private static CalDateTime ToCalDateTime(DateTime value) => new(value.Year, value.Month, value.Day, value.Hour, value.Minute, value.Second, null);
+
 
     /// <summary>
     /// Deletes only events marked as created by this tool; other events in the calendar are left
@@ -46,10 +77,10 @@ namespace OutlookCalendarSync
         // Polly retry policy for handling Apple iCloud CalDAV API rate limits
         var retryPolicy = Policy
           .Handle<iCloud.Dav.Core.ICloudApiException>(ex =>
-            ex.ResponseMessage.StatusCode == System.Net.HttpStatusCode.TooManyRequests ||
+            ex.ResponseMessage.StatusCode == (System.Net.HttpStatusCode)429 ||
             ex.ResponseMessage.StatusCode == System.Net.HttpStatusCode.Forbidden ||
             ex.ResponseMessage.StatusCode == System.Net.HttpStatusCode.Conflict ||
-            ex.ResponseMessage.StatusCode == System.Net.HttpStatusCode.Locked ||
+            ex.ResponseMessage.StatusCode == (System.Net.HttpStatusCode)423 ||
             ex.ResponseMessage.StatusCode == System.Net.HttpStatusCode.ServiceUnavailable ||
             ex.ResponseMessage.StatusCode == System.Net.HttpStatusCode.InternalServerError ||
             ex.Message?.Contains("Rate Limit Exceeded", StringComparison.OrdinalIgnoreCase) == true)
@@ -63,7 +94,7 @@ namespace OutlookCalendarSync
               // and attempt 5 about 32-33s, which is then cut to MAX_DELAY_MS * 6.
               return TimeSpan.FromMilliseconds(Math.Min((exponentialBackoff + jitter).TotalMilliseconds, MAX_DELAY_MS * 6)); // Cap at 30s max
             },
-            onRetry: (exception, timeSpan, retryCount, context) =>
+            onRetryAsync: (exception, timeSpan, retryCount, context) =>
             {
               var logMessage = LogWithThreadId($"Error processing event: {exception.Message}. Attempt {retryCount} of 5.");
               // The first two retries log at debug level and later ones at warning level, so brief
@@ -80,7 +111,7 @@ namespace OutlookCalendarSync
               // Only throttling-style failures (429, 403, 503 or a "Rate Limit Exceeded" message)
               // slow the pacing; 409, 423 and 500 are retried without raising the delay.
               if (exception is iCloud.Dav.Core.ICloudApiException icloudEx &&
-                  (icloudEx.ResponseMessage.StatusCode == System.Net.HttpStatusCode.TooManyRequests ||
+                  (icloudEx.ResponseMessage.StatusCode == (System.Net.HttpStatusCode)429 ||
                    icloudEx.ResponseMessage.StatusCode == System.Net.HttpStatusCode.Forbidden ||
                    icloudEx.ResponseMessage.StatusCode == System.Net.HttpStatusCode.ServiceUnavailable) ||
                   exception.Message?.Contains("Rate Limit Exceeded", StringComparison.OrdinalIgnoreCase) == true)

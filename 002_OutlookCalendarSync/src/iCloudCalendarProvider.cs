@@ -251,7 +251,7 @@ public partial class iCloudCalendarProvider : ICalendarProvider, IDisposable
                             _calendarSyncSettings.ICloud.PasswordHash = PasswordHelpers.EncryptString(newPassword);
                             // Settings are saved before the result is set, so the caller reads the
                             // new username and password back from settings right after the await.
-                            Program.SaveSettings(_calendarSyncSettings, true, showException: false);
+                            Program.SaveSettings(_calendarSyncSettings, true, true);
 
                             tcs.SetResult(true);
                         }

@@ -9,5 +9,7 @@ namespace TorteTix.VendorCommon
         Lifetime_UpTo5Devices,
         Free,
         None,
+        Updates,
+        Personal,
     }
 }

@@ -134,10 +134,7 @@ internal static class LicenseFileImporter
                 DeviceIdGenerator.GenerateDeviceId(),
                 out var licenseInfo);
             if (!licenseIsValid || licenseInfo!.Status is
-                    LicenseCheckResult.NotRegistered or
-                    LicenseCheckResult.LicenseExpired or
-                    LicenseCheckResult.TrialExpired or
-                    LicenseCheckResult.ReminderDue)
+                    LicenseCheckResult.Expired)
             {
                 return new LicenseFileImportResult(
                     LicenseFileImportStatus.InvalidLicense);

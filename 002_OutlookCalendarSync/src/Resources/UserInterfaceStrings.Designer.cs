@@ -79,6 +79,12 @@ internal class UserInterfaceStrings {
 		}
 	}
 	
+	internal static string PaidLicenseCouldNotBeRestoredDetail {
+		get {
+			return ResourceManager.GetString("PaidLicenseCouldNotBeRestoredDetail", resourceCulture);
+		}
+	}
+	
 	internal static string PaidLicenseAlreadyExistsAndWasRestored {
 		get {
 			return ResourceManager.GetString("PaidLicenseAlreadyExistsAndWasRestored", resourceCulture);
