@@ -112,7 +112,9 @@ namespace OutlookCalendarSync
         /// <param name="text">The text to set as tooltip.</param>
         private void UpdateTrayIconToolTip(string text)
         {
-            _trayIcon.Text = "Outlook Calendar Sync" + Environment.NewLine + text;
+            // NotifyIcon accepts at most 63 characters and throws on longer texts.
+            var toolTip = "Outlook Calendar Sync" + Environment.NewLine + text;
+            _trayIcon.Text = toolTip.Length > 63 ? toolTip.Substring(0, 63) : toolTip;
         }
 
         private void OnFormResize(object sender, EventArgs e)

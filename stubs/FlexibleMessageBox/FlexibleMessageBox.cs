@@ -47,28 +47,6 @@ namespace FlexibleMessageBox
                 MessageBoxIcon.Information => SystemIcons.Information,
                 _ => null,
             };
-            var left = 12;
-            if (iconImage != null)
-            {
-                form.Controls.Add(new PictureBox { Image = iconImage.ToBitmap(), Location = new Point(12, 12), Size = new Size(32, 32) });
-                left = 56;
-            }
-
-            var textBox = new TextBox
-            {
-                Text = (text ?? string.Empty).Replace("\r\n", "\n").Replace("\n", Environment.NewLine),
-                Multiline = true,
-                ReadOnly = true,
-                BorderStyle = BorderStyle.None,
-                BackColor = form.BackColor,
-                ScrollBars = textSize.Height > maxTextSize.Height ? ScrollBars.Vertical : ScrollBars.None,
-                Location = new Point(left, 12),
-                Size = new Size(Math.Min(textSize.Width + 8, maxTextSize.Width), Math.Min(textSize.Height + 8, maxTextSize.Height)),
-                Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right,
-                TabStop = false,
-            };
-            form.Controls.Add(textBox);
-
             var results = buttons switch
             {
                 MessageBoxButtons.OKCancel => new[] { DialogResult.OK, DialogResult.Cancel },
@@ -78,8 +56,31 @@ namespace FlexibleMessageBox
                 MessageBoxButtons.RetryCancel => new[] { DialogResult.Retry, DialogResult.Cancel },
                 _ => new[] { DialogResult.OK },
             };
-            var clientWidth = Math.Max(left + textBox.Width + 12, results.Length * 90 + 24);
-            var buttonTop = textBox.Bottom + 16;
+
+            // The size is set before the controls are added, so their anchors keep them in place.
+            var left = iconImage != null ? 56 : 12;
+            var textBoxSize = new Size(Math.Min(textSize.Width + 8, maxTextSize.Width), Math.Min(textSize.Height + 8, maxTextSize.Height));
+            var clientWidth = Math.Max(left + textBoxSize.Width + 12, results.Length * 90 + 24);
+            var buttonTop = 12 + textBoxSize.Height + 16;
+            form.ClientSize = new Size(clientWidth, buttonTop + 38);
+
+            if (iconImage != null)
+            {
+                form.Controls.Add(new PictureBox { Image = iconImage.ToBitmap(), Location = new Point(12, 12), Size = new Size(32, 32) });
+            }
+            form.Controls.Add(new TextBox
+            {
+                Text = (text ?? string.Empty).Replace("\r\n", "\n").Replace("\n", Environment.NewLine),
+                Multiline = true,
+                ReadOnly = true,
+                BorderStyle = BorderStyle.None,
+                BackColor = form.BackColor,
+                ScrollBars = textSize.Height > maxTextSize.Height ? ScrollBars.Vertical : ScrollBars.None,
+                Location = new Point(left, 12),
+                Size = textBoxSize,
+                Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right,
+                TabStop = false,
+            });
             for (var i = 0; i < results.Length; i++)
             {
                 var button = new Button
@@ -101,7 +102,6 @@ namespace FlexibleMessageBox
                     form.CancelButton = button;
                 }
             }
-            form.ClientSize = new Size(clientWidth, buttonTop + 38);
 
             var result = owner == null ? form.ShowDialog() : form.ShowDialog(owner);
             // Closing the window without a button answers like Escape would (Cancel, No or OK).

@@ -156,6 +156,8 @@ namespace iCloud.Dav.Core
         {
             using var request = new HttpRequestMessage(method, uri);
             request.Headers.Authorization = credential.Authorization;
+            // One connection per request: a pooled connection the server has closed in between fails on Mono.
+            request.Headers.ConnectionClose = true;
             if (depth != null)
                 request.Headers.Add("Depth", depth);
             if (header.Name != null)
