@@ -46,4 +46,52 @@ public class CalendarHelpersTests
         Assert.Equal("Busy", CalendarHelpers.ApplyTransformationPatterns("Dentist visit", patterns, LicenseCheckResult.Free));
         Assert.Equal("Dentist visit", CalendarHelpers.ApplyTransformationPatterns("Dentist visit", new() { new() { Search = "(", Replace = "x" } }, LicenseCheckResult.Paid));
     }
+
+    [Fact]
+    public void RecurringStableIds_CarryTheOccurrenceAndShareTheSeriesPrefix()
+    {
+        using var outlook = new OutlookCalendar(
+            OutlookCalendar.Series("SERIES", "Standup", new DateTime(2026, 11, 30, 9, 0, 0), new { type = 0, interval = 1 }),
+            OutlookCalendar.Single("SINGLE", "Dentist", Start));
+        var master = outlook.Item("SERIES");
+        dynamic pattern = master.GetRecurrencePattern();
+        string first = CalendarHelpers.GetStableEventIdForOutlookAppointment(pattern.GetOccurrence(new DateTime(2026, 12, 1, 9, 0, 0)));
+        string second = CalendarHelpers.GetStableEventIdForOutlookAppointment(pattern.GetOccurrence(new DateTime(2026, 12, 2, 9, 0, 0)));
+        string single = CalendarHelpers.GetStableEventIdForOutlookAppointment(outlook.Item("SINGLE"));
+
+        Assert.True(CalendarHelpers.IsRecurringStableId(first));
+        Assert.False(CalendarHelpers.IsRecurringStableId(single));
+        Assert.NotEqual(first, second);
+        Assert.Equal(CalendarHelpers.GetRecurringSeriesPrefix(first), CalendarHelpers.GetRecurringSeriesPrefix(second));
+        Assert.StartsWith(CalendarHelpers.GetRecurringSeriesPrefix(first)!, first);
+        Assert.Null(CalendarHelpers.GetRecurringSeriesPrefix(single));
+        Assert.False(CalendarHelpers.StableIdsHaveSameNonRecurringCreationTime(first, first));
+    }
+
+    [Fact]
+    public void LegacyCreationTimeMatch_IgnoresHashAndLeadingZeroButNotTheOccurrence()
+    {
+        Assert.True(CalendarHelpers.StableIdsMatchByLegacyCreationTime("SID_20261201083005_0a1b2c3d", "SID_20261201083005_ffffffff"));
+        Assert.True(CalendarHelpers.StableIdsMatchByLegacyCreationTime("SID_020261201083005_0a1b2c3d", "SID_20261201083005_ffffffff"));
+        Assert.False(CalendarHelpers.StableIdsMatchByLegacyCreationTime("SID_20261201083006_0a1b2c3d", "SID_20261201083005_0a1b2c3d"));
+        Assert.False(CalendarHelpers.StableIdsMatchByLegacyCreationTime("SID_20261201083005_0a1b2c3d_202612010900", "SID_20261201083005_0a1b2c3d_202612020900"));
+        Assert.False(CalendarHelpers.StableIdsMatchByLegacyCreationTime(null, "SID_20261201083005_0a1b2c3d"));
+        Assert.True(CalendarHelpers.StableIdsHaveSameNonRecurringCreationTime("SID_20261201083005_0a1b2c3d", "SID_20261201083005_12345678"));
+    }
+
+    [Fact]
+    public void DateTimesAreEqual_WithinTheToleranceInSecondsWhateverTheKind()
+    {
+        Assert.True(CalendarHelpers.DateTimesAreEqual(Start, DateTime.SpecifyKind(Start, DateTimeKind.Utc)));
+        Assert.False(CalendarHelpers.DateTimesAreEqual(Start, Start.AddSeconds(1)));
+        Assert.True(CalendarHelpers.DateTimesAreEqual(Start, Start.AddSeconds(2), 2));
+        Assert.False(CalendarHelpers.DateTimesAreEqual(Start, Start.AddSeconds(3), 2));
+    }
+
+    [Fact]
+    public void ShouldIgnore_SkipsAnInvalidPatternAndStillAppliesTheValidOnes()
+    {
+        Assert.False(CalendarHelpers.ShouldIgnore("Team meeting", new List<string> { "([" }));
+        Assert.True(CalendarHelpers.ShouldIgnore("Private call", new List<string> { "([", "^Private" }));
+    }
 }

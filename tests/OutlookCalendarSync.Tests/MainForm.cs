@@ -1,0 +1,40 @@
+using System.Reflection;
+using System.Windows.Forms;
+using Microsoft.Extensions.Logging;
+
+namespace OutlookCalendarSync.Tests;
+
+/// <summary>
+/// The program's main form, set up as Program.Main sets it up (logger factory, settings), for
+/// tests of its private paths. Syncing all day long, so change notifications are never outside
+/// the sync time window.
+/// </summary>
+internal static class MainForm
+{
+    public static Main Create()
+    {
+        Program.TheLoggerFactory ??= LoggerFactory.Create(_ => { });
+        Program.CalendarSyncSettings = new CalendarSyncSettings { SyncStartTime = new TimeOnly(0, 0), SyncEndTime = new TimeOnly(0, 0) };
+        var main = new Main();
+        _ = main.Handle;
+        return main;
+    }
+
+    public static T Field<T>(object target, string name) =>
+        (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(target);
+
+    public static object? Call(object target, string name, params object[] arguments) =>
+        target.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(target, arguments);
+
+    /// <summary>Runs the UI message loop until the condition holds or the time is up.</summary>
+    public static bool PumpUntil(Func<bool> condition, TimeSpan timeout)
+    {
+        var end = DateTime.Now + timeout;
+        while (!condition() && DateTime.Now < end)
+        {
+            Application.DoEvents();
+            Thread.Sleep(50);
+        }
+        return condition();
+    }
+}
