@@ -613,6 +613,13 @@ public partial class iCloudCalendarProvider : ICalendarProvider
                     // deletes.
                     Program.ApplicationDoEvents();
 
+                    // As in ClearAllEventsAsync and the Google provider, only events carrying this
+                    // app's markers are ever deleted; events added by others stay.
+                    if (!CalendarHelpers.IsAppCreatedEvent(iCloudEvent.Description))
+                    {
+                        continue;
+                    }
+
                     // Check if this iCloud event corresponds to an event we've processed
                     string iCloudEventSid = CalendarHelpers.GetStableEventIdFromDescription(iCloudEvent.Description);
                     string iCloudEventLegacyEid = CalendarHelpers.GetLegacyEventIdFromDescription(iCloudEvent.Description);

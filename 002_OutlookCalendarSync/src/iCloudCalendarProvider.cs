@@ -199,29 +199,39 @@ public partial class iCloudCalendarProvider : ICalendarProvider, IDisposable
 
             try
             {
-                loginDialog.ValidatingCredentials += async (sender, e) =>
+                loginDialog.ValidatingCredentials += (sender, e) =>
                 {
                     var tempCredentials = new NetworkCredential(e.UserName, e.Password);
                     try
                     {
-                        // The data store is cleared before each trial sign-in so a credential
-                        // stored earlier cannot make the check pass for different input.
-                        await _iCloudFileDataStore.ClearAsync();
-
-                        // Get WebDAV credential
-                        var tempCredential = await AuthorizationBroker.AuthorizeAsync(
-                            "tempuser",
-                            tempCredentials,
-                            _iCloudFileDataStore,
-                            CancellationToken.None).ConfigureAwait(ConfigureAwaitOptions.ContinueOnCapturedContext);
-
-                        // Create a temporary CalendarService to validate credentials by listing calendars
-                        var tempClientService = new BaseClientService.Initializer()
+                        // The dialog reads e.Cancel as soon as this handler returns, so the check
+                        // runs to its end here while the UI keeps pumping messages.
+                        var validation = Task.Run(async () =>
                         {
-                            HttpClientInitializer = tempCredential
-                        };
-                        var tempCalendarService = new CalendarService(tempClientService);
-                        _ = await tempCalendarService.Calendars.List().ExecuteAsync();
+                            // The data store is cleared before each trial sign-in so a credential
+                            // stored earlier cannot make the check pass for different input.
+                            await _iCloudFileDataStore.ClearAsync();
+
+                            // Get WebDAV credential
+                            var tempCredential = await AuthorizationBroker.AuthorizeAsync(
+                                "tempuser",
+                                tempCredentials,
+                                _iCloudFileDataStore,
+                                CancellationToken.None).ConfigureAwait(ConfigureAwaitOptions.ContinueOnCapturedContext);
+
+                            // Create a temporary CalendarService to validate credentials by listing calendars
+                            var tempClientService = new BaseClientService.Initializer()
+                            {
+                                HttpClientInitializer = tempCredential
+                            };
+                            var tempCalendarService = new CalendarService(tempClientService);
+                            _ = await tempCalendarService.Calendars.List().ExecuteAsync();
+                        });
+                        while (!validation.IsCompleted)
+                        {
+                            Program.WaitNonblocking(TimeSpan.FromMilliseconds(100));
+                        }
+                        validation.GetAwaiter().GetResult();
                     }
                     catch (Exception)
                     {

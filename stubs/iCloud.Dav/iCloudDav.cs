@@ -149,15 +149,15 @@ namespace iCloud.Dav.Core
     {
         internal const string CalDav = "urn:ietf:params:xml:ns:caldav";
         internal const string Apple = "http://apple.com/ns/ical/";
-        private static readonly HttpClient Client = new();
+        // HttpWebRequest underneath: Mono's own HTTP connection code intermittently fails to read
+        // the HTTP/1.0 answers of some CalDAV servers (Radicale) whose status line arrives apart.
+        private static readonly HttpClient Client = new(new WebRequestHandler());
 
         internal static async Task<HttpResponseMessage> SendAsync(UserCredential credential, HttpMethod method, Uri uri, string body, string contentType,
             string depth = null, (string Name, string Value) header = default, CancellationToken cancellationToken = default)
         {
             using var request = new HttpRequestMessage(method, uri);
             request.Headers.Authorization = credential.Authorization;
-            // One connection per request: a pooled connection the server has closed in between fails on Mono.
-            request.Headers.ConnectionClose = true;
             if (depth != null)
                 request.Headers.Add("Depth", depth);
             if (header.Name != null)

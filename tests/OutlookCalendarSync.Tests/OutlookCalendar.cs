@@ -23,8 +23,21 @@ internal sealed class OutlookCalendar : IDisposable
 
     public dynamic Folder { get; }
 
-    public void Write(params object[] appointments) =>
+    /// <summary>Writes the calendar file and, once Outlook is open, waits until it has read the new content.</summary>
+    public void Write(params object[] appointments)
+    {
         File.WriteAllText(FilePath, JsonSerializer.Serialize(new { appointments }));
+        string Key(object id, object subject, object start) => $"{id}|{subject}|{start:s}";
+        var expected = appointments.Select(a => Key(Value(a, "globalAppointmentId"), Value(a, "subject"), Value(a, "start"))).OrderBy(k => k).ToList();
+        for (var attempt = 0; Folder != null && attempt < 100; attempt++)
+        {
+            if (Items().Select(item => Key(item.GlobalAppointmentID, item.Subject, item.Start)).OrderBy(k => k).SequenceEqual(expected))
+                return;
+            Thread.Sleep(50);
+        }
+    }
+
+    private static object Value(object appointment, string name) => appointment.GetType().GetProperty(name)!.GetValue(appointment);
 
     /// <summary>The appointments as Outlook lists them: series masters and single items.</summary>
     public List<dynamic> Items() => ((System.Collections.IEnumerable)Folder.Items).Cast<object>().Select(item => (dynamic)item).ToList();
