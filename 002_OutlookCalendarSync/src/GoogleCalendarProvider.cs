@@ -561,12 +561,12 @@ public async Task<bool> CreateCalendarAsync(string calendarName)
             matchingGoogleEvent.Status = "confirmed";
             matchingGoogleEvent.Reminders = newEvent.Reminders;
 
-            var updateResponse = await combinedPolicy.ExecuteAsync(async () =>
+            await combinedPolicy.ExecuteAsync(async () =>
             {
               var updateRequest = _calendarService.Events.Update(
                 matchingGoogleEvent, _calendar.Id, matchingGoogleEvent.Id);
               updateRequest.QuotaUser = _anonymousQuotaUser;
-              return await updateRequest.ExecuteAsync();
+              await updateRequest.ExecuteAsync();
             });
             _logger.LogDebug(f($"Updated event: {CalendarHelpers.GetEditorUrlForAppointment(outlookEvent)}"));
             
@@ -584,12 +584,12 @@ public async Task<bool> CreateCalendarAsync(string calendarName)
           var newEvent = CalendarHelpers.CreateGoogleEvent(
             outlookEvent, _getLicenseInfo, options, _calendarService);
 
-          var insertResponse = await combinedPolicy.ExecuteAsync(async () =>
+          await combinedPolicy.ExecuteAsync(async () =>
           {
             var insertRequest = _calendarService.Events.Insert(
               newEvent, _calendar.Id);
             insertRequest.QuotaUser = _anonymousQuotaUser;
-            return await insertRequest.ExecuteAsync();
+            await insertRequest.ExecuteAsync();
           });
           _logger.LogDebug(f($"Created new event: {CalendarHelpers.GetEditorUrlForAppointment(outlookEvent)}"));
         }

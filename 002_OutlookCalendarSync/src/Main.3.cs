@@ -591,7 +591,7 @@ namespace OutlookCalendarSync
                     }));
                 });
 
-                if (string.IsNullOrWhiteSpace(Program.CalendarSyncSettings.ICloud.PasswordHash) ||
+                if (string.IsNullOrWhiteSpace(Program.CalendarSyncSettings.ICloud.Username) ||
                     string.IsNullOrWhiteSpace(Program.CalendarSyncSettings.ICloud.PasswordHash))
                 {
                     BeginInvoke(new Action(() =>

@@ -1,6 +1,5 @@
 using System.Reflection;
 using System.Windows.Forms;
-using Microsoft.Extensions.Logging;
 
 namespace OutlookCalendarSync.Tests;
 
@@ -11,10 +10,9 @@ namespace OutlookCalendarSync.Tests;
 /// </summary>
 internal static class MainForm
 {
-    public static Main Create()
+    public static Main Create(CalendarProviderType providerType = CalendarProviderType.Apple_iCloud)
     {
-        Program.TheLoggerFactory ??= LoggerFactory.Create(_ => { });
-        Program.CalendarSyncSettings = new CalendarSyncSettings { SyncStartTime = new TimeOnly(0, 0), SyncEndTime = new TimeOnly(0, 0) };
+        ProgramState.Init(new CalendarSyncSettings { ProviderType = providerType, SyncStartTime = new TimeOnly(0, 0), SyncEndTime = new TimeOnly(0, 0) });
         var main = new Main();
         _ = main.Handle;
         return main;

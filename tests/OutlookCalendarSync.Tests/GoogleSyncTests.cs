@@ -1,0 +1,102 @@
+using System.Windows.Forms;
+using Google.Apis.Auth.OAuth2.Responses;
+using Google.Apis.Util.Store;
+using OutlookCalendarSync.Resources;
+using TorteTix.VendorCommon;
+using Xunit;
+using GoogleEvent = Google.Apis.Calendar.v3.Data.Event;
+
+namespace OutlookCalendarSync.Tests;
+
+/// <summary>
+/// The Google provider behind the two things these machines cannot give: client secrets from the
+/// licensing service (the settings hold them as InitializeGoogleClientSecrets stores them) and
+/// Google's browser sign-in (the token store holds a token). The server is the stand-in.
+/// </summary>
+public class GoogleSyncTests : IClassFixture<GoogleCalendarServer>
+{
+    private const string ClientSecrets = "{\"installed\":{\"client_id\":\"test-client\",\"client_secret\":\"test-secret\",\"redirect_uris\":[\"http://localhost\"]," +
+        "\"auth_uri\":\"https://accounts.google.com/o/oauth2/auth\",\"token_uri\":\"https://oauth2.googleapis.com/token\"}}";
+    private static readonly DateTime Today = DateTime.Today;
+
+    private static async Task<GoogleCalendarProvider> SignedInProvider()
+    {
+        var settings = ProgramState.Init();
+        settings.ProviderType = CalendarProviderType.Google;
+        settings.Google.ConnectionHash = PasswordHelpers.EncryptString(ClientSecrets);
+        var provider = new GoogleCalendarProvider(ProgramState.Logger, null!);
+        provider.Initialize(settings, () => new LicenseInfo());
+        var store = new FileDataStore(Path.Combine(ProgramState.Folder, "google-" + Guid.NewGuid().ToString("N")), true);
+        await store.StoreAsync(MainForm.Field<string>(provider, "_anonymousQuotaUser"),
+            new TokenResponse { AccessToken = "test-access-token", RefreshToken = "test-refresh-token", ExpiresInSeconds = 3600, IssuedUtc = DateTime.UtcNow });
+        typeof(GoogleCalendarProvider).GetField("_googleFileDataStore", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.SetValue(provider, store);
+        Assert.True(await provider.AuthenticateAsync());
+        return provider;
+    }
+
+    private static async Task<List<GoogleEvent>> Events(GoogleCalendarProvider provider, bool showDeleted = false)
+    {
+        var request = MainForm.Field<Google.Apis.Calendar.v3.CalendarService>(provider, "_calendarService").Events.List(Program.CalendarSyncSettings.Google.CreatedCalendarId);
+        request.ShowDeleted = showDeleted;
+        return (await request.ExecuteAsync()).Items.ToList();
+    }
+
+    [Fact]
+    public void LoginWithoutClientSecrets_EndsInTheConnectionError()
+    {
+        using var main = MainForm.Create(CalendarProviderType.Google);
+        // The scheduler is not wanted here; the login button handler is the subject.
+        typeof(Main).GetField("_syncSchedulerRunning", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.SetValue(main, true);
+        var status = MainForm.Field<TextBox>(main, "_txtStatusText");
+
+        MainForm.Call(main, "OnButtonTargetCalendarLoginClick", main, EventArgs.Empty);
+
+        Assert.True(MainForm.PumpUntil(() => status.Text == UserInterfaceStrings.ErrorConnectionFailedToTheSpecifiedTargetCalendarStatusText, TimeSpan.FromSeconds(30)), status.Text);
+        Assert.Equal(string.Empty, Program.CalendarSyncSettings.Google.ConnectionHash);
+    }
+
+    [Fact]
+    public async Task Calendar_IsCreatedAndItsIdKeptInTheSettings()
+    {
+        var provider = await SignedInProvider();
+
+        Assert.False(await provider.ValidateCalendarNameAsync("Work"));
+        Assert.True(await provider.CreateCalendarAsync("Work"));
+
+        Assert.False(string.IsNullOrEmpty(Program.CalendarSyncSettings.Google.CreatedCalendarId));
+        Assert.Contains(Program.CalendarSyncSettings.Google.CreatedCalendarId, File.ReadAllText(Program.SyncSettingsFilePath));
+        Assert.True(await provider.ValidateCalendarNameAsync("Work"));
+    }
+
+    [Fact]
+    public async Task Sync_InsertsThenUpdatesAndDeletesOnlyTheAppsEvents()
+    {
+        var provider = await SignedInProvider();
+        Assert.True(await provider.CreateCalendarAsync("Work"));
+        Assert.True(await provider.ValidateCalendarNameAsync("Work"));
+        var options = new CalendarSyncOptions { TransformationPatterns = new() { new() { Search = "^.*$", Replace = "Busy" } }, ExcludeLocations = true };
+        using var outlook = new OutlookCalendar(
+            OutlookCalendar.Single("DENTIST", "Dentist", Today.AddDays(1).AddHours(9), location: "Main Street 1", created: Today.AddDays(-3)),
+            OutlookCalendar.Single("PLANNING", "Planning", Today.AddDays(2).AddHours(14)));
+
+        await provider.SyncEventsAsync(outlook.Items().Cast<object>().ToList(), Today.AddDays(-7), Today.AddDays(22).AddSeconds(-1), options);
+
+        var inserted = await Events(provider);
+        Assert.Equal(2, inserted.Count);
+        Assert.All(inserted, e => Assert.Equal("Busy", e.Summary));
+        Assert.All(inserted, e => Assert.Equal(string.Empty, e.Location));
+
+        var service = MainForm.Field<Google.Apis.Calendar.v3.CalendarService>(provider, "_calendarService");
+        await service.Events.Insert(new GoogleEvent { Summary = "Birthday", Start = inserted[0].Start, End = inserted[0].End }, Program.CalendarSyncSettings.Google.CreatedCalendarId).ExecuteAsync();
+        outlook.Write(OutlookCalendar.Single("DENTIST", "Dentist", Today.AddDays(1).AddHours(10), location: "Main Street 1", created: Today.AddDays(-3)));
+
+        await provider.SyncEventsAsync(outlook.Items().Cast<object>().ToList(), Today.AddDays(-7), Today.AddDays(22).AddSeconds(-1), options);
+
+        var synced = await Events(provider);
+        Assert.Equal(new[] { "Birthday", "Busy" }, synced.Select(e => e.Summary).OrderBy(s => s));
+        Assert.Equal(Today.AddDays(1).AddHours(10), synced.Single(e => e.Summary == "Busy").Start.DateTimeDateTimeOffset!.Value.LocalDateTime);
+
+        Assert.Equal(SyncResult.Success, await provider.ClearAllEventsAsync());
+        Assert.Equal(new[] { "Birthday" }, (await Events(provider)).Select(e => e.Summary));
+    }
+}
