@@ -103,8 +103,8 @@ namespace OutlookCalendarSync
 
 			try
 			{	// Use the Windows Task Scheduler COM interface
-				Type scheduleType = Type.GetTypeFromProgID("Schedule.Service");
-				object schedule = Activator.CreateInstance(scheduleType);
+				object schedule = Microsoft.VisualBasic.Interaction.CreateObject("Schedule.Service");
+				Type scheduleType = schedule.GetType();
 				scheduleType.InvokeMember("Connect", BindingFlags.InvokeMethod, null, schedule, new object[] { null, null, null, null });
 
 				object rootFolder = scheduleType.InvokeMember("GetFolder", BindingFlags.InvokeMethod, null, schedule, new object[] { @"\" });
@@ -238,8 +238,8 @@ namespace OutlookCalendarSync
 
 				}
 
-				Type scheduleType = Type.GetTypeFromProgID("Schedule.Service");
-				object schedule = Activator.CreateInstance(scheduleType);
+				object schedule = Microsoft.VisualBasic.Interaction.CreateObject("Schedule.Service");
+				Type scheduleType = schedule.GetType();
 				scheduleType.InvokeMember("Connect", BindingFlags.InvokeMethod, null, schedule, new object[] { null, null, null, null });
 
 				object rootFolder = scheduleType.InvokeMember("GetFolder", BindingFlags.InvokeMethod, null, schedule, new object[] { @"\" });
@@ -275,8 +275,8 @@ namespace OutlookCalendarSync
 
 			try
 			{
-				Type scheduleType = Type.GetTypeFromProgID("Schedule.Service");
-				object schedule = Activator.CreateInstance(scheduleType);
+				object schedule = Microsoft.VisualBasic.Interaction.CreateObject("Schedule.Service");
+				Type scheduleType = schedule.GetType();
 				scheduleType.InvokeMember("Connect", BindingFlags.InvokeMethod, null, schedule, new object[] { null, null, null, null });
 
 				object rootFolder = scheduleType.InvokeMember("GetFolder", BindingFlags.InvokeMethod, null, schedule, new object[] { @"\" });
