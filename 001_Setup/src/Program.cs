@@ -804,7 +804,7 @@ REM Delete this script file itself
 				);
 
 				// Create the shortcut file via the Windows Script Host shell object
-				dynamic link = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")).CreateShortcut(startMenuFolder);
+				dynamic link = ((dynamic)Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell")).CreateShortcut(startMenuFolder);
 				link.TargetPath = targetPath;
 				link.Arguments = arguments;
 				// The working directory is derived from the target so the app starts in its own
