@@ -35,7 +35,10 @@ public class PaymentForm : Form
 
 		InitializeComponent();
 
-		ScalingFactor = this.DeviceDpi / 96.0;
+		// Mono has no Control.DeviceDpi (a call fails when the calling method is compiled, hence the
+		// local function); its WinForms draws at 96 dpi.
+		int FormDpi() => this.DeviceDpi;
+		ScalingFactor = (Type.GetType("Mono.Runtime") == null ? FormDpi() : 96) / 96.0;
 
 		// Make sure dialog result is none unless explicitly set by this form
 		DialogResult = DialogResult.None;

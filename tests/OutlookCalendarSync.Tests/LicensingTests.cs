@@ -109,4 +109,33 @@ public class LicensingTests : IClassFixture<RadicaleServer>
         reloaded.ClearPendingPurchase(reloaded.PendingPurchaseSinceUtc!.Value);
         Assert.Null(new LocalLicenseStore(ProgramState.Logger).PendingPurchaseSinceUtc);
     }
+
+    [Fact]
+    public void PaymentForm_MarksAPurchasePendingOnlyWhenTheCheckoutCompletes()
+    {
+        ProgramState.Init();
+        Program.LocalLicenseStore = new LocalLicenseStore(ProgramState.Logger);
+        // The form reads the region from the UI culture, as a user's system sets it.
+        System.Globalization.CultureInfo.CurrentUICulture = new System.Globalization.CultureInfo("en-US");
+        DialogResult Checkout(string message)
+        {
+            using var form = new PaymentForm();
+            var webView = MainForm.Field<Microsoft.Web.WebView2.WinForms.WebView2>(form, "_webView");
+            MainForm.PumpUntil(() => webView.CoreWebView2 != null, TimeSpan.FromSeconds(10));
+            // The checkout page subscribes the form when it opens; it cannot open here (the licensing service's key is a placeholder).
+            webView.CoreWebView2.WebMessageReceived += (EventHandler<Microsoft.Web.WebView2.Core.CoreWebView2WebMessageReceivedEventArgs>)Delegate.CreateDelegate(
+                typeof(EventHandler<Microsoft.Web.WebView2.Core.CoreWebView2WebMessageReceivedEventArgs>), form, "OnCoreWebView2WebMessageReceived");
+            form.Show();
+            webView.CoreWebView2.PostWebMessageFromPage(message);
+            MainForm.PumpUntil(() => !form.Visible, TimeSpan.FromSeconds(10));
+            return form.DialogResult;
+        }
+
+        Assert.Equal(DialogResult.None, Checkout("{\"name\":\"checkout.error\",\"data\":{\"error\":{\"detail\":\"card declined\"}}}"));
+        Assert.Null(Program.LocalLicenseStore.PendingPurchaseSinceUtc);
+        Assert.Equal(DialogResult.Cancel, Checkout("{\"name\":\"checkout.canceled\"}"));
+        Assert.Null(Program.LocalLicenseStore.PendingPurchaseSinceUtc);
+        Assert.Equal(DialogResult.OK, Checkout("{\"name\":\"checkout.completed\"}"));
+        Assert.NotNull(Program.LocalLicenseStore.PendingPurchaseSinceUtc);
+    }
 }
