@@ -446,7 +446,7 @@ public class PaymentForm : Form
 			// Send verification mail
 			Task.Run(() => SendVerificationEmailAsync(_txtEmail.Text.Trim().ToLowerInvariant())).ContinueWith(t =>
 			{
-				if (!t.Result)
+				if (t.IsFaulted || !t.Result)
 				{
 					FlexibleMessageBox.ShowAsync(this,
 						Resources.UserInterfaceStrings.VerificationEmailCouldNotBeSentNPleaseTryAgainABitLater,
@@ -479,7 +479,7 @@ public class PaymentForm : Form
 			Task.Run(() => ValidateEmailVerificationCodeAsync(email, enteredCode))
 				.ContinueWith(async t =>
 				{
-				if (!t.Result)
+				if (t.IsFaulted || !t.Result)
 				{
 					FlexibleMessageBox.Show(Resources.UserInterfaceStrings.VerificationCodeIsIncorrect, Resources.UserInterfaceStrings.ErrorStatusTextPrefix, MessageBoxButtons.OK, MessageBoxIcon.Error);
 					WorkflowState = (int)WorkflowStates.VerificationCodeEmailSent;
@@ -539,7 +539,7 @@ public class PaymentForm : Form
 			{
 				return Program.SendRequestAsync(
 					HttpMethod.Post,
-					Program.GetLicensingServiceEndpoint() + $"/SendVerificationEmail?code={Program.Decrypt("")}",
+					Program.GetLicensingServiceEndpoint() + $"/SendVerificationEmail?code={Program.Decrypt(Program.SendVerificationEmailFunctionKey)}",
 					payload
 				);
 			});
@@ -566,7 +566,7 @@ public class PaymentForm : Form
 			{
 				return Program.SendRequestAsync(
 					HttpMethod.Post,
-					Program.GetLicensingServiceEndpoint() + $"/ValidateEmailVerificationCode?code={Program.Decrypt("")}",
+					Program.GetLicensingServiceEndpoint() + $"/ValidateEmailVerificationCode?code={Program.Decrypt(Program.ValidateEmailVerificationCodeFunctionKey)}",
 					payload
 				);
 			});
