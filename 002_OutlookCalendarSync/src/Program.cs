@@ -29,7 +29,7 @@ namespace OutlookCalendarSync
 
 		public static string ProgramName = "OutlookCalendarSync";
 		public const string ProgramFriendlyName = "Outlook Calendar Sync";
-		internal const string UpdateVersionFileUrl = "https://downloads.vendor.example/outlookcalendarsync/LatestVersion.txt";
+		internal static string UpdateVersionFileUrl = "https://downloads.vendor.example/outlookcalendarsync/LatestVersion.txt";
 		internal static string UpdateSetupFileUrl = "https://downloads.vendor.example/outlookcalendarsync/OutlookCalendarSync-Setup-v$(VERSION).exe";
 		internal static string AppWebpageUrl = "https://www.vendor.example/OutlookCalendarSync/";
 		internal static string LicensingServiceEndpoint = "https://licensing.vendor.example";
@@ -337,6 +337,10 @@ namespace OutlookCalendarSync
 					.AddJsonFile("appsettings.json", optional: true, reloadOnChange: true)
 					.AddJsonFile(SyncSettingsFilePath, optional: true, reloadOnChange: true)
 					.Build();
+
+				// appsettings.json may point the update check elsewhere (e.g. a local server for a try).
+				UpdateVersionFileUrl = AppConfig["UpdateVersionFileUrl"] ?? UpdateVersionFileUrl;
+				UpdateSetupFileUrl = AppConfig["UpdateSetupFileUrl"] ?? UpdateSetupFileUrl;
 
 				LicensingServiceEndpoint = GetLicensingServiceEndpoint();
 
