@@ -1,0 +1,43 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Xunit;
+
+namespace OutlookCalendarSync.Tests;
+
+public class UpdateCheckTests
+{
+    [Fact]
+    public async Task IsUpdateAvailable_ComparesTheServedVersionAndFailsQuietlyWhenUnreachable()
+    {
+        ProgramState.Init();
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var server = new HttpListener();
+        server.Prefixes.Add($"http://127.0.0.1:{port}/");
+        server.Start();
+        var served = "1.2.0";
+        _ = Task.Run(async () =>
+        {
+            while (server.IsListening)
+            {
+                var context = await server.GetContextAsync();
+                var body = Encoding.UTF8.GetBytes(served);
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+            }
+        });
+        Program.ProductVersion = "1.0.0";
+        Program.UpdateVersionFileUrl = $"http://127.0.0.1:{port}/LatestVersion.txt";
+
+        Assert.True(await Program.IsUpdateAvailable());
+        Assert.Equal("1.2.0", Program.ProductVersionUpdateAvailable);
+        served = "1.0.0";
+        Assert.False(await Program.IsUpdateAvailable());
+
+        server.Stop();
+        Assert.False(await Program.IsUpdateAvailable());
+    }
+}
