@@ -202,13 +202,12 @@ namespace iCloud.Dav.Core.Response
         public string Text(string name) => Property(name)?.Value is { Length: > 0 } value ? value : null;
 
         /// <summary>The last segment of the href, without a trailing slash or ".ics".</summary>
-        public string Name
+        public string Name => ResourceName(Href);
+
+        internal static string ResourceName(Uri href)
         {
-            get
-            {
-                var segment = Uri.UnescapeDataString(Href.AbsolutePath.TrimEnd('/').Split('/').Last());
-                return segment.EndsWith(".ics", StringComparison.OrdinalIgnoreCase) ? segment.Substring(0, segment.Length - 4) : segment;
-            }
+            var segment = Uri.UnescapeDataString(href.AbsolutePath.TrimEnd('/').Split('/').Last());
+            return segment.EndsWith(".ics", StringComparison.OrdinalIgnoreCase) ? segment.Substring(0, segment.Length - 4) : segment;
         }
     }
 }
@@ -388,7 +387,7 @@ namespace iCloud.Dav.Calendar.Services
             calendar.Events.Remove(body);
             using var response = await DavClient.SendAsync(_service.Credential, HttpMethod.Put, uri, text, "text/calendar", header: header).ConfigureAwait(false);
             body.Href = uri;
-            body.Id = new DavResponse(uri, new XElement("{DAV:}response", new XElement("{DAV:}href", uri.AbsoluteUri))).Name;
+            body.Id = DavResponse.ResourceName(uri);
             return new CalendarEntry { Href = uri.AbsoluteUri, ETag = response.Headers.ETag?.Tag };
         });
     }

@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 
 namespace OutlookCalendarSync.Tests;
 
@@ -11,10 +9,7 @@ public sealed class GoogleCalendarServer : IDisposable
 
     public GoogleCalendarServer()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = MainForm.FreePort();
         var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GoogleCalendarServer.exe");
         _process = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" {port}") { UseShellExecute = false, RedirectStandardOutput = true })!;
         _process.StandardOutput.ReadLine();

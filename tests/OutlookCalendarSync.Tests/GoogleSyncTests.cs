@@ -29,7 +29,7 @@ public class GoogleSyncTests : IClassFixture<GoogleCalendarServer>
         var store = new FileDataStore(Path.Combine(ProgramState.Folder, "google-" + Guid.NewGuid().ToString("N")), true);
         await store.StoreAsync(MainForm.Field<string>(provider, "_anonymousQuotaUser"),
             new TokenResponse { AccessToken = "test-access-token", RefreshToken = "test-refresh-token", ExpiresInSeconds = 3600, IssuedUtc = DateTime.UtcNow });
-        typeof(GoogleCalendarProvider).GetField("_googleFileDataStore", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.SetValue(provider, store);
+        MainForm.Set(provider, "_googleFileDataStore", store);
         Assert.True(await provider.AuthenticateAsync());
         return provider;
     }
@@ -46,7 +46,7 @@ public class GoogleSyncTests : IClassFixture<GoogleCalendarServer>
     {
         using var main = MainForm.Create(CalendarProviderType.Google);
         // The scheduler is not wanted here; the login button handler is the subject.
-        typeof(Main).GetField("_syncSchedulerRunning", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.SetValue(main, true);
+        MainForm.Set(main, "_syncSchedulerRunning", true);
         var status = MainForm.Field<TextBox>(main, "_txtStatusText");
 
         MainForm.Call(main, "OnButtonTargetCalendarLoginClick", main, EventArgs.Empty);

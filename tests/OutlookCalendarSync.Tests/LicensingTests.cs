@@ -30,7 +30,7 @@ public class LicensingTests : IClassFixture<RadicaleServer>
         // Mono's WinForms context posts to the thread that first made one, which need not be this
         // test's thread; without a context the provider's continuations run on the thread pool.
         SynchronizationContext.SetSynchronizationContext(null);
-        typeof(Main).GetField("_syncSchedulerRunning", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.SetValue(main, true);
+        MainForm.Set(main, "_syncSchedulerRunning", true);
         MainForm.Call(main, "InitializeCalendarProvider", (CalendarProviderType?)CalendarProviderType.Apple_iCloud);
         var created = MainForm.Field<ICalendarProvider>(main, "_calendarProvider").CreateCalendarAsync("Gate");
         Assert.True(MainForm.PumpUntil(() => created.IsCompleted, TimeSpan.FromSeconds(30)) && created.Result);
@@ -38,7 +38,7 @@ public class LicensingTests : IClassFixture<RadicaleServer>
         var counter = typeof(Program).GetField("_checkLicenseRequestCounter", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!;
 
         // As SyncScheduler does before each pass (switching the provider had asked the old pass to stop).
-        typeof(Main).GetField("_cancelSyncRequested", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.SetValue(main, false);
+        MainForm.Set(main, "_cancelSyncRequested", false);
         Assert.False((bool)MainForm.Call(main, "SyncWorker", false)!);
         Assert.Equal(LicenseCheckResult.Error, MainForm.Field<LicenseInfo>(main, "_licenseInfo").Status);
         Assert.Equal(UserInterfaceStrings.ErrorLicenseCheckFailed, status.Text);

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Net;
 using System.Net.Sockets;
 
 namespace OutlookCalendarSync.Tests;
@@ -19,10 +18,7 @@ public sealed class RadicaleServer : IDisposable
     public RadicaleServer()
     {
         Directory.CreateDirectory(_folder);
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = MainForm.FreePort();
         File.WriteAllText(Path.Combine(_folder, "users"), $"{User}:{Password}\n");
         File.WriteAllText(Path.Combine(_folder, "config"),
             $"[server]\nhosts = 127.0.0.1:{port}\n[auth]\ntype = htpasswd\nhtpasswd_filename = {_folder}/users\nhtpasswd_encryption = plain\n" +

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using Xunit;
 
@@ -11,10 +10,7 @@ public class UpdateCheckTests
     public async Task IsUpdateAvailable_ComparesTheServedVersionAndFailsQuietlyWhenUnreachable()
     {
         ProgramState.Init();
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = MainForm.FreePort();
         using var server = new HttpListener();
         server.Prefixes.Add($"http://127.0.0.1:{port}/");
         server.Start();
