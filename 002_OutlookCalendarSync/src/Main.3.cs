@@ -254,7 +254,7 @@ namespace OutlookCalendarSync
             TimeSpan currentTime = DateTime.Now.TimeOfDay;
 
             // Check if it's outside the defined sync time window
-            if (currentTime < syncStartTime.ToTimeSpan() || currentTime > syncEndTime.ToTimeSpan())
+            if (!IsInSyncTimeWindow(DateTime.Now, Program.CalendarSyncSettings))
             {
                 if (_delaySyncDueToApiRateLimitsRequested)
                 {
@@ -266,7 +266,7 @@ namespace OutlookCalendarSync
                     var nextSyncStartTime = new DateTime(
                         DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day,
                         syncStartTime.Hour, syncStartTime.Minute, syncStartTime.Second);
-                    if (currentTime > syncEndTime.ToTimeSpan())
+                    if (currentTime > syncStartTime.ToTimeSpan())
                     {
                         nextSyncStartTime = nextSyncStartTime.AddDays(1);
                     }
