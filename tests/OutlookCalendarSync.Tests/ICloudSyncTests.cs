@@ -56,7 +56,7 @@ public class ICloudSyncTests : IClassFixture<RadicaleServer>
     }
 
     /// <summary>The events of the named calendar as Radicale returns them.</summary>
-    private static async Task<List<iCloud.Dav.Calendar.DataTypes.Event>> StoredEvents(string calendarName)
+    internal static async Task<List<iCloud.Dav.Calendar.DataTypes.Event>> StoredEvents(string calendarName)
     {
         var credential = await AuthorizationBroker.AuthorizeAsync("test", new NetworkCredential(RadicaleServer.User, RadicaleServer.Password),
             new FileDataStore(Path.Combine(ProgramState.Folder, "store"), true), CancellationToken.None);

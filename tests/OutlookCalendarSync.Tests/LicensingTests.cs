@@ -20,7 +20,7 @@ public class LicensingTests : IClassFixture<RadicaleServer>
     };
 
     [Fact]
-    public void SyncWorker_StopsAtTheLicenceCheckWhenItIsRefusedAndWhenItIsNoLongerTried()
+    public void SyncWorker_StopsAtTheLicenceCheckWhenItIsRefusedAndWhenItIsNoLongerTried_EvenForClean()
     {
         var settings = ProgramState.Init(new CalendarSyncSettings { CalendarName = "Gate" });
         settings.ICloud.Username = RadicaleServer.User;
@@ -34,6 +34,12 @@ public class LicensingTests : IClassFixture<RadicaleServer>
         MainForm.Call(main, "InitializeCalendarProvider", (CalendarProviderType?)CalendarProviderType.Apple_iCloud);
         var created = MainForm.Field<ICalendarProvider>(main, "_calendarProvider").CreateCalendarAsync("Gate");
         Assert.True(MainForm.PumpUntil(() => created.IsCompleted, TimeSpan.FromSeconds(30)) && created.Result);
+        // An event synced earlier, which /clean would remove from the target calendar on the first pass.
+        using var outlook = new OutlookCalendar(OutlookCalendar.Single("KEPT", "Kept", DateTime.Today.AddDays(1).AddHours(9)));
+        var synced = MainForm.Field<ICalendarProvider>(main, "_calendarProvider").SyncEventsAsync(
+            outlook.Items().Cast<object>().ToList(), DateTime.Today, DateTime.Today.AddDays(7), new CalendarSyncOptions());
+        Assert.True(MainForm.PumpUntil(() => synced.IsCompleted, TimeSpan.FromSeconds(30)) && synced.Result == SyncResult.Success);
+        Program.RemovePreviouslySynchedEventsUponStart = true;
         var status = MainForm.Field<TextBox>(main, "_txtStatusText");
         var counter = typeof(Program).GetField("_checkLicenseRequestCounter", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!;
 
@@ -42,6 +48,8 @@ public class LicensingTests : IClassFixture<RadicaleServer>
         Assert.False((bool)MainForm.Call(main, "SyncWorker", false)!);
         Assert.Equal(LicenseCheckResult.Error, MainForm.Field<LicenseInfo>(main, "_licenseInfo").Status);
         Assert.Equal(UserInterfaceStrings.ErrorLicenseCheckFailed, status.Text);
+        Program.RemovePreviouslySynchedEventsUponStart = false;
+        Assert.Single(ICloudSyncTests.StoredEvents("Gate").Result);
 
         // After ten refused online checks the program stops asking: "not checked" must not open the gate.
         counter.SetValue(null, 10);

@@ -37,6 +37,29 @@ internal static class MainForm
     public static object? Call(object target, string name, params object[] arguments) =>
         target.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(target, arguments);
 
+    /// <summary>
+    /// Answers the next modal box that opens on this thread, as a user clicking a button would;
+    /// the returned condition holds once it has been answered.
+    /// </summary>
+    public static Func<bool> AnswerNextMessageBox(DialogResult answer)
+    {
+        var answered = false;
+        var timer = new System.Windows.Forms.Timer { Interval = 200 };
+        timer.Tick += (_, _) =>
+        {
+            var box = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Modal);
+            if (box == null)
+            {
+                return;
+            }
+            timer.Dispose();
+            box.DialogResult = answer;
+            answered = true;
+        };
+        timer.Start();
+        return () => answered;
+    }
+
     /// <summary>Runs the UI message loop until the condition holds or the time is up.</summary>
     public static bool PumpUntil(Func<bool> condition, TimeSpan timeout)
     {
