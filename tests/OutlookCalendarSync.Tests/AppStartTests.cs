@@ -161,6 +161,8 @@ public class AppStartTests
             Program.Main(["/lang=de", "/warmup"]);
             ((ConsoleWindow)typeof(Program).GetField("_consoleWindow", BindingFlags.Static | BindingFlags.NonPublic)!.GetValue(null)).RestoreOriginalConsole();
             ProgramState.Init();
+            // No licence file: other tests leave theirs in the shared folder.
+            Program.AppDataFolder = Directory.CreateDirectory(Path.Combine(ProgramState.Folder, "lang")).FullName;
             Program.LocalLicenseStore = new LocalLicenseStore(ProgramState.Logger);
 
             var about = AboutBox.GetInstance();
