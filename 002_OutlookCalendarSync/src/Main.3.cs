@@ -243,7 +243,6 @@ namespace OutlookCalendarSync
         private void WaitUntilNextSync()
         {
             var syncStartTime = Program.CalendarSyncSettings.SyncStartTime;
-            var syncEndTime = Program.CalendarSyncSettings.SyncEndTime;
             int syncIntervalMinutes = Program.CalendarSyncSettings.SyncIntervalInMinutes;
             if (_delaySyncDueToApiRateLimitsRequested) syncIntervalMinutes = 1;
 

@@ -46,9 +46,21 @@ public class AppStartTests
         return process.ExitCode;
     }
 
-    private static string NewHome() => Path.Combine(Path.GetTempPath(), "ocs-home-" + Guid.NewGuid().ToString("N"));
-
     private static string AppDataFolder(string home) => Path.Combine(home, ".local", "share", "OutlookCalendarSync");
+
+    private static string SettingsFile(string home) => Path.Combine(AppDataFolder(home), "SyncSettings.json");
+
+    /// <summary>A new home folder, with a settings file of that content if one is given.</summary>
+    private static string NewHome(string? settingsJson = null)
+    {
+        var home = Path.Combine(Path.GetTempPath(), "ocs-home-" + Guid.NewGuid().ToString("N"));
+        if (settingsJson != null)
+        {
+            Directory.CreateDirectory(AppDataFolder(home));
+            File.WriteAllText(SettingsFile(home), settingsJson);
+        }
+        return home;
+    }
 
     private static string Xdotool(string arguments)
     {
@@ -89,10 +101,8 @@ public class AppStartTests
     [Fact]
     public void ResetConfig_DeletesTheSettingsFileAndWithReadKeyWaitsForAKeyBeforeExiting()
     {
-        var home = NewHome();
-        var settingsFile = Path.Combine(AppDataFolder(home), "SyncSettings.json");
-        Directory.CreateDirectory(AppDataFolder(home));
-        File.WriteAllText(settingsFile, "{ \"CalendarSync\": { \"CalendarName\": \"Work\" } }");
+        var home = NewHome("{ \"CalendarSync\": { \"CalendarName\": \"Work\" } }");
+        var settingsFile = SettingsFile(home);
 
         using var app = StartApp(home, "/resetConfig", "/readKey");
 
@@ -115,10 +125,8 @@ public class AppStartTests
     [Fact]
     public void SettingsFileChangedOnDisk_IsReloadedByTheRunningApp()
     {
-        var home = NewHome();
-        var settingsFile = Path.Combine(AppDataFolder(home), "SyncSettings.json");
-        Directory.CreateDirectory(AppDataFolder(home));
-        File.WriteAllText(settingsFile, "{ \"CalendarSync\": { \"SyncIntervalInMinutes\": 20 } }");
+        var home = NewHome("{ \"CalendarSync\": { \"SyncIntervalInMinutes\": 20 } }");
+        var settingsFile = SettingsFile(home);
         string ErrorLog()
         {
             var file = Directory.GetFiles(AppDataFolder(home), "*ErrorLog*").FirstOrDefault();
