@@ -474,9 +474,10 @@ public static class RecurrencePatternHelpers
         case 2: // olRecursMonthly
                 // For monthly patterns, add the specified interval (1 = every month, 2 = every 2 months, etc.)
                 int monthInterval = pattern.Interval;
-            // AddMonths clamps to the month's last day, so a series on the 31st steps Jan 31 to
-            // Feb 28 and from then on stays on the 28th.
-            return dateTime.AddMonths(monthInterval);
+            // The day comes from the pattern's own day of month, clamped to the month's length, so
+            // a series on the 31st steps Jan 31, Feb 28, Mar 31.
+            DateTime nextMonth = dateTime.AddMonths(monthInterval);
+            return new DateTime(nextMonth.Year, nextMonth.Month, Math.Min((int) pattern.DayOfMonth, DateTime.DaysInMonth(nextMonth.Year, nextMonth.Month)));
 
         case 3: // olRecursMonthNth
         {
@@ -538,10 +539,11 @@ public static class RecurrencePatternHelpers
             DateTime nextDate = dateTime.AddDays(i);
 
             // Calculate what week number this would be
-            int daysSinceStart = (nextDate.Date - ((DateTime) pattern.PatternStartDate).Date).Days;
-            // Weeks are counted in whole 7-day blocks from PatternStartDate, not in calendar
-            // weeks. A date lands in an active week when its block number is a multiple of the
-            // interval.
+            DateTime patternStartDate = ((DateTime) pattern.PatternStartDate).Date;
+            // Weeks are calendar weeks starting on Sunday, counted from the week that holds
+            // PatternStartDate, as Outlook counts them. A date lands in an active week when its
+            // week number is a multiple of the interval.
+            int daysSinceStart = (nextDate.Date - patternStartDate.AddDays(-(int) patternStartDate.DayOfWeek)).Days;
             int weekNumber = daysSinceStart / 7;
 
             if (weekNumber % weekInterval != 0)
@@ -563,29 +565,15 @@ public static class RecurrencePatternHelpers
 
     private static DateTime AdjustDateToNthSpecificDayOfWeek(DateTime date, int instance, dynamic dayOfWeekMask)
     {
-        // DayOfWeekMask is a bitmask, extract the first set bit position
-        DayOfWeek targetDay = (DayOfWeek) Math.Log((double) dayOfWeekMask, 2);
-        
         // Start at the first day of the month
         DateTime firstOfMonth = new DateTime(date.Year, date.Month, 1);
         
-        // Find the first occurrence of the target day in the month
-        DateTime firstTargetDay = firstOfMonth;
-        while (firstTargetDay.DayOfWeek != targetDay)
-        {
-            firstTargetDay = firstTargetDay.AddDays(1);
-        }
+        // The days of the month whose weekday bit is set in the DayOfWeekMask bitmask
+        var targetDays = Enumerable.Range(0, DateTime.DaysInMonth(date.Year, date.Month)).Select(day => firstOfMonth.AddDays(day))
+            .Where(day => ((int) dayOfWeekMask & (1 << (int) day.DayOfWeek)) != 0).ToList();
         
-        // Add weeks to get the Nth occurrence
-        DateTime result = firstTargetDay.AddDays((instance - 1) * 7);
-        
-        // Ensure we're still in the same month (shouldn't happen for valid patterns)
-        if (result.Month != date.Month)
-        {
-            result = result.AddDays(-7); // Go back a week if we overshot
-        }
-        
-        return result;
+        // The Nth of them; an instance past the last one (5 = last) takes the last one
+        return targetDays[Math.Min(instance, targetDays.Count) - 1];
     }
 
     /// <summary>

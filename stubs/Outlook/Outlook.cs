@@ -159,6 +159,7 @@ namespace OutlookStandIn
         public int Interval => Math.Max(1, _record.Interval);
         public int Instance => _record.Instance;
         public int DayOfWeekMask => _record.DayOfWeekMask;
+        public int DayOfMonth => PatternStartDate.Day;
         public DateTime PatternStartDate => (_record.PatternStartDate ?? _master.Start).Date;
         public bool NoEndDate => _record.PatternEndDate == null;
         public DateTime PatternEndDate => _record.PatternEndDate?.Date ?? new DateTime(4500, 8, 31);
@@ -200,9 +201,9 @@ namespace OutlookStandIn
                     0 => (first.AddDays(step * Interval), new[] { first.AddDays(step * Interval) }),
                     1 => (week.AddDays(step * 7 * Interval), Enumerable.Range(0, 7).Select(day => week.AddDays(step * 7 * Interval + day))
                         .Where(date => (DayOfWeekMask & (1 << (int)date.DayOfWeek)) != 0)),
-                    2 => (month.AddMonths(step * Interval), new[] { DayOfMonth(month.AddMonths(step * Interval), first.Day) }),
+                    2 => (month.AddMonths(step * Interval), new[] { DateInMonth(month.AddMonths(step * Interval), DayOfMonth) }),
                     3 => (month.AddMonths(step * Interval), new[] { NthWeekday(month.AddMonths(step * Interval)) }),
-                    5 => (month.AddYears(step * Interval), new[] { DayOfMonth(month.AddYears(step * Interval), first.Day) }),
+                    5 => (month.AddYears(step * Interval), new[] { DateInMonth(month.AddYears(step * Interval), DayOfMonth) }),
                     6 => (month.AddYears(step * Interval), new[] { NthWeekday(month.AddYears(step * Interval)) }),
                     _ => throw new COMException($"Recurrence type {RecurrenceType} does not exist in Outlook."),
                 };
@@ -213,7 +214,7 @@ namespace OutlookStandIn
             }
         }
 
-        private static DateTime DayOfMonth(DateTime month, int day) => month.AddDays(Math.Min(day, DateTime.DaysInMonth(month.Year, month.Month)) - 1);
+        private static DateTime DateInMonth(DateTime month, int day) => month.AddDays(Math.Min(day, DateTime.DaysInMonth(month.Year, month.Month)) - 1);
 
         /// <summary>The Instance-th (1..4, or 5 for the last) weekday of the mask in that month.</summary>
         private DateTime NthWeekday(DateTime month)

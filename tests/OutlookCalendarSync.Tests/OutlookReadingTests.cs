@@ -46,6 +46,26 @@ public class OutlookReadingTests
     }
 
     [Fact]
+    public void SeriesOnSeveralWeekdaysOrLateMonthDays_YieldEveryOccurrenceOutlookHolds()
+    {
+        using var outlook = new OutlookCalendar(
+            // Every 2 weeks on Monday and Friday; Outlook counts calendar weeks from the start's week.
+            OutlookCalendar.Series("BIWEEKLY", "Sprint", new DateTime(2026, 12, 4, 9, 0, 0), new { type = 1, interval = 2, dayOfWeekMask = 2 | 32 }),
+            // Monthly on the 31st: shorter months take their last day.
+            OutlookCalendar.Series("MONTHLY31", "Report", new DateTime(2026, 10, 31, 9, 0, 0), new { type = 2, interval = 1 }),
+            // The first weekday (Monday to Friday) of every month.
+            OutlookCalendar.Series("FIRSTWEEKDAY", "Payroll", new DateTime(2026, 11, 2, 9, 0, 0), new { type = 3, interval = 1, dayOfWeekMask = 62, instance = 1 }));
+        DateTime[] At9(params string[] dates) => dates.Select(date => DateTime.Parse(date).AddHours(9)).ToArray();
+
+        Assert.Equal(At9("2026-12-04", "2026-12-14", "2026-12-18", "2026-12-28", "2027-01-01"),
+            Occurrences(outlook, "BIWEEKLY", new DateTime(2026, 12, 1), new DateTime(2027, 1, 3)));
+        Assert.Equal(At9("2026-11-30", "2026-12-31", "2027-01-31", "2027-02-28", "2027-03-31"),
+            Occurrences(outlook, "MONTHLY31", new DateTime(2026, 11, 1), new DateTime(2027, 3, 31, 23, 59, 59)));
+        Assert.Equal(At9("2026-11-02", "2026-12-01", "2027-01-01", "2027-02-01", "2027-03-01"),
+            Occurrences(outlook, "FIRSTWEEKDAY", new DateTime(2026, 11, 1), new DateTime(2027, 3, 31, 23, 59, 59)));
+    }
+
+    [Fact]
     public void DailySeriesEndingBeforeTheRange_ContributesNothing()
     {
         using var outlook = new OutlookCalendar(OutlookCalendar.Series("DAILY", "Course", new DateTime(2026, 11, 1, 8, 0, 0),
