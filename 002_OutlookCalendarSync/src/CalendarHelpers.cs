@@ -97,6 +97,15 @@ internal static class CalendarHelpers
     public static string GetGlobalAppointmentIdHash(string? globalAppointmentId) =>
         string.IsNullOrEmpty(globalAppointmentId) ? string.Empty : Hash(globalAppointmentId);
 
+    /// <summary>
+    /// For a partial pass: true when the event's legacy EID starts with one of the
+    /// GlobalAppointmentIDs or its SID holds one's hash; always true for no IDs.
+    /// </summary>
+    public static bool MatchesAnyGlobalAppointmentId(string? stableId, string? legacyEventId, string[]? globalAppointmentIds) =>
+        globalAppointmentIds == null || globalAppointmentIds.Length == 0 || globalAppointmentIds.Any(id =>
+            legacyEventId?.StartsWith($"EID_{id}", StringComparison.OrdinalIgnoreCase) == true ||
+            (stableId == null ? null : StableIdPattern.Match(stableId)) is { Success: true } match && match.Groups[2].Value == GetGlobalAppointmentIdHash(id));
+
     /// <summary>Only events carrying this app's SID or EID marker count as created by it (and may be deleted).</summary>
     public static bool IsAppCreatedEvent(string? description) =>
         GetStableEventIdFromDescription(description) != null || GetLegacyEventIdFromDescription(description) != null;

@@ -103,8 +103,8 @@ public class GoogleCalendarProvider : ICalendarProvider, IDisposable
         return false;
       }
 
-      // The rate-limit state is static and is never cleared in this class once set, so after a
-      // cooldown this property keeps returning false.
+      // The rate-limit state is static and is cleared by the next SyncEventsAsync call once the
+      // cooldown has passed.
       if (_rateLimitExceededFlag)
       {
         return false;
@@ -299,6 +299,22 @@ public async Task<bool> CreateCalendarAsync(string calendarName)
 {
   // Log the received startDate and endDate
   _logger.LogDebug(f($"Entering SyncEventsAsync with startDate: {startDate}, endDate: {endDate}, isLocal: {startDate.Kind == DateTimeKind.Local}, isUtc: {startDate.Kind == DateTimeKind.Utc}"));
+  // As in the iCloud provider: while the cooldown is in force no request is made; once it has
+  // passed, the rate-limit state is reset and this call returns without syncing.
+  if (_rateLimitExceededFlag)
+  {
+    if (DateTime.Now < _nextSyncTime)
+    {
+      _logger.LogWarning(f($"Google API rate limit was previously exceeded, skipping syncs until {_nextSyncTime:yyyy-MM-dd HH:mm:ss}"));
+      return SyncResult.RateLimitExceeded;
+    }
+    _rateLimitExceededFlag = false;
+    _nextSyncTime = DateTime.MinValue;
+    _rateLimitErrorCount = 0;
+    _currentDelayMs = Math.Min(_baseDelayMs * 2, MAX_DELAY_MS);
+    _consecutiveSuccessfulOperations = 0;
+    return SyncResult.RateLimitRecovered;
+  }
   // Being authenticated does not prove a calendar was loaded. _calendar can still be null here,
   // unlike the check in ClearAllEventsAsync.
   if (!_authenticated)
@@ -403,12 +419,7 @@ public async Task<bool> CreateCalendarAsync(string calendarName)
     var combinedPolicy = Polly.Policy.WrapAsync(fallbackPolicy, retryPolicy);
 
     // Get all existing events
-    var existingGoogleEventsRequest = _calendarService.Events.List(_calendar.Id);
-    // ShowDeleted is set so that cancelled copies are matched and reused instead of being inserted
-    // again. Only the first page of results is read here, unlike in the cleanup pass.
-    existingGoogleEventsRequest.ShowDeleted = true;
-    existingGoogleEventsRequest.QuotaUser = _anonymousQuotaUser;
-    existingGoogleEvents = await existingGoogleEventsRequest.ExecuteAsync();
+    existingGoogleEvents = await ListAllEventsAsync();
     _logger.LogDebug(f($"Found {existingGoogleEvents.Items.Count()} existing events in Google calendar"));
 
     // Build dictionaries for quick lookup
@@ -659,6 +670,16 @@ public async Task<bool> CreateCalendarAsync(string calendarName)
         // Extract IDs from this Google event
         string googleEventSid = CalendarHelpers.GetStableEventIdFromDescription(googleEvent.Description);
         string googleEventLegacyEid = CalendarHelpers.GetLegacyEventIdFromDescription(googleEvent.Description);
+
+        // As in the iCloud provider: a partial pass only removes events of the given
+        // GlobalAppointmentIDs, and the past-event options keep older events
+        if (!CalendarHelpers.MatchesAnyGlobalAppointmentId(googleEventSid, googleEventLegacyEid, options.RemoveEventsOnlyForGlobalIds))
+        {
+          continue;
+        }
+        DateTime googleEventStart = googleEvent.Start.DateTimeDateTimeOffset!.Value.LocalDateTime;
+        bool excludedByStartDate = options.DontRemoveOlderPastEvents && googleEventStart.Date < startDate.Date;
+        bool excludedByStartUpdate = options.DontUpdatePastEventsAtAll && googleEventStart.Date < DateTime.Now.Date;
           
         // Check for direct match with an Outlook event
         bool hasDirectMatch = outlookStableIds.Any(id => googleEventSid == id) || 
@@ -707,7 +728,7 @@ public async Task<bool> CreateCalendarAsync(string calendarName)
         }
           
         // If there's no match to any current event, it's superfluous
-        if (!hasDirectMatch && !hasStructuralMatch && !hasRecurringPatternMatch && !isNewEventPlaceholderMatch)
+        if (!hasDirectMatch && !hasStructuralMatch && !hasRecurringPatternMatch && !isNewEventPlaceholderMatch && !excludedByStartDate && !excludedByStartUpdate)
         {
           _logger.LogDebug(f($"Found superfluous event '{googleEvent.Summary}' " +
                            $"({googleEvent.Start.DateTimeDateTimeOffset.Value.DateTime}, location: {googleEvent.Location})"));
@@ -1022,6 +1043,7 @@ public async Task<bool> CreateCalendarAsync(string calendarName)
         var exactDuplicates = allEvents
           .Where(e => e.Summary != null && e.Start != null && e.End != null && e.Start.DateTimeDateTimeOffset.HasValue && e.End.DateTimeDateTimeOffset.HasValue)
           .Where(e => string.IsNullOrEmpty(e.Status) || !e.Status.Equals("cancelled", StringComparison.OrdinalIgnoreCase)) // Skip already cancelled events
+          .Where(e => !CalendarHelpers.IsAppCreatedEvent(e.Description)) // The app's own events are matched by their SID/EID above
           .GroupBy(e => new { 
             Summary = e.Summary, 
             StartTime = RoundToMinute(e.Start.DateTimeDateTimeOffset.Value), 
@@ -1071,6 +1093,28 @@ public async Task<bool> CreateCalendarAsync(string calendarName)
       }
     }
     
+    /// <summary>
+    /// Every event of the calendar, read page by page as Google pages event lists. ShowDeleted is
+    /// set so that cancelled copies are matched and reused instead of being inserted again.
+    /// </summary>
+    private async Task<Google.Apis.Calendar.v3.Data.Events> ListAllEventsAsync()
+    {
+      var listRequest = _calendarService.Events.List(_calendar.Id);
+      listRequest.ShowDeleted = true;
+      listRequest.QuotaUser = _anonymousQuotaUser;
+      var allEvents = await listRequest.ExecuteAsync();
+      for (var page = allEvents; page.NextPageToken != null;)
+      {
+        listRequest.PageToken = page.NextPageToken;
+        page = await listRequest.ExecuteAsync();
+        foreach (var googleEvent in page.Items)
+        {
+          allEvents.Items.Add(googleEvent);
+        }
+      }
+      return allEvents;
+    }
+
     private DateTimeOffset RoundToMinute(DateTimeOffset dateTime)
     {
       // Seconds and sub-seconds are dropped while the offset is kept. For example, 10:30:45+02:00
@@ -1146,13 +1190,10 @@ public async Task<bool> CreateCalendarAsync(string calendarName)
 
       _logger.LogInformation(f("Removing all previously synched events from the Google calendar..."));
 
-      var listRequest = _calendarService.Events.List(_calendar.Id);
-      listRequest.ShowDeleted = true;
-      listRequest.QuotaUser = _anonymousQuotaUser;
-      var googleEvents = await listRequest.ExecuteAsync();
+      var googleEvents = await ListAllEventsAsync();
 
-      // Only the first page is listed. When it is empty, the message box is shown without being
-      // awaited and Failed is returned.
+      // When the calendar has no events, the message box is shown without being awaited and
+      // Failed is returned.
       if (googleEvents.Items.Count == 0)
       {
         _logger.LogInformation(

@@ -38,6 +38,7 @@ public class GoogleSyncTests : IClassFixture<GoogleCalendarServer>
     {
         var request = MainForm.Field<Google.Apis.Calendar.v3.CalendarService>(provider, "_calendarService").Events.List(Program.CalendarSyncSettings.Google.CreatedCalendarId);
         request.ShowDeleted = showDeleted;
+        request.MaxResults = 2500;
         return (await request.ExecuteAsync()).Items.ToList();
     }
 
@@ -98,5 +99,79 @@ public class GoogleSyncTests : IClassFixture<GoogleCalendarServer>
 
         Assert.Equal(SyncResult.Success, await provider.ClearAllEventsAsync());
         Assert.Equal(new[] { "Birthday" }, (await Events(provider)).Select(e => e.Summary));
+    }
+
+    [Fact]
+    public async Task ChangePass_RemovesOnlyTheChangedAppointmentsEventsAndKeepsProtectedPastEvents()
+    {
+        var provider = await SignedInProvider();
+        Assert.True(await provider.CreateCalendarAsync("Work"));
+        Assert.True(await provider.ValidateCalendarNameAsync("Work"));
+        using var outlook = new OutlookCalendar(
+            OutlookCalendar.Single("DENTIST", "Dentist", Today.AddDays(1).AddHours(9)),
+            OutlookCalendar.Single("PLANNING", "Planning", Today.AddDays(2).AddHours(14)),
+            OutlookCalendar.Single("LUNCH", "Lunch", Today.AddDays(3).AddHours(12)),
+            OutlookCalendar.Single("OLD", "Retro", Today.AddDays(-5).AddHours(10)));
+        var endDate = Today.AddDays(22).AddSeconds(-1);
+        await provider.SyncEventsAsync(outlook.Items().Cast<object>().ToList(), Today.AddDays(-7), endDate, new CalendarSyncOptions());
+
+        // An ItemChange pass, as SyncWorker runs it: only the changed item, removal limited to its id.
+        outlook.Write(OutlookCalendar.Single("DENTIST", "Dentist", Today.AddDays(1).AddHours(11)), OutlookCalendar.Single("PLANNING", "Planning", Today.AddDays(2).AddHours(14)),
+            OutlookCalendar.Single("LUNCH", "Lunch", Today.AddDays(3).AddHours(12)), OutlookCalendar.Single("OLD", "Retro", Today.AddDays(-5).AddHours(10)));
+        await provider.SyncEventsAsync(new List<object> { outlook.Item("DENTIST") }, Today.AddDays(-7), endDate, new CalendarSyncOptions { RemoveEventsOnlyForGlobalIds = new[] { "DENTIST" } });
+
+        var synced = await Events(provider);
+        Assert.Equal(new[] { "Dentist", "Lunch", "Planning", "Retro" }, synced.Select(e => e.Summary).OrderBy(s => s));
+        Assert.Equal(Today.AddDays(1).AddHours(11), synced.Single(e => e.Summary == "Dentist").Start.DateTimeDateTimeOffset!.Value.LocalDateTime);
+
+        // A full pass over 2 past days keeps the older event when older past events are not removed.
+        await provider.SyncEventsAsync(outlook.Items().Where(item => item.Start >= Today.AddDays(-2)).Cast<object>().ToList(), Today.AddDays(-2), endDate,
+            new CalendarSyncOptions { DontRemoveOlderPastEvents = true });
+        Assert.Contains("Retro", (await Events(provider)).Select(e => e.Summary));
+    }
+
+    [Fact]
+    public async Task CooldownSameTimeEventsAndLongEventLists_KeepTheAppsEventsInPlace()
+    {
+        var provider = await SignedInProvider();
+        Assert.True(await provider.CreateCalendarAsync("Work"));
+        Assert.True(await provider.ValidateCalendarNameAsync("Work"));
+        var service = MainForm.Field<Google.Apis.Calendar.v3.CalendarService>(provider, "_calendarService");
+        // A full first page (250 events) of the user's own events, so the app's events lie on the second.
+        for (var i = 0; i < 250; i++)
+        {
+            var start = new Google.Apis.Calendar.v3.Data.EventDateTime { DateTimeDateTimeOffset = Today.AddDays(30).AddHours(i) };
+            await service.Events.Insert(new GoogleEvent { Summary = $"Own {i}", Start = start, End = start }, Program.CalendarSyncSettings.Google.CreatedCalendarId).ExecuteAsync();
+        }
+        var options = new CalendarSyncOptions { TransformationPatterns = new() { new() { Search = "^.*$", Replace = "Busy" } } };
+        using var outlook = new OutlookCalendar(
+            OutlookCalendar.Single("A", "Dentist", Today.AddDays(1).AddHours(9)),
+            OutlookCalendar.Single("B", "Planning", Today.AddDays(1).AddHours(9), created: Today.AddDays(-4)));
+        List<GoogleEvent> AppEvents(List<GoogleEvent> events) => events.Where(e => e.Summary == "Busy").ToList();
+
+        // Two appointments at the same time, both titled "Busy", are not duplicates of each other.
+        await provider.SyncEventsAsync(outlook.Items().Cast<object>().ToList(), Today.AddDays(-7), Today.AddDays(22), options);
+        Assert.Equal(2, AppEvents(await Events(provider)).Count);
+
+        // The appointment removed in Outlook is found on the second page and removed; the other is not inserted again.
+        outlook.Write(OutlookCalendar.Single("A", "Dentist", Today.AddDays(1).AddHours(9)));
+        await provider.SyncEventsAsync(outlook.Items().Cast<object>().ToList(), Today.AddDays(-7), Today.AddDays(22), options);
+        Assert.Equal(new[] { CalendarHelpers.GetStableEventIdForOutlookAppointment(outlook.Item("A")) }, AppEvents(await Events(provider)).Select(e => e.Description));
+
+        // After a rate-limit cooldown the empty pass SyncWorker makes while not ready removes nothing, and the provider is ready again.
+        void SetRateLimit(string name, object value) => typeof(GoogleCalendarProvider).GetField(name, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!.SetValue(null, value);
+        SetRateLimit("_rateLimitExceededFlag", true);
+        SetRateLimit("_nextSyncTime", DateTime.Now.AddMinutes(5));
+        Assert.Equal(SyncResult.RateLimitExceeded, await provider.SyncEventsAsync(new List<object>(), Today.AddDays(-7), Today.AddDays(22), options));
+        SetRateLimit("_nextSyncTime", DateTime.Now.AddSeconds(-1));
+        Assert.False(provider.IsReadyToSyncEvents);
+        Assert.Equal(SyncResult.RateLimitRecovered, await provider.SyncEventsAsync(new List<object>(), Today.AddDays(-7), Today.AddDays(22), options));
+        Assert.True(provider.IsReadyToSyncEvents);
+        Assert.Single(AppEvents(await Events(provider)));
+
+        Assert.Equal(SyncResult.Success, await provider.ClearAllEventsAsync());
+        var left = await Events(provider);
+        Assert.Empty(AppEvents(left));
+        Assert.Equal(250, left.Count);
     }
 }
