@@ -527,13 +527,11 @@ public async Task<bool> CreateCalendarAsync(string calendarName)
           // Check if an update is needed
           bool needsUpdate = false;
             
-          // Handle recurring events specially - we should be more conservative about updates
-          // for recurring events to avoid repeatedly updating the same event
+          // Each occurrence of a recurring series comes as its own item, so it is compared as a
+          // single event is: properties and times
           if (isRecurring)
           {
-            // For recurring events, we only need to check certain properties, not timestamps
-            // as Google Calendar merges recurring events' metadata
-            needsUpdate = CalendarHelpers.AreEventPropertiesDifferent(outlookEvent, matchingGoogleEvent);
+            needsUpdate = CalendarHelpers.AreEventsDifferent(outlookEvent, matchingGoogleEvent);
               
             // Only update recurring events if there's a meaningful change
             if (needsUpdate)
@@ -555,6 +553,9 @@ public async Task<bool> CreateCalendarAsync(string calendarName)
               _logger.LogDebug(f($"Updating single event: {CalendarHelpers.GetEditorUrlForAppointment(outlookEvent)}"));
             }
           }
+
+          // A matched event that was removed (Google keeps it as cancelled) is brought back
+          needsUpdate |= string.Equals(matchingGoogleEvent.Status, "cancelled", StringComparison.OrdinalIgnoreCase);
 
           if (needsUpdate)
           {

@@ -288,7 +288,8 @@ namespace Google.Apis.Calendar.v3.Data
         [JsonIgnore]
         public virtual DateTimeOffset? DateTimeDateTimeOffset
         {
-            get => Utilities.GetDateTimeOffsetFromString(DateTimeRaw);
+            // RFC 3339 with any offset, as Google answers in the calendar's time zone.
+            get => DiscoveryFormat.ParseDateTimeToDateTimeOffset(DateTimeRaw);
             set => DateTimeRaw = Utilities.GetStringFromDateTimeOffset(value);
         }
     }

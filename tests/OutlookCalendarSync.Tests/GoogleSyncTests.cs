@@ -174,4 +174,43 @@ public class GoogleSyncTests : IClassFixture<GoogleCalendarServer>
         Assert.Empty(AppEvents(left));
         Assert.Equal(250, left.Count);
     }
+
+    [Fact]
+    public async Task FullSync_RestoresRemovedEventsUpdatesChangedSeriesAndReadsTimesWithAnOffset()
+    {
+        var provider = await SignedInProvider();
+        Assert.True(await provider.CreateCalendarAsync("Work"));
+        Assert.True(await provider.ValidateCalendarNameAsync("Work"));
+        var calendarId = Program.CalendarSyncSettings.Google.CreatedCalendarId;
+        var service = MainForm.Field<Google.Apis.Calendar.v3.CalendarService>(provider, "_calendarService");
+        var seriesStart = Today.AddDays(1).AddHours(14);
+        object Series(int minutes) => OutlookCalendar.Series("SERIES", "Standup", seriesStart, new { type = 1, interval = 1, dayOfWeekMask = 1 << (int)seriesStart.DayOfWeek, patternEndDate = seriesStart.Date }, minutes);
+        using var outlook = new OutlookCalendar(OutlookCalendar.Single("DENTIST", "Dentist", Today.AddDays(2).AddHours(9)), Series(60));
+        // As SyncWorker hands them on: single items, and each occurrence of a series as its own item.
+        List<object> Appointments() => outlook.Items().SelectMany<dynamic, object>(item => (bool)item.IsRecurring
+            ? RecurrencePatternHelpers.GetOccurrences(item.GetRecurrencePattern(), item, Today, Today.AddDays(22))
+            : new List<object> { item }).ToList();
+        // The options as SyncWorker builds them from the settings (every title becomes "Busy").
+        var options = new CalendarSyncOptions { TransformationPatterns = Program.CalendarSyncSettings.TransformationPatterns, ExcludeLocations = Program.CalendarSyncSettings.ExcludeLocations };
+        async Task<SyncResult> Sync(List<object> appointments) => await provider.SyncEventsAsync(appointments, Today.AddDays(-7), Today.AddDays(22), options);
+        var dentistId = CalendarHelpers.GetStableEventIdForOutlookAppointment(outlook.Item("DENTIST"));
+
+        await Sync(Appointments());
+        // Removed by a pass without the appointment, then back in the next full pass.
+        await Sync(Appointments().Where(item => (string)((dynamic)item).Subject != "Dentist").ToList());
+        Assert.DoesNotContain(dentistId, (await Events(provider)).Select(e => e.Description));
+        await Sync(Appointments());
+        Assert.Contains(dentistId, (await Events(provider)).Select(e => e.Description));
+
+        // The series now ends an hour later: its occurrence follows.
+        outlook.Write(OutlookCalendar.Single("DENTIST", "Dentist", Today.AddDays(2).AddHours(9)), Series(120));
+        await Sync(Appointments());
+        Assert.Equal(seriesStart.AddHours(2), (await Events(provider)).Single(e => e.Description != dentistId && e.Summary == "Busy").End.DateTimeDateTimeOffset!.Value.LocalDateTime);
+
+        // An event written with the calendar's offset, as Google answers, is read back.
+        var withOffset = new Google.Apis.Calendar.v3.Data.EventDateTime { DateTimeRaw = "2026-12-15T15:00:00+01:00" };
+        await service.Events.Insert(new GoogleEvent { Summary = "Birthday", Start = withOffset, End = withOffset }, calendarId).ExecuteAsync();
+        Assert.NotEqual(SyncResult.Failed, await Sync(Appointments()));
+        Assert.Equal(new DateTimeOffset(2026, 12, 15, 14, 0, 0, TimeSpan.Zero), (await Events(provider)).Single(e => e.Summary == "Birthday").Start.DateTimeDateTimeOffset);
+    }
 }

@@ -27,11 +27,11 @@ internal sealed class OutlookCalendar : IDisposable
     public void Write(params object[] appointments)
     {
         File.WriteAllText(FilePath, JsonSerializer.Serialize(new { appointments }));
-        string Key(object id, object subject, object start) => $"{id}|{subject}|{start:s}";
-        var expected = appointments.Select(a => Key(Value(a, "globalAppointmentId"), Value(a, "subject"), Value(a, "start"))).OrderBy(k => k).ToList();
+        string Key(object id, object subject, object start, object end) => $"{id}|{subject}|{start:s}|{end:s}";
+        var expected = appointments.Select(a => Key(Value(a, "globalAppointmentId"), Value(a, "subject"), Value(a, "start"), Value(a, "end"))).OrderBy(k => k).ToList();
         for (var attempt = 0; Folder != null && attempt < 100; attempt++)
         {
-            if (Items().Select(item => Key(item.GlobalAppointmentID, item.Subject, item.Start)).OrderBy(k => k).SequenceEqual(expected))
+            if (Items().Select(item => Key(item.GlobalAppointmentID, item.Subject, item.Start, item.End)).OrderBy(k => k).SequenceEqual(expected))
                 return;
             Thread.Sleep(50);
         }
