@@ -155,26 +155,23 @@ internal static class CalendarHelpers
     public static bool ShouldIgnore(string? text, List<string>? ignorePatterns, bool dontIgnoreCanceledEvents = false)
     {
         text ??= string.Empty;
+
+        //Canceled events are ignored unless they should explicitly be kept, whatever the patterns
+        if (!dontIgnoreCanceledEvents)
+        {
+            var canceledPattern = "^(Canceled|Abgesagt|Annulé|Cancelado|キャンセル|已取消)";
+            if (Regex.IsMatch(text, canceledPattern))
+            {
+                return true;
+            }
+        }
+
         return (ignorePatterns ?? new List<string>()).Any(pattern =>
         {
             try
             {
-                bool isMatch = false;
-
                 //regex pattern
-                isMatch = Regex.IsMatch(text, pattern);
-
-                //Canceled events are ignored unless they should explicitly be kept
-                if (!dontIgnoreCanceledEvents)
-                {
-                    var canceledPattern = "^(Canceled|Abgesagt|Annulé|Cancelado|キャンセル|已取消)";
-                    if (Regex.IsMatch(text, canceledPattern))
-                    {
-                        isMatch = true;
-                    }
-                }
-
-                return isMatch;
+                return Regex.IsMatch(text, pattern);
             }
             catch (Exception ex)
             {

@@ -395,7 +395,7 @@ public async Task<bool> CreateCalendarAsync(string calendarName)
                 // Throwing from onRetry ends the Polly retry loop. The fallback policy catches any
                 // exception whose message lacks "Resource has been deleted", so this cancellation
                 // may be swallowed there rather than reaching the outer catch that returns
-                // RateLimited.
+                // RateLimitExceeded.
                 throw new OperationCanceledException("Rate limit exceeded, sync operation canceled");
               }
             }

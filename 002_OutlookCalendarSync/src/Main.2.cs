@@ -147,8 +147,8 @@ public partial class Main : Form
             else
             {
                 // force is only set while a purchase is pending outside a recovery workflow, so a
-                // new activation is picked up without waiting. Recovery asks CheckLicense to
-                // recover previous versions instead.
+                // new activation is picked up without waiting. During recovery the check is not
+                // forced.
                 _licenseInfo = Program.CheckLicense(forceOnlineCheck: purchaseActivationPending != null &&
                                                            !_licenseRecoveryWorkflowInProgress,
                     activateFreeVersion: false);
@@ -199,8 +199,8 @@ public partial class Main : Form
                 return false;
             }
 
-            // Expired_ValidationOnly is handled like a check error: the pass stops quietly and
-            // retries later, without offering renewal.
+            // Error, Invalid and None (not checked) stop the pass quietly; it retries later,
+            // without offering renewal.
             if (_licenseInfo.Status == LicenseCheckResult.Error ||
                 _licenseInfo.Status == LicenseCheckResult.Invalid || _licenseInfo.Status == LicenseCheckResult.None)
             {
@@ -246,9 +246,8 @@ public partial class Main : Form
                             _logger.LogInformation(WithThreadId("Switching to the free version..."));
                             UpdateStatusText(Resources.UserInterfaceStrings.SwitchingToTheFreeVersion, false);
 
-                            // The pass continues only if the status switches to
-                            // Expired_IsFreeVersion. Any other result returns false and retries on
-                            // a later pass.
+                            // The pass continues only if the status switches to Free. Any other
+                            // result returns false and retries on a later pass.
                             _licenseInfo = Program.CheckLicense(true, true);
                             if (_licenseInfo.Status != LicenseCheckResult.Free)
                             {

@@ -175,7 +175,7 @@ namespace OutlookCalendarSync
         /// Gets invoked when the license recovery was approved.
         /// </summary>
         /// <param name="sender">The PaymentForm instance.</param>
-        /// <param name="e">Event args providing licenseData, customerEmailAddress, orderNumber, etc.</param>
+        /// <param name="e">Event args providing the customer's e-mail address.</param>
         private void OnLicenseRecoveryApproved(object sender, LicenseRecoveryApprovedEventArgs e)
         {
             Task.Run(async () =>

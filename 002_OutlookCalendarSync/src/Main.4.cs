@@ -27,7 +27,7 @@ namespace OutlookCalendarSync
                 _licenseInfo = Program.CheckLicense();
             }
 
-            //Enable proceeding regardless of check results
+            //The recovery form is shown whatever the check found
             if(ShowPaymentForm(useRecoveryWorkflow: true))
             {
                 _licenseRecoveryRequired = false;

@@ -45,7 +45,8 @@ public class PaymentForm : Form
 
 		// Determine used culture / locale
 		LocaleString = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
-		RegionCodeAlpha2 = new RegionInfo(CultureInfo.CurrentUICulture.Name).TwoLetterISORegionName;
+		// A neutral UI culture (e.g. "ja" from /lang) names no region; its specific culture does
+		RegionCodeAlpha2 = new RegionInfo(CultureInfo.CreateSpecificCulture(CultureInfo.CurrentUICulture.Name).Name).TwoLetterISORegionName;
 
 		// Initialize UI texts
 		_useRecoveryWorkflow = useRecoveryWorkflow;

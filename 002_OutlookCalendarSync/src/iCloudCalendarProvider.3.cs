@@ -136,13 +136,6 @@ namespace OutlookCalendarSync
 
         foreach (var iCloudEvent in eventsResponse.Items)
         {
-          // The loop checks this flag between events so a requested stop takes effect after the
-          // current deletion.
-          if (Program.ClearTargetCalendarEventsAndExitRequested)
-          {
-            break;
-          }
-
           if (CalendarHelpers.IsAppCreatedEvent(iCloudEvent.Description))
           {
             _logger.LogInformation(LogWithThreadId($"Removing calendar item '{iCloudEvent.Summary ?? string.Empty}' " +

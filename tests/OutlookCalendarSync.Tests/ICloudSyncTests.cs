@@ -159,4 +159,33 @@ public class ICloudSyncTests : IClassFixture<RadicaleServer>
         Assert.Equal(SyncResult.Success, await provider.ClearAllEventsAsync());
         Assert.Equal(new[] { "Birthday" }, (await StoredEvents("Work")).Select(e => e.Summary));
     }
+
+    [Fact]
+    public async Task CancelledMeetingsAreNotSent_AndTheTraysClearRemovesTheAppsEvents()
+    {
+        var provider = await ReadyProvider("Team");
+        using var outlook = new OutlookCalendar(
+            OutlookCalendar.Single("STANDUP", "Standup", Today.AddDays(1).AddHours(9)),
+            OutlookCalendar.Single("CANCELED", "Canceled: Team meeting", Today.AddDays(2).AddHours(14)));
+
+        // No ignore patterns (the default) and the titles kept: the cancelled meeting is still left out.
+        Assert.Equal(SyncResult.Success, await provider.SyncEventsAsync(outlook.Items().Cast<object>().ToList(), Today.AddDays(-7), Today.AddDays(22).AddSeconds(-1), new CalendarSyncOptions()));
+        var synced = await StoredEvents("Team");
+        Assert.Equal("Standup", Assert.Single(synced).Summary);
+
+        var foreign = new iCloud.Dav.Calendar.DataTypes.Event { Summary = "Birthday", Start = synced[0].Start, End = synced[0].End };
+        await MainForm.Field<CalendarService>(provider, "_calendarService").Events
+            .Insert(foreign, MainForm.Field<iCloud.Dav.Calendar.DataTypes.CalendarListEntry>(provider, "_calendarListEntry").Id).ExecuteAsync();
+        // The tray's "Delete synchronized events" sets this flag; the scheduler's pass then clears.
+        Program.ClearTargetCalendarEventsAndExitRequested = true;
+        try
+        {
+            Assert.Equal(SyncResult.Success, await provider.ClearAllEventsAsync());
+        }
+        finally
+        {
+            Program.ClearTargetCalendarEventsAndExitRequested = false;
+        }
+        Assert.Equal(new[] { "Birthday" }, (await StoredEvents("Team")).Select(e => e.Summary));
+    }
 }

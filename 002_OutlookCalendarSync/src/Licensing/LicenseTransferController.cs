@@ -126,8 +126,7 @@ internal static class LicenseFileImporter
 
             // The inner licence token is checked separately against the same built-in key and the
             // current device ID. Passing the outer signature and claim checks is not enough, and a
-            // valid token whose status is not registered, expired, trial-expired or reminder-due
-            // is still rejected.
+            // valid token whose status is Expired is still rejected.
             var licenseIsValid = OutlookCalendarSync.Program.ValidateLicenseToken(
                 licenseTokenClaim.Value,
                 signingPublicKey,
