@@ -98,13 +98,35 @@ internal static class CalendarHelpers
         string.IsNullOrEmpty(globalAppointmentId) ? string.Empty : Hash(globalAppointmentId);
 
     /// <summary>
-    /// For a partial pass: true when the event's legacy EID starts with one of the
-    /// GlobalAppointmentIDs or its SID holds one's hash; always true for no IDs.
+    /// For a partial pass: when a GlobalAppointmentId filter is configured, only target events
+    /// whose EID or SID hash matches a configured ID are candidates for removal. All other events
+    /// are left alone. Without a filter every event is a candidate.
     /// </summary>
-    public static bool MatchesAnyGlobalAppointmentId(string? stableId, string? legacyEventId, string[]? globalAppointmentIds) =>
-        globalAppointmentIds == null || globalAppointmentIds.Length == 0 || globalAppointmentIds.Any(id =>
-            legacyEventId?.StartsWith($"EID_{id}", StringComparison.OrdinalIgnoreCase) == true ||
-            (stableId == null ? null : StableIdPattern.Match(stableId)) is { Success: true } match && match.Groups[2].Value == GetGlobalAppointmentIdHash(id));
+    public static bool MatchesAnyGlobalAppointmentId(string? stableId, string? legacyEventId, string[]? globalAppointmentIds)
+    {
+        if (globalAppointmentIds == null || globalAppointmentIds.Length == 0)
+        {
+            return true;
+        }
+
+        // For legacy EID format: EID_{GlobalAppointmentId}_{SubjectHash}
+        if (!string.IsNullOrEmpty(legacyEventId) &&
+            globalAppointmentIds.Any(id => legacyEventId.StartsWith($"EID_{id}", StringComparison.OrdinalIgnoreCase)))
+        {
+            return true;
+        }
+
+        // For new SID format: SID_{CreationTime}_{GlobalAppointmentIdHash}
+        // Group 1 of the pattern is the 8-hex-digit hash between the 14-digit timestamp and the
+        // optional 12-digit suffix. The comparison ignores case.
+        var m = string.IsNullOrEmpty(stableId) ? null : Regex.Match(stableId, @"^SID_\d{14}_([a-f0-9]{8})(?:_\d{12})?$");
+        return m?.Success == true && globalAppointmentIds.Any(id =>
+        {
+            string idHash = GetGlobalAppointmentIdHash(id);
+            // An ID that hashes to an empty string never matches.
+            return !string.IsNullOrEmpty(idHash) && m.Groups[1].Value.Equals(idHash, StringComparison.OrdinalIgnoreCase);
+        });
+    }
 
     /// <summary>Only events carrying this app's SID or EID marker count as created by it (and may be deleted).</summary>
     public static bool IsAppCreatedEvent(string? description) =>

@@ -625,48 +625,10 @@ public partial class iCloudCalendarProvider : ICalendarProvider
                     string iCloudEventLegacyEid = CalendarHelpers.GetLegacyEventIdFromDescription(iCloudEvent.Description);
 
                     // Check GlobalAppointmentId filter - only process events with matching GlobalAppointmentIds
-                    if (options.RemoveEventsOnlyForGlobalIds != null && options.RemoveEventsOnlyForGlobalIds.Length > 0)
+                    if (!CalendarHelpers.MatchesAnyGlobalAppointmentId(iCloudEventSid, iCloudEventLegacyEid, options.RemoveEventsOnlyForGlobalIds))
                     {
-                        // When a GlobalAppointmentId filter is configured, only entries whose EID
-                        // or SID hash matches a configured ID are candidates for removal. All
-                        // other entries are left alone.
-                        bool matchesGlobalAppointmentId = false;
-
-                        // For legacy EID format: EID_{GlobalAppointmentId}_{SubjectHash}
-                        if (!string.IsNullOrEmpty(iCloudEventLegacyEid))
-                        {
-                            matchesGlobalAppointmentId = options.RemoveEventsOnlyForGlobalIds.Any(id =>
-                                iCloudEventLegacyEid.StartsWith($"EID_{id}", StringComparison.OrdinalIgnoreCase));
-                        }
-
-                        // For new SID format: SID_{CreationTime}_{GlobalAppointmentIdHash}
-                        // The hash is SHA256(globalAppointmentId)[0..8], so we compute hashes and compare
-                        if (!matchesGlobalAppointmentId && !string.IsNullOrEmpty(iCloudEventSid))
-                        {
-                            // Extract hash from SID (after SID_ prefix and timestamp, before optional creation time suffix)
-                            var m = System.Text.RegularExpressions.Regex.Match(iCloudEventSid, @"^SID_\d{14}_([a-f0-9]{8})(?:_\d{12})?$");
-                            if (m.Success)
-                            {
-                                // Group 1 of the pattern is the 8-hex-digit hash between the
-                                // 14-digit timestamp and the optional 12-digit suffix. The
-                                // comparison ignores case.
-                                string sidHash = m.Groups[1].Value;
-
-                                // Check if any configured GlobalAppointmentId, when hashed, matches this SID's hash
-                                matchesGlobalAppointmentId = options.RemoveEventsOnlyForGlobalIds.Any(id =>
-                                {
-                                    string idHash = CalendarHelpers.GetGlobalAppointmentIdHash(id);
-                                    // An ID that hashes to an empty string never matches.
-                                    return !string.IsNullOrEmpty(idHash) && sidHash.Equals(idHash, StringComparison.OrdinalIgnoreCase);
-                                });
-                            }
-                        }
-
                         // Skip this event if it doesn't match any required GlobalAppointmentId
-                        if (!matchesGlobalAppointmentId)
-                        {
-                            continue;
-                        }
+                        continue;
                     }
 
                     bool hasMatchingEvent = false;
