@@ -34,6 +34,15 @@ public class GoogleSyncTests : IClassFixture<GoogleCalendarServer>
         return provider;
     }
 
+    /// <summary>A signed-in provider pointed at a new calendar "Work".</summary>
+    private static async Task<GoogleCalendarProvider> ReadyProvider()
+    {
+        var provider = await SignedInProvider();
+        Assert.True(await provider.CreateCalendarAsync("Work"));
+        Assert.True(await provider.ValidateCalendarNameAsync("Work"));
+        return provider;
+    }
+
     private static async Task<List<GoogleEvent>> Events(GoogleCalendarProvider provider, bool showDeleted = false)
     {
         var request = MainForm.Field<Google.Apis.Calendar.v3.CalendarService>(provider, "_calendarService").Events.List(Program.CalendarSyncSettings.Google.CreatedCalendarId);
@@ -72,9 +81,7 @@ public class GoogleSyncTests : IClassFixture<GoogleCalendarServer>
     [Fact]
     public async Task Sync_InsertsThenUpdatesAndDeletesOnlyTheAppsEvents()
     {
-        var provider = await SignedInProvider();
-        Assert.True(await provider.CreateCalendarAsync("Work"));
-        Assert.True(await provider.ValidateCalendarNameAsync("Work"));
+        var provider = await ReadyProvider();
         var options = new CalendarSyncOptions { TransformationPatterns = new() { new() { Search = "^.*$", Replace = "Busy" } }, ExcludeLocations = true };
         using var outlook = new OutlookCalendar(
             OutlookCalendar.Single("DENTIST", "Dentist", Today.AddDays(1).AddHours(9), location: "Main Street 1", created: Today.AddDays(-3)),
@@ -104,9 +111,7 @@ public class GoogleSyncTests : IClassFixture<GoogleCalendarServer>
     [Fact]
     public async Task ChangePass_RemovesOnlyTheChangedAppointmentsEventsAndKeepsProtectedPastEvents()
     {
-        var provider = await SignedInProvider();
-        Assert.True(await provider.CreateCalendarAsync("Work"));
-        Assert.True(await provider.ValidateCalendarNameAsync("Work"));
+        var provider = await ReadyProvider();
         using var outlook = new OutlookCalendar(
             OutlookCalendar.Single("DENTIST", "Dentist", Today.AddDays(1).AddHours(9)),
             OutlookCalendar.Single("PLANNING", "Planning", Today.AddDays(2).AddHours(14)),
@@ -133,9 +138,7 @@ public class GoogleSyncTests : IClassFixture<GoogleCalendarServer>
     [Fact]
     public async Task CooldownSameTimeEventsAndLongEventLists_KeepTheAppsEventsInPlace()
     {
-        var provider = await SignedInProvider();
-        Assert.True(await provider.CreateCalendarAsync("Work"));
-        Assert.True(await provider.ValidateCalendarNameAsync("Work"));
+        var provider = await ReadyProvider();
         var service = MainForm.Field<Google.Apis.Calendar.v3.CalendarService>(provider, "_calendarService");
         // A full first page (250 events) of the user's own events, so the app's events lie on the second.
         for (var i = 0; i < 250; i++)
@@ -178,9 +181,7 @@ public class GoogleSyncTests : IClassFixture<GoogleCalendarServer>
     [Fact]
     public async Task FullSync_RestoresRemovedEventsUpdatesChangedSeriesAndReadsTimesWithAnOffset()
     {
-        var provider = await SignedInProvider();
-        Assert.True(await provider.CreateCalendarAsync("Work"));
-        Assert.True(await provider.ValidateCalendarNameAsync("Work"));
+        var provider = await ReadyProvider();
         var calendarId = Program.CalendarSyncSettings.Google.CreatedCalendarId;
         var service = MainForm.Field<Google.Apis.Calendar.v3.CalendarService>(provider, "_calendarService");
         var seriesStart = Today.AddDays(1).AddHours(14);
