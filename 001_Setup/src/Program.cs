@@ -164,7 +164,7 @@ namespace Setup
 			SetDpiAwareFont(label.Handle, scaleFactor);
 			win.Show();
 			// install the app
-			Task.Run(() =>
+			var installTask = Task.Run(() =>
 			{
 				// Posting WM_CLOSE from the worker ends the message loop; the worker never touches
 				// the window directly, since only the UI thread owns it.
@@ -175,8 +175,9 @@ namespace Setup
 			});
 			// Run the message loop to keep the window alive
 			new EventLoop(null).Run(win);
-			// Reached only after the loop exits, so the value is the one the install task stored,
-			// or 0 if the window was closed before the task finished.
+			// The window may have been closed before the install task finished; its result is
+			// awaited, so the value is always the one the install task stored.
+			installTask.Wait();
 			return ExitCode;
 		}
 
@@ -305,7 +306,8 @@ namespace Setup
 				UninstallOldPackages(AppDisplayName);
 
 				// extract the embedded application files: 
-				ExtractEmbeddedZip(appZipResourceFileName, AppDataFolderPath);
+				if (!ExtractEmbeddedZip(appZipResourceFileName, AppDataFolderPath))
+					return false;
 
 				// registry key to uninstall the app
 				// example: HKEY_CURRENT_USER\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\OutlookCalendarSync

@@ -120,7 +120,8 @@ namespace WinApi.Windows.Controls
 
         internal Form Form { get; }
 
-        public IntPtr Handle => Form.Handle;
+        /// <summary>Once the window is closed, a handle that no window has (as a stale Win32 handle).</summary>
+        public IntPtr Handle => Form.IsDisposed ? IntPtr.Zero : Form.Handle;
 
         public static Window Create(string text)
         {

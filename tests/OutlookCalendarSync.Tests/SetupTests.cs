@@ -46,6 +46,11 @@ public class SetupTests
 
         Assert.Equal(new[] { "SyncSettings.json", "license.dat" }, Directory.GetFileSystemEntries(appFolder).Select(Path.GetFileName).OrderBy(name => name, StringComparer.Ordinal));
         Assert.False(Directory.Exists(Path.Combine(uninstallKey, "outlookcalendarsync")));
+
+        // A program file that cannot be written (here a folder in its place) fails the install before anything is registered.
+        Directory.CreateDirectory(Path.Combine(appFolder, "OutlookCalendarSync.exe"));
+        Assert.Equal(1, RunSetup(home, "/doNotRun"));
+        Assert.False(Directory.Exists(Path.Combine(uninstallKey, "outlookcalendarsync")));
         Directory.Delete(home, true);
     }
 }
