@@ -245,8 +245,9 @@ namespace OutlookCalendarSync
 			//Override our high-level flag
 			_showUI = false;
 
-			// Prevent the form from closing directly; "close" it by hiding it instead
-			e.Cancel = true;
+			// Prevent the form from closing directly; "close" it by hiding it instead. Exit and
+			// shutdown are not held up.
+			e.Cancel = e.CloseReason == CloseReason.UserClosing;
 		}
 
 		// Optionally, restore original console if needed when the app exits
@@ -463,13 +464,13 @@ namespace OutlookCalendarSync
 
 			private void EnqueueLine(string text, bool isError, bool isComplete)
 			{
-				_lineCount++;
+				Interlocked.Increment(ref _lineCount);
 
 				// Drops the oldest undisplayed lines once more than MaxLines are queued, so output
 				// written while hidden is capped.
 				while (_lineCount > MaxLines && _pendingLines.TryDequeue(out _))
 				{
-					_lineCount--;
+					Interlocked.Decrement(ref _lineCount);
 				}
 
 				_pendingLines.Enqueue(new OutputLine { Text = text, IsError = isError, IsComplete = isComplete });
@@ -506,7 +507,7 @@ namespace OutlookCalendarSync
 
 			private void ProcessPendingLines(bool force = false)
 			{
-				if (_pendingLines.IsEmpty)
+				if (_pendingLines.IsEmpty && (!force || _currentLineBuffer.Length == 0))
 					return;
 
 				// Only a forced flush emits a partial line, marked incomplete so no newline is
@@ -521,9 +522,8 @@ namespace OutlookCalendarSync
 				var outputBatch = new StringBuilder();
 				var processedLines = 0;
 
-				// Checks the count after TryDequeue, so a 513th line is dequeued and then
-				// discarded.
-				while (_pendingLines.TryDequeue(out var line) && processedLines < MaxLines)
+				// Checks the count before TryDequeue, so lines past MaxLines stay queued.
+				while (processedLines < MaxLines && _pendingLines.TryDequeue(out var line))
 				{
 					if (line.IsComplete)
 						outputBatch.AppendLine(line.Text);
@@ -531,7 +531,7 @@ namespace OutlookCalendarSync
 						outputBatch.Append(line.Text);
 
 					processedLines++;
-					_lineCount--;
+					Interlocked.Decrement(ref _lineCount);
 
 					Program.ApplicationDoEvents();
 				}

@@ -40,6 +40,7 @@ public class GoogleCalendarProvider : ICalendarProvider, IDisposable
   private int _rateLimitErrorCount;
   private int _consecutiveSuccessfulOperations;
   private int _currentDelayMs = 1000;  // Current active delay
+  private int _validationRetryCount;
   private const int SUCCESS_THRESHOLD_TO_DECREASE_DELAY = 10; // After this many successes, try reducing delay
 
   public GoogleCalendarProvider( ILogger logger, Form ownerForm)
@@ -219,23 +220,26 @@ public class GoogleCalendarProvider : ICalendarProvider, IDisposable
         var eventsResponse = await eventsRequest.ExecuteAsync();
         _logger.LogDebug(f($"Found calendar with {eventsResponse.Items.Count()} events"));
 
+        _validationRetryCount = 0;
         return true;
     }
-    catch (Google.GoogleApiException ex) when (ex.HttpStatusCode == (System.Net.HttpStatusCode)429 ||
+    catch (Google.GoogleApiException ex) when ((ex.HttpStatusCode == (System.Net.HttpStatusCode)429 ||
                                                ex.HttpStatusCode == System.Net.HttpStatusCode.Forbidden ||
                                                ex.HttpStatusCode == System.Net.HttpStatusCode.Conflict ||
                                                ex.HttpStatusCode == (System.Net.HttpStatusCode)423 ||
                                                ex.HttpStatusCode == System.Net.HttpStatusCode.ServiceUnavailable ||
                                                ex.HttpStatusCode == System.Net.HttpStatusCode.InternalServerError ||
-                                               ex.Message?.Contains("Rate Limit Exceeded", StringComparison.OrdinalIgnoreCase) == true)
+                                               ex.Message?.Contains("Rate Limit Exceeded", StringComparison.OrdinalIgnoreCase) == true) &&
+                                               _validationRetryCount++ < 5)
     {
-      // This retries with no limit: a persistent 403 or 500 recurses every 2 s without end.
+      // Retried up to 5 times, 2 s apart; after that the error is handled below and validation fails.
       _logger.LogWarning(f($"Rate limit hit while validating calendar name. Waiting before retry..."));
       await Task.Delay(2000); // Wait 2 seconds before retrying
       return await ValidateCalendarNameAsync(calendarName); // Retry validation
     }
     catch (Exception ex)
     {
+      _validationRetryCount = 0;
       _logger.LogError(f($"Error validating calendar name '{calendarName}': {ex.Message}"));
       return false;
     }
@@ -392,10 +396,9 @@ public async Task<bool> CreateCalendarAsync(string calendarName)
                 _nextSyncTime = DateTime.Now.AddMinutes(delayMinutes);
                 _rateLimitExceededFlag = true;
                 _logger.LogWarning(f($"Delaying sync for {delayMinutes} minutes due to Google API rate limit errors..."));
-                // Throwing from onRetry ends the Polly retry loop. The fallback policy catches any
-                // exception whose message lacks "Resource has been deleted", so this cancellation
-                // may be swallowed there rather than reaching the outer catch that returns
-                // RateLimitExceeded.
+                // Throwing from onRetry ends the Polly retry loop. The fallback policy and the
+                // per-event catch let this cancellation pass, so it reaches the outer catch that
+                // returns RateLimitExceeded.
                 throw new OperationCanceledException("Rate limit exceeded, sync operation canceled");
               }
             }
@@ -406,7 +409,7 @@ public async Task<bool> CreateCalendarAsync(string calendarName)
     // Fallback policy for permanently failed events
     var fallbackPolicy = Polly.Policy
       .Handle<Google.GoogleApiException>(ex => ex.HttpStatusCode != System.Net.HttpStatusCode.Gone)
-      .Or<Exception>(ex => ex.Message?.Contains("Resource has been deleted", StringComparison.OrdinalIgnoreCase) == false)
+      .Or<Exception>(ex => ex is not OperationCanceledException && ex.Message?.Contains("Resource has been deleted", StringComparison.OrdinalIgnoreCase) == false)
       .FallbackAsync(
           ct => {
             _logger.LogError(f($"Event could not be processed"));
@@ -415,7 +418,7 @@ public async Task<bool> CreateCalendarAsync(string calendarName)
 
     // The fallback is the outer policy and wraps the retry policy. Retries run first, and only an
     // exception still thrown after them reaches the fallback, which logs it and lets the loop move
-    // on to the next event.
+    // on to the next event; the rate-limit cancellation from onRetry ends the sync instead.
     var combinedPolicy = Polly.Policy.WrapAsync(fallbackPolicy, retryPolicy);
 
     // Get all existing events
@@ -606,7 +609,7 @@ public async Task<bool> CreateCalendarAsync(string calendarName)
           _logger.LogDebug(f($"Created new event: {CalendarHelpers.GetEditorUrlForAppointment(outlookEvent)}"));
         }
       }
-      catch (Exception ex)
+      catch (Exception ex) when (ex is not OperationCanceledException)
       {
         _logger.LogWarning(f($"Error processing event"));
         _logger.LogWarning(f($"msg: {ex.Message}"));
@@ -814,7 +817,8 @@ public async Task<bool> CreateCalendarAsync(string calendarName)
         
         _logger.LogInformation(f($"Sync completed in {stopwatch.ElapsedMilliseconds}ms"));
       }
-      catch (OperationCanceledException ex) when (ex.Message.Contains("Rate limit exceeded"))
+      // The removal phase's parallel deletions hand the cancellation on wrapped in AggregateExceptions.
+      catch (Exception ex) when (ex.GetBaseException() is OperationCanceledException canceled && canceled.Message.Contains("Rate limit exceeded"))
       {
         _logger.LogWarning(f($"Sync operation cancelled due to rate limiting. Will retry later."));
         return SyncResult.RateLimitExceeded;
@@ -1071,12 +1075,17 @@ public async Task<bool> CreateCalendarAsync(string calendarName)
             foreach (var duplicate in duplicates.Where(e => e.Id != eventToKeep.Id))
             {
               _logger.LogInformation(f($"Deleting duplicate event '{duplicate.Summary}' at {group.Key.StartTime:yyyy-MM-dd HH:mm}"));
-              // Unlike the SID and EID passes, a Gone response here is not caught, so it is
-              // retried or ends the whole cleanup through the outer catch.
               retryPolicy.Execute(() => {
-                var deleteRequest = _calendarService.Events.Delete(_calendar.Id, duplicate.Id);
-                deleteRequest.QuotaUser = _anonymousQuotaUser;
-                deleteRequest.Execute();
+                try {
+                  var deleteRequest = _calendarService.Events.Delete(_calendar.Id, duplicate.Id);
+                  deleteRequest.QuotaUser = _anonymousQuotaUser;
+                  deleteRequest.Execute();
+                }
+                catch (Google.GoogleApiException ex) when (ex.HttpStatusCode == System.Net.HttpStatusCode.Gone)
+                {
+                  // Event was already deleted, this is actually a success case
+                  _logger.LogDebug(f($"Event '{duplicate.Summary}' was already deleted"));
+                }
               });
             }
           }

@@ -634,13 +634,14 @@ public partial class Main : Form
                 RemoveEventsOnlyForGlobalIds = partialSyncGlobalEventIdsToConsiderForRemoval
             };
 
-            // Removal is allowed only when there is a changed-item set and this is not a partial
-            // pass for a possible removal, or when a clear was requested. A full pass has an empty
-            // set, so it passes false.
-            var allowRemoveOnSync = (!outlookCalendarItemsToSync.IsEmpty && !partialSyncForPotentialCalendarEventRemoval)
+            // Removal is skipped when there is a changed-item set and this is not a partial pass
+            // for a possible removal, or when a clear was requested. A full pass has an empty set,
+            // so it passes false and removes; a partial pass for a possible removal removes only
+            // events of RemoveEventsOnlyForGlobalIds.
+            var skipRemovalOnSync = (!outlookCalendarItemsToSync.IsEmpty && !partialSyncForPotentialCalendarEventRemoval)
                                     || Program.ClearTargetCalendarEventsAndExitRequested;
 
-            var syncEventsTask = _calendarProvider.SyncEventsAsync(calendarEvents, startDate, endDate, syncOptions, allowRemoveOnSync);
+            var syncEventsTask = _calendarProvider.SyncEventsAsync(calendarEvents, startDate, endDate, syncOptions, skipRemovalOnSync);
             if (!WaitForTaskCompletion(syncEventsTask, TimeSpan.FromMinutes(10)))
             {
                 _logger.LogError(WithThreadId("Sync operation timed out"));

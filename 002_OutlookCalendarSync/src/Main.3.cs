@@ -538,7 +538,8 @@ namespace OutlookCalendarSync
                     // Draw the text onto the overlay bitmap
                     if (_licenseInfo.Status == VendorCommon.LicenseCheckResult.Paid)
                     {
-                        overlayGraphics.FillRectangle(new SolidBrush(System.Drawing.Color.DarkRed), 0, 0, overlayBmp.Width, overlayBmp.Height);
+                        using var background = new SolidBrush(System.Drawing.Color.DarkRed);
+                        overlayGraphics.FillRectangle(background, 0, 0, overlayBmp.Width, overlayBmp.Height);
                     }
                     overlayGraphics.DrawString(
                         _licenseInfo.Status == VendorCommon.LicenseCheckResult.Paid ? "＋" : "！",
@@ -552,7 +553,8 @@ namespace OutlookCalendarSync
                     IntPtr hIcon = overlayBmp.GetHicon();
                     try
                     {
-                        Icon = Icon.FromHandle(hIcon);
+                        // FromHandle does not own the handle destroyed below, so the form keeps a copy.
+                        Icon = (Icon)Icon.FromHandle(hIcon).Clone();
                     }
                     finally
                     {
@@ -629,7 +631,8 @@ namespace OutlookCalendarSync
             _inactivityTimer.Elapsed += (s, e) =>
             {
                 DateTime now = DateTime.UtcNow;
-                int elapsedMilliseconds = ((int)now.TimeOfDay.TotalMilliseconds - Program.LastInputEventTimeStampMsecs);
+                // The time stamp is the time of day, so an input before midnight is a day earlier.
+                int elapsedMilliseconds = ((int)now.TimeOfDay.TotalMilliseconds - Program.LastInputEventTimeStampMsecs + 86400000) % 86400000;
                 Program.IsUserInteractivityDetected = (elapsedMilliseconds / 1000 < 5) || _trayMenu.Visible;
             };
             _inactivityTimer.AutoReset = true;

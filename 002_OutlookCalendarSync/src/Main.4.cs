@@ -623,8 +623,8 @@ namespace OutlookCalendarSync
             _targetCalendarNameHasPotentiallyChanged = true;
             _calendarSyncSettings.CalendarName = _txtTargetCalendarName.Text;
 
-            //Create a tooltip
-            new ToolTip().SetToolTip(_txtTargetCalendarName, UserInterfaceStrings.NameOfTheTargetCalendarToSyncToToolTip + "'" + _txtTargetCalendarName.Text + "'");
+            //Populate tooltip
+            _toolTip.SetToolTip(_txtTargetCalendarName, UserInterfaceStrings.NameOfTheTargetCalendarToSyncToToolTip + "'" + _txtTargetCalendarName.Text + "'");
         }
 
         /// <summary>
@@ -636,7 +636,7 @@ namespace OutlookCalendarSync
         {
             _calendarSyncSettings.FutureDaysToSync = (int)_numFutureDays.Value;
             //Populate tooltip
-            new ToolTip().SetToolTip(_numFutureDays, UserInterfaceStrings.TheNumberOfFutureDaysToSyncEventsForToolTip + _numFutureDays.Value.ToString() + UserInterfaceStrings.Days);
+            _toolTip.SetToolTip(_numFutureDays, UserInterfaceStrings.TheNumberOfFutureDaysToSyncEventsForToolTip + _numFutureDays.Value.ToString() + UserInterfaceStrings.Days);
 
             //Show a message box to inform the user about potential performance impacts when choosing periods that are too long.
             if(_numFutureDays.Value > Constants.FutureSyncDaysWarningThreshold && !_syncLongPeriodWarningShown)
@@ -655,7 +655,7 @@ namespace OutlookCalendarSync
         {
             _calendarSyncSettings.PastDaysToSync = (int)_numPastDays.Value;
             //Populate tooltip
-            new ToolTip().SetToolTip(_numPastDays, UserInterfaceStrings.TheNumberOfPastDaysToSyncEventsForToolTip + _numPastDays.Value.ToString() + UserInterfaceStrings.Days);
+            _toolTip.SetToolTip(_numPastDays, UserInterfaceStrings.TheNumberOfPastDaysToSyncEventsForToolTip + _numPastDays.Value.ToString() + UserInterfaceStrings.Days);
 
             //Show a message box to inform the user about potential performance impacts when choosing periods that are too long.
             if(_numPastDays.Value > PastSyncDaysWarningThreshold && !_syncLongPeriodWarningShown)
@@ -669,21 +669,21 @@ namespace OutlookCalendarSync
         {
             _calendarSyncSettings.SyncEndTime = TimeOnly.FromDateTime(_dtpSyncEndTime.Value);
             //Populate tooltip
-            new ToolTip().SetToolTip(_dtpSyncEndTime, UserInterfaceStrings.TimeOfDayToEndRegularSyncsToolTip + _dtpSyncEndTime.Value.ToShortTimeString());
+            _toolTip.SetToolTip(_dtpSyncEndTime, UserInterfaceStrings.TimeOfDayToEndRegularSyncsToolTip + _dtpSyncEndTime.Value.ToShortTimeString());
         }
 
         private void OnDtpSyncStartTimeValueChanged(object sender, EventArgs e)
         {
             _calendarSyncSettings.SyncStartTime = TimeOnly.FromDateTime(_dtpSyncStartTime.Value);
             //Populate tooltip
-            new ToolTip().SetToolTip(_dtpSyncStartTime, UserInterfaceStrings.TimeOfDayToStartRegularSyncsToolTip + _dtpSyncStartTime.Value.ToShortTimeString());
+            _toolTip.SetToolTip(_dtpSyncStartTime, UserInterfaceStrings.TimeOfDayToStartRegularSyncsToolTip + _dtpSyncStartTime.Value.ToShortTimeString());
         }
 
         private void OnNumSyncIntervalValueChanged(object sender, EventArgs e)
         {
             _calendarSyncSettings.SyncIntervalInMinutes = (int)_numSyncInterval.Value;
             //Populate tooltip
-            new ToolTip().SetToolTip(_numSyncInterval, UserInterfaceStrings.SyncIntervalInMinutesToolTip + _numSyncInterval.Value.ToString() + UserInterfaceStrings.Minutes);
+            _toolTip.SetToolTip(_numSyncInterval, UserInterfaceStrings.SyncIntervalInMinutesToolTip + _numSyncInterval.Value.ToString() + UserInterfaceStrings.Minutes);
         }
 
         private void OnCboCalendarProviderSelectedValueChanged(object sender, EventArgs e)

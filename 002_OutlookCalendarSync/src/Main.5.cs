@@ -137,9 +137,7 @@ namespace OutlookCalendarSync
 
             if (InvokeRequired)
             {
-                // The re-posted call passes no waitTime, so on a background thread the wait falls
-                // back to the two second default.
-                BeginInvoke(new Action(() => { UpdateStatusText(text, isError, isFinished); }));
+                BeginInvoke(new Action(() => { UpdateStatusText(text, isError, isFinished, waitTime); }));
                 return;
             }
 

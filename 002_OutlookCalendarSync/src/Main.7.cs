@@ -452,8 +452,8 @@ public partial class Main : Form
         {
             _logger.LogError(WithThreadId(
                 $"Sync monitoring: Failed to restart application: {ex.Message}"));
-            // Only the flag is restored; the timer stopped above is not restarted here.
             _syncMonitoringEnabled = true; //re-enable monitoring if restart failed
+            _syncMonitorTimer?.Start();
         }
     }
 

@@ -474,12 +474,15 @@ public partial class Main : Form
                 {
                   this.Close();
                 }
-                var result = SyncWorker(Program.ClearTargetCalendarEventsAndExitRequested);
-
-                finished = true;
-
-
-                return result;
+                try
+                {
+                  return SyncWorker(Program.ClearTargetCalendarEventsAndExitRequested);
+                }
+                finally
+                {
+                  // Also set when the worker throws, so the poll below ends and EndInvoke rethrows.
+                  finished = true;
+                }
               })));
               while (!finished)
               {

@@ -471,6 +471,9 @@ namespace OutlookCalendarSync
 			}
 			catch (Exception exc)
 			{
+				// Before InitLogger there is no logger: the exception is left to the runtime to report.
+				if (_logger is null)
+					throw;
 				_logger.LogError(Log("An unhandled exception occurred: " + exc.Message));
 				Task.Delay(1000).Wait();
 				if (_readKeyBeforeExit)
@@ -831,35 +834,35 @@ namespace OutlookCalendarSync
 			// validate certain settings
 			if (CalendarSyncSettings.SyncIntervalInMinutes < 0)
 			{
-				CalendarSyncSettings.SyncIntervalInMinutes = 0;
 				_logger.LogWarning(Log($"Invalid value {CalendarSyncSettings.SyncIntervalInMinutes} for CalendarSyncSettings.SyncIntervalInMinutes was adjusted to constraint >= 0"));
+				CalendarSyncSettings.SyncIntervalInMinutes = 0;
 			}
 			else if (CalendarSyncSettings.SyncIntervalInMinutes > 1440)
 			{
-				CalendarSyncSettings.SyncIntervalInMinutes = 1440;
 				_logger.LogWarning(Log($"Invalid value {CalendarSyncSettings.SyncIntervalInMinutes} for CalendarSyncSettings.SyncIntervalInMinutes was adjusted to constraint <= 1440"));
+				CalendarSyncSettings.SyncIntervalInMinutes = 1440;
 			}
 
 			if (CalendarSyncSettings.PastDaysToSync < 0)
 			{
-				CalendarSyncSettings.PastDaysToSync = 0;
 				_logger.LogWarning(Log($"Invalid value {CalendarSyncSettings.PastDaysToSync} for CalendarSyncSettings.PastDaysToSync was adjusted to constraint >= 0"));
+				CalendarSyncSettings.PastDaysToSync = 0;
 			}
 			else if (CalendarSyncSettings.PastDaysToSync > 36500)
 			{
-				CalendarSyncSettings.PastDaysToSync = 36500;
 				_logger.LogWarning(Log($"Invalid value {CalendarSyncSettings.PastDaysToSync} for CalendarSyncSettings.PastDaysToSync was adjusted to constraint <= 36500 (100 years)"));
+				CalendarSyncSettings.PastDaysToSync = 36500;
 			}
 
 			if (CalendarSyncSettings.FutureDaysToSync < 1)
 			{
-				CalendarSyncSettings.FutureDaysToSync = 1;
 				_logger.LogWarning(Log($"Invalid value {CalendarSyncSettings.FutureDaysToSync} for CalendarSyncSettings.FutureDaysToSync was adjusted to constraint >= 1"));
+				CalendarSyncSettings.FutureDaysToSync = 1;
 			}
 			else if (CalendarSyncSettings.FutureDaysToSync > 36500)
 			{
-				CalendarSyncSettings.FutureDaysToSync = 36500;
 				_logger.LogWarning(Log($"Invalid value {CalendarSyncSettings.FutureDaysToSync} for CalendarSyncSettings.FutureDaysToSync was adjusted to constraint <= 36500 (100 years)"));
+				CalendarSyncSettings.FutureDaysToSync = 36500;
 			}
 
 			CalendarSyncSettings.MigrateToNewSettings();

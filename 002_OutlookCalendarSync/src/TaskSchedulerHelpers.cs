@@ -249,7 +249,7 @@ namespace OutlookCalendarSync
 				try
 				{
 					object runningTask = rootFolder.GetType().InvokeMember("GetTask", BindingFlags.InvokeMethod, null, rootFolder, new object[] { TaskName });
-					runningTask.GetType().InvokeMember("Stop", BindingFlags.InvokeMethod, null, runningTask, null);
+					runningTask.GetType().InvokeMember("Stop", BindingFlags.InvokeMethod, null, runningTask, new object[] { 0 });
 				}
 				catch (Exception) { }
 
@@ -354,6 +354,7 @@ namespace OutlookCalendarSync
 			{
 				result = false;
 			}
+			process?.Dispose();
 			// Runs even when the launch failed, so callers that pass exitAfterStart also end this
 			// process on failure.
 			if (exitAfterStart)

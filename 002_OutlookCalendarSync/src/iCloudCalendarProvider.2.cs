@@ -304,8 +304,11 @@ public partial class iCloudCalendarProvider : ICalendarProvider
                 catch (Exception ex)
                 {
                     _logger.LogError($"Error occurred while comparing the calendar items for '{(outlookEvent as dynamic)!.Subject ?? "?"}': {ex.Message}");
-                    // Skipping here also skips the processedCount increment. The event is not
-                    // registered, so its iCloud counterpart may be removed later.
+                    // As for a failed insert, the event counts as a failure and as processed, so the
+                    // removal phase keeps an iCloud counterpart that carries its IDs.
+                    Interlocked.Increment(ref updateFailures);
+                    processedEventsBySid.TryAdd(outlookStableId, null!);
+                    processedEventsByLegacyEid.TryAdd(outlookLegacyEid, null!);
                     continue;
                 }
 
@@ -336,8 +339,8 @@ public partial class iCloudCalendarProvider : ICalendarProvider
                         processedEventsByLegacyEid.TryAdd(matchedLegacyEid, matchingICloudEvent);
                     }
 
-                    // The check compares dates in UTC. An event starting today is still updated.
-                    if (options.DontUpdatePastEventsAtAll && DateOnly.FromDateTime(matchingICloudEvent.Start.Value) < DateOnly.FromDateTime(DateTime.UtcNow))
+                    // The check compares local dates, as the removal phase does. An event starting today is still updated.
+                    if (options.DontUpdatePastEventsAtAll && DateOnly.FromDateTime(matchingICloudEvent.Start.Value) < DateOnly.FromDateTime(DateTime.Now))
                     {
                         // do not update events in the past
                         continue;

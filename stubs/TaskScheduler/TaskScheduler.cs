@@ -78,7 +78,7 @@ namespace TaskSchedulerStandIn
         }
 
         /// <summary>Nothing runs here, so there is nothing to stop.</summary>
-        public void Stop()
+        public void Stop(int flags)
         {
         }
     }

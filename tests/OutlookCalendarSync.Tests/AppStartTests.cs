@@ -11,6 +11,14 @@ public class AppStartTests
     /// <summary>Starts the program the way a user does (mono, under the test run's X display) with its own home folder.</summary>
     internal static Process StartApp(string home, params string[] arguments)
     {
+        var process = Process.Start(AppStartInfo(home, arguments))!;
+        process.StandardOutput.ReadToEndAsync();
+        process.StandardError.ReadToEndAsync();
+        return process;
+    }
+
+    private static ProcessStartInfo AppStartInfo(string home, params string[] arguments)
+    {
         var info = new ProcessStartInfo("mono", $"\"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "OutlookCalendarSync.exe")}\" {string.Join(" ", arguments)}")
         {
             UseShellExecute = false,
@@ -22,10 +30,7 @@ public class AppStartTests
         info.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
         info.EnvironmentVariables["MONO_IOMAP"] = "all";
         info.EnvironmentVariables["TASKSCHEDULER_STANDIN_FILE"] = Path.Combine(home, "tasks.json");
-        var process = Process.Start(info)!;
-        process.StandardOutput.ReadToEndAsync();
-        process.StandardError.ReadToEndAsync();
-        return process;
+        return info;
     }
 
     /// <summary>Runs the program to its end, as above; with a condition, it is stopped once the condition holds.</summary>
@@ -119,6 +124,22 @@ public class AppStartTests
 
         Assert.Equal(0, RunApp(home, null, "/warmup"));
         Assert.Empty(Directory.GetFiles(AppDataFolder(home), "*ErrorLog*"));
+        Directory.Delete(home, true);
+    }
+
+    [Fact]
+    public void AppDataFolderThatCannotBeCreated_IsTheErrorReported()
+    {
+        var home = NewHome();
+        Directory.CreateDirectory(Path.Combine(home, ".local"));
+        File.WriteAllText(Path.Combine(home, ".local", "share"), string.Empty);
+
+        using var app = Process.Start(AppStartInfo(home))!;
+        app.StandardOutput.ReadToEndAsync();
+        var errors = app.StandardError.ReadToEnd();
+
+        Assert.True(app.WaitForExit(60000));
+        Assert.Contains("IOException", errors);
         Directory.Delete(home, true);
     }
 

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Text;
 using System.Windows.Forms;
 using Google.Apis.Auth.OAuth2.Responses;
 using Google.Apis.Util.Store;
@@ -42,6 +44,10 @@ public class GoogleSyncTests : IClassFixture<GoogleCalendarServer>
         Assert.True(await provider.ValidateCalendarNameAsync("Work"));
         return provider;
     }
+
+    /// <summary>Sets the providers' shared rate-limit state.</summary>
+    private static void SetRateLimit(string name, object value) =>
+        typeof(GoogleCalendarProvider).GetField(name, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!.SetValue(null, value);
 
     private static async Task<List<GoogleEvent>> Events(GoogleCalendarProvider provider, bool showDeleted = false)
     {
@@ -162,7 +168,6 @@ public class GoogleSyncTests : IClassFixture<GoogleCalendarServer>
         Assert.Equal(new[] { CalendarHelpers.GetStableEventIdForOutlookAppointment(outlook.Item("A")) }, AppEvents(await Events(provider)).Select(e => e.Description));
 
         // After a rate-limit cooldown the empty pass SyncWorker makes while not ready removes nothing, and the provider is ready again.
-        void SetRateLimit(string name, object value) => typeof(GoogleCalendarProvider).GetField(name, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!.SetValue(null, value);
         SetRateLimit("_rateLimitExceededFlag", true);
         SetRateLimit("_nextSyncTime", DateTime.Now.AddMinutes(5));
         Assert.Equal(SyncResult.RateLimitExceeded, await provider.SyncEventsAsync(new List<object>(), Today.AddDays(-7), Today.AddDays(22), options));
@@ -213,5 +218,52 @@ public class GoogleSyncTests : IClassFixture<GoogleCalendarServer>
         await service.Events.Insert(new GoogleEvent { Summary = "Birthday", Start = withOffset, End = withOffset }, calendarId).ExecuteAsync();
         Assert.NotEqual(SyncResult.Failed, await Sync(Appointments()));
         Assert.Equal(new DateTimeOffset(2026, 12, 15, 14, 0, 0, TimeSpan.Zero), (await Events(provider)).Single(e => e.Summary == "Birthday").Start.DateTimeDateTimeOffset);
+    }
+
+    [Fact]
+    public async Task ServerErrors_EndTheCalendarCheckAndRateLimitsStopTheSync()
+    {
+        var provider = await ReadyProvider();
+        // A server that answers reads with getStatus and every write with "rate limit exceeded".
+        var port = MainForm.FreePort();
+        using var server = new HttpListener();
+        server.Prefixes.Add($"http://127.0.0.1:{port}/calendar/v3/");
+        server.Start();
+        var getStatus = 500;
+        _ = Task.Run(async () =>
+        {
+            while (server.IsListening)
+            {
+                var context = await server.GetContextAsync();
+                var status = context.Request.HttpMethod == "GET" ? getStatus : 429;
+                var body = Encoding.UTF8.GetBytes(status == 200 ? "{\"id\":\"work\",\"items\":[]}" : $"{{\"error\":{{\"code\":{status},\"message\":\"Rate Limit Exceeded\"}}}}");
+                context.Response.StatusCode = status;
+                context.Response.ContentType = "application/json";
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+            }
+        });
+        var standIn = Environment.GetEnvironmentVariable("GOOGLE_CALENDAR_BASE_URI");
+        Environment.SetEnvironmentVariable("GOOGLE_CALENDAR_BASE_URI", $"http://127.0.0.1:{port}/calendar/v3/");
+        try
+        {
+            // The calendar check gives up after its retries.
+            var validation = provider.ValidateCalendarNameAsync("Work");
+            Assert.Same(validation, await Task.WhenAny(validation, Task.Delay(TimeSpan.FromSeconds(60))));
+            Assert.False(await validation);
+
+            // The third rate-limit error ends the sync until the cooldown has passed.
+            getStatus = 200;
+            Assert.True(await provider.ValidateCalendarNameAsync("Work"));
+            using var outlook = new OutlookCalendar(OutlookCalendar.Single("DENTIST", "Dentist", Today.AddDays(1).AddHours(9)));
+            Assert.Equal(SyncResult.RateLimitExceeded, await provider.SyncEventsAsync(outlook.Items().Cast<object>().ToList(), Today.AddDays(-7), Today.AddDays(22), new CalendarSyncOptions()));
+            Assert.False(provider.IsReadyToSyncEvents);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("GOOGLE_CALENDAR_BASE_URI", standIn);
+            SetRateLimit("_rateLimitExceededFlag", false);
+            SetRateLimit("_nextSyncTime", DateTime.MinValue);
+        }
     }
 }

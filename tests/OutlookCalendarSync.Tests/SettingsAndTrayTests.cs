@@ -131,11 +131,33 @@ public class SettingsAndTrayTests
 
             MainForm.Call(console, "OnOutputBox_KeyDown", output, new KeyEventArgs(Keys.S));
             Assert.Equal('S', pressed);
+
+            // The user's close hides the window; an application exit is not held up.
+            var closing = new FormClosingEventArgs(CloseReason.UserClosing, false);
+            MainForm.Call(console, "OnFormClosing", closing);
+            Assert.True(closing.Cancel);
+            Assert.False(console.Visible);
+            closing = new FormClosingEventArgs(CloseReason.ApplicationExitCall, false);
+            MainForm.Call(console, "OnFormClosing", closing);
+            Assert.False(closing.Cancel);
         }
         finally
         {
             console.RestoreOriginalConsole();
         }
+    }
+
+    [Fact]
+    public void UserInput_IsNoLongerRecentAfterFiveSecondsAlsoAcrossMidnight()
+    {
+        using var main = MainForm.Create();
+        MainForm.Set(main, "_syncSchedulerRunning", true);
+
+        // The last input a minute later in the day than now: yesterday, almost a day ago.
+        Program.LastInputEventTimeStampMsecs = ((int)DateTime.UtcNow.TimeOfDay.TotalMilliseconds + 60000) % 86400000;
+        Program.IsUserInteractivityDetected = true;
+
+        Assert.True(SpinWait.SpinUntil(() => !Program.IsUserInteractivityDetected, 8000));
     }
 
     [Fact]
