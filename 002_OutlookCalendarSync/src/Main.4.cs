@@ -140,12 +140,17 @@ namespace OutlookCalendarSync
 
 
         /// <summary>
-        /// Prevent the form from closing and instead hide it
+        /// Prevent the form from closing and instead hide it, unless the application exits or
+        /// Windows shuts down
         /// </summary>
         /// <param name="sender">The sender</param>
         /// <param name="e">The event arguments</param>
         private void OnFormClosing(object sender, FormClosingEventArgs e)
         {
+            if(e.CloseReason != CloseReason.UserClosing)
+            {
+                return;
+            }
             e.Cancel = true;
             ShowUI = false;
 

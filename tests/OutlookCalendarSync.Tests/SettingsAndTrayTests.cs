@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Reflection;
 using System.Windows.Forms;
 using OutlookCalendarSync.Resources;
 using Xunit;
@@ -184,5 +185,14 @@ public class SettingsAndTrayTests
         MainForm.Set(main, "_pauseSyncUntil", DateTime.Now.AddHours(1));
         MainForm.Call(main, "OnSyncMonitorTimerElapsed", null!, null!);
         Assert.Equal(0, MainForm.Field<int>(main, "_syncRestartAttempts"));
+
+        // The Application.Exit of a restart is not held up by the settings window (signed in, so its close would only hide it).
+        Program.CalendarSyncSettings.ICloud.Username = "alice";
+        Program.CalendarSyncSettings.ICloud.PasswordHash = "hash";
+        MainForm.Set(main, "_calendarProviderLoginSuccessful", true);
+        MainForm.Set(main, "_stillRunningInfoNeeded", false);
+        var closing = new FormClosingEventArgs(CloseReason.ApplicationExitCall, false);
+        typeof(Main).GetMethod("OnFormClosing", BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(object), typeof(FormClosingEventArgs) }, null)!.Invoke(main, new object[] { main, closing });
+        Assert.False(closing.Cancel);
     }
 }
