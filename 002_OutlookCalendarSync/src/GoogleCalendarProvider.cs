@@ -919,6 +919,20 @@ public async Task<bool> CreateCalendarAsync(string calendarName)
                 }
               });
 
+        // Deletes one duplicate with retries; one that is already gone counts as deleted.
+        void DeleteDuplicate(Event duplicate) => retryPolicy.Execute(() => {
+          try {
+            var deleteRequest = _calendarService.Events.Delete(_calendar.Id, duplicate.Id);
+            deleteRequest.QuotaUser = _anonymousQuotaUser;
+            deleteRequest.Execute();
+          }
+          catch (Google.GoogleApiException ex) when (ex.HttpStatusCode == System.Net.HttpStatusCode.Gone)
+          {
+            // Event was already deleted, this is actually a success case
+            _logger.LogDebug(f($"Event '{duplicate.Summary}' was already deleted"));
+          }
+        });
+
         // Get all events from Google Calendar with pagination
         var allEvents = new List<Event>();
         string pageToken = null;
@@ -975,18 +989,7 @@ public async Task<bool> CreateCalendarAsync(string calendarName)
               }
               
               _logger.LogInformation(f($"Deleting duplicate event '{duplicate.Summary}' with SID {group.Key}"));
-              retryPolicy.Execute(() => {
-                try {
-                  var deleteRequest = _calendarService.Events.Delete(_calendar.Id, duplicate.Id);
-                  deleteRequest.QuotaUser = _anonymousQuotaUser;
-                  deleteRequest.Execute();
-                }
-                catch (Google.GoogleApiException ex) when (ex.HttpStatusCode == System.Net.HttpStatusCode.Gone)
-                {
-                  // Event was already deleted, this is actually a success case
-                  _logger.LogDebug(f($"Event '{duplicate.Summary}' was already deleted"));
-                }
-              });
+              DeleteDuplicate(duplicate);
             }
           }
         }
@@ -1024,18 +1027,7 @@ public async Task<bool> CreateCalendarAsync(string calendarName)
               }
               
               _logger.LogInformation(f($"Deleting duplicate event '{duplicate.Summary}' with EID {group.Key}"));
-              retryPolicy.Execute(() => {
-                try {
-                  var deleteRequest = _calendarService.Events.Delete(_calendar.Id, duplicate.Id);
-                  deleteRequest.QuotaUser = _anonymousQuotaUser;
-                  deleteRequest.Execute();
-                }
-                catch (Google.GoogleApiException ex) when (ex.HttpStatusCode == System.Net.HttpStatusCode.Gone)
-                {
-                  // Event was already deleted, this is actually a success case
-                  _logger.LogDebug(f($"Event '{duplicate.Summary}' was already deleted"));
-                }
-              });
+              DeleteDuplicate(duplicate);
             }
           }
         }
@@ -1075,18 +1067,7 @@ public async Task<bool> CreateCalendarAsync(string calendarName)
             foreach (var duplicate in duplicates.Where(e => e.Id != eventToKeep.Id))
             {
               _logger.LogInformation(f($"Deleting duplicate event '{duplicate.Summary}' at {group.Key.StartTime:yyyy-MM-dd HH:mm}"));
-              retryPolicy.Execute(() => {
-                try {
-                  var deleteRequest = _calendarService.Events.Delete(_calendar.Id, duplicate.Id);
-                  deleteRequest.QuotaUser = _anonymousQuotaUser;
-                  deleteRequest.Execute();
-                }
-                catch (Google.GoogleApiException ex) when (ex.HttpStatusCode == System.Net.HttpStatusCode.Gone)
-                {
-                  // Event was already deleted, this is actually a success case
-                  _logger.LogDebug(f($"Event '{duplicate.Summary}' was already deleted"));
-                }
-              });
+              DeleteDuplicate(duplicate);
             }
           }
         }
