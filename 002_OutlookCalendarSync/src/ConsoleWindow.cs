@@ -511,11 +511,15 @@ namespace OutlookCalendarSync
 					return;
 
 				// Only a forced flush emits a partial line, marked incomplete so no newline is
-				// added after it.
-				if (force && _currentLineBuffer.Length > 0)
+				// added after it. Writes reach this writer through the console's synchronized
+				// wrapper, so the line is taken under that wrapper's lock.
+				lock (_isErrorStream ? Console.Error : Console.Out)
 				{
-					EnqueueLine(_currentLineBuffer.ToString(), _isErrorStream, false);
-					_currentLineBuffer.Clear();
+					if (force && _currentLineBuffer.Length > 0)
+					{
+						EnqueueLine(_currentLineBuffer.ToString(), _isErrorStream, false);
+						_currentLineBuffer.Clear();
+					}
 				}
 
 				// Batch process pending lines, but enforce the limit during processing

@@ -40,6 +40,7 @@ public class GoogleCalendarProvider : ICalendarProvider, IDisposable
   private int _rateLimitErrorCount;
   private int _consecutiveSuccessfulOperations;
   private int _currentDelayMs = 1000;  // Current active delay
+  private readonly object _delayLock = new();
   private int _validationRetryCount;
   private const int SUCCESS_THRESHOLD_TO_DECREASE_DELAY = 10; // After this many successes, try reducing delay
 
@@ -381,9 +382,12 @@ public async Task<bool> CreateCalendarAsync(string calendarName)
               // Rate limiting - increase delay more aggressively
               Interlocked.Increment(ref _rateLimitErrorCount);
               // Doubling from 1000 gives 2000, 4000, then 5000 because of the cap. The success
-              // path later shrinks it again by 20% steps.
-              _currentDelayMs = Math.Min(_currentDelayMs * 2, MAX_DELAY_MS);
-              _consecutiveSuccessfulOperations = 0;
+              // path later shrinks it again by 20% steps. The removal phase retries in parallel.
+              lock (_delayLock)
+              {
+                _currentDelayMs = Math.Min(_currentDelayMs * 2, MAX_DELAY_MS);
+                _consecutiveSuccessfulOperations = 0;
+              }
               _logger.LogWarning(f($"Rate limit hit, increasing delay to {_currentDelayMs}ms"));
               
               // If rate limits are consistently being hit, implement cooldown

@@ -411,6 +411,9 @@ namespace OutlookCalendarSync
                             }
                             _logger.LogInformation($"Update setup executable downloaded successfully. Starting now...");
                             Process.Start(setupExecutable);
+                            // Only a started setup ends the sync and the program.
+                            _exitAfterSync = true;
+                            _cancelSyncRequested = true;
                         }
                         catch (Exception ex)
                         {
@@ -422,11 +425,6 @@ namespace OutlookCalendarSync
                                 MessageBoxButtons.OK,
                                 MessageBoxIcon.Error,
                                 MessageBoxDefaultButton.Button1);
-                        }
-                        finally
-                        {
-                            _exitAfterSync = true;
-                            _cancelSyncRequested = true;
                         }
                     }
                     else

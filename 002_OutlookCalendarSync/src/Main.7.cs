@@ -382,10 +382,10 @@ public partial class Main : Form
                 //wait a moment for cancellation to take effect
                 Task.Delay(TimeSpan.FromSeconds(3)).Wait();
 
-                _cancelSyncRequested = false;
-                // Cleared so the monitor, which returns early while this flag is set, keeps
-                // watching after the restart.
-                _exitAfterSync = false;
+                // Cleared so the monitor, which returns early while it is set, keeps watching
+                // after the restart, unless an exit, a pause or sleep was requested during the wait.
+                if (!_exitAfterSync && _pauseSyncUntil <= DateTime.Now && !_enteringHibernationMode)
+                    _cancelSyncRequested = false;
 
                 //restart the sync scheduler if it's not running
                 if (!_syncSchedulerRunning)

@@ -90,16 +90,14 @@ public partial class Main : Form
 
                 _logger.LogInformation(WithThreadId($"Update setup executable downloaded successfully. Starting now..."));
                 _ = Process.Start(setupExecutable);
+                // Only a started setup ends the sync and the program.
+                _exitAfterSync = true;
+                _cancelSyncRequested = true;
             }
             catch (Exception ex)
             {
                 _logger.LogError(WithThreadId($"The setup executable couldn’t be downloaded or run. You can either download it manually from the homepage or use WinGet for manual installation.\n\nError: {ex.Message}"));
                 _ = FlexibleMessageBox.ShowAsync(this, OCI.Resources.UserInterfaceStrings.SetupExecutableCouldnTBeDownloadedOrRun, "Outlook Calendar Sync", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
-            }
-            finally
-            {
-                _exitAfterSync = true;
-                _cancelSyncRequested = true;
             }
         }
         else

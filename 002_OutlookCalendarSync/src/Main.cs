@@ -244,6 +244,7 @@ public partial class Main : Form
       }
 
       CalendarProviderType? lastCalendarProviderName = null;
+      List<Exception> lastExceptions = [];
 
       this._logger?.LogInformation("Entering scheduled sync loop");
       _exitAfterSync = false;
@@ -384,7 +385,6 @@ public partial class Main : Form
 
 
 
-        List<Exception> lastExceptions = [];
         try
         {
           // _pauseSyncUntil is compared twice, so the condition is just: a cancel request, an
@@ -499,6 +499,7 @@ public partial class Main : Form
                 _fullSyncRequiredAfterCalendarEventRemoval;
 
                 UpdateSyncMonitoringState(syncStarted: false, syncCompleted: true, isFullSync: fullSync);
+                lastExceptions.Clear();
 
               }
 
@@ -550,8 +551,7 @@ public partial class Main : Form
           _logger?.LogInformation("Restarting sync...");
           lastExceptions.Add(ex);
 
-          // lastExceptions is created anew on every pass of the outer loop, so it holds at most
-          // one entry here and this count test does not pass.
+          // The errors since the last completed sync are kept across passes of the outer loop.
           if (lastExceptions.Count > 3 && lastExceptions.All(e => e.GetType() == lastExceptions[0].GetType()))
           {
             _logger?.LogError("Exiting application because of repeated errors");
