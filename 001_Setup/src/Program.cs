@@ -258,15 +258,15 @@ namespace Setup
 			{
 				// Create a DPI-aware font
 				IntPtr hFont = GetStockObject((int)StockObjects.DEFAULT_GUI_FONT);
-				WinApi.Gdi32.FontInfo fontInfo = new WinApi.Gdi32.FontInfo();
-				GetObject(hFont, Marshal.SizeOf(typeof(WinApi.Gdi32.FontInfo)), fontInfo);
+				FontInfo fontInfo = new FontInfo();
+				GetObject(hFont, Marshal.SizeOf(typeof(FontInfo)), fontInfo);
 
 				// Scale the font height
 				fontInfo.lfHeight = (int)(18 * scaleFactor); // Base font size scaled for DPI
 
 				IntPtr hScaledFont = CreateFontIndirect(ref fontInfo);
 				// The final 1 makes the control redraw with the new font at once.
-				WinApi.User32.User32Methods.SendMessage(hWnd, (uint)WM.SETFONT, hScaledFont, (IntPtr)1);
+				User32Methods.SendMessage(hWnd, (uint)WM.SETFONT, hScaledFont, (IntPtr)1);
 			}
 			catch (Exception)
 			{
@@ -276,11 +276,11 @@ namespace Setup
 		internal static bool InstallApp()
 		{
 			const string appZipResourceFileName = "AllFiles.zip";
-			const string shortcutExeName = "OutlookCalendarSync.exe";
+			const string appExeName = "OutlookCalendarSync.exe";
 
 			try
 			{
-				bool appWasRunningBefore = IsAppRunning(shortcutExeName);
+				bool appWasRunningBefore = IsAppRunning(appExeName);
 				// close the app
 				DateTime applicationCloseTimeout = DateTime.Now.AddMinutes(1);
 				// Repeat killing for up to one minute, because a new instance may be started again
@@ -288,13 +288,13 @@ namespace Setup
 				// one pass can take longer than the remaining time.
 				do
 				{
-					KillRunningApp(shortcutExeName);
+					KillRunningApp(appExeName);
 				}
-				while (IsAppRunning(shortcutExeName) && DateTime.Now <= applicationCloseTimeout);
+				while (IsAppRunning(appExeName) && DateTime.Now <= applicationCloseTimeout);
 
 				// Checked again after the loop, because the loop can also end by timeout with the
 				// app still running.
-				if (IsAppRunning(shortcutExeName))
+				if (IsAppRunning(appExeName))
 				{
 					LogError("The application could not be closed automatically and the user didn't close it manually. Exiting setup.");
 					return false;
@@ -312,7 +312,6 @@ namespace Setup
 				// registry key to uninstall the app
 				// example: HKEY_CURRENT_USER\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\OutlookCalendarSync
 
-				string startMenuShortcutPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "Windows", "Start Menu", "Programs", $"{AppDisplayName}.url");
 				// Create shortcut in the "Programs" folder of the start menu of the user
 				CreateStartMenuShortcut(AppDisplayName, Path.Combine(AppDataFolderPath, $"{AppFileName}.exe"), arguments: "/config");
 
@@ -342,7 +341,7 @@ namespace Setup
 					// last one; with no switches the result is an empty argument string.
 					string programArgs = args.ToString().Trim();
 
-					StartAppWithArguments(shortcutExeName, AppDataFolderPath, programArgs);
+					StartAppWithArguments(appExeName, AppDataFolderPath, programArgs);
 				}
 
 			}
@@ -494,7 +493,7 @@ REM Delete this script file itself
 						appKey.SetValue("NoModify", 1, RegistryValueKind.DWord);
 						appKey.SetValue("NoRepair", 1, RegistryValueKind.DWord);
 
-						// Calculate estimated size (simple file count approach)
+						// Calculate estimated size (sum of the file sizes)
 						int estimatedSize = GetEstimatedSize(AppDataFolderPath);
 						appKey.SetValue("EstimatedSize", estimatedSize, RegistryValueKind.DWord);
 					}
@@ -519,16 +518,16 @@ REM Delete this script file itself
 
 				// Step 1: Kill running application
 				Console.WriteLine("Stopping the application...");
-				const string shortcutExeName = "OutlookCalendarSync.exe";
+				const string appExeName = "OutlookCalendarSync.exe";
 				DateTime applicationCloseTimeout = DateTime.Now.AddMinutes(1);
 
 				do
 				{
-					KillRunningApp(shortcutExeName);
+					KillRunningApp(appExeName);
 				}
-				while (IsAppRunning(shortcutExeName) && DateTime.Now <= applicationCloseTimeout);
+				while (IsAppRunning(appExeName) && DateTime.Now <= applicationCloseTimeout);
 
-				if (IsAppRunning(shortcutExeName))
+				if (IsAppRunning(appExeName))
 				{
 					Console.WriteLine("Warning: The application could not be stopped automatically.");
 					LogError("The application could not be stopped during uninstall");
@@ -677,8 +676,7 @@ REM Delete this script file itself
 				var dirInfo = new DirectoryInfo(folderPath);
 				// Bytes are summed as long and divided by 1024 before the int cast, e.g. 5,242,880
 				// bytes gives 5120 KB.
-				var totalBytes = (int)(dirInfo.GetFiles("*", SearchOption.AllDirectories).Sum(file => file.Length) / 1024);
-				return totalBytes;
+				return (int)(dirInfo.GetFiles("*", SearchOption.AllDirectories).Sum(file => file.Length) / 1024);
 			}
 			catch (Exception)
 			{
@@ -694,13 +692,13 @@ REM Delete this script file itself
 		private static bool KillRunningApp(string appExe)
 		{
 			Process[] runningApps = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(appExe));
-			foreach (Process fromProcess in runningApps)
+			foreach (Process process in runningApps)
 			{
 				try
 				{
-					fromProcess.Kill();
+					process.Kill();
 					// wait for 10 secs max
-					if (!fromProcess.WaitForExit(10000))
+					if (!process.WaitForExit(10000))
 					{
 						LogError("Stopping the running application failed");
 						return false;
@@ -800,13 +798,13 @@ REM Delete this script file itself
 			try
 			{
 				// Start Menu folder path (for current user)
-				string startMenuFolder = Path.Combine(
+				string shortcutPath = Path.Combine(
 					Environment.GetFolderPath(Environment.SpecialFolder.Programs),
 					appDisplayName + ".lnk"
 				);
 
 				// Create the shortcut file via the Windows Script Host shell object
-				dynamic link = ((dynamic)Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell")).CreateShortcut(startMenuFolder);
+				dynamic link = ((dynamic)Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell")).CreateShortcut(shortcutPath);
 				link.TargetPath = targetPath;
 				link.Arguments = arguments;
 				// The working directory is derived from the target so the app starts in its own
@@ -882,7 +880,7 @@ REM Delete this script file itself
 			{
 				// Logging errors are swallowed so a failing log never hides the original error or
 				// stops install or uninstall.
-				System.IO.File.AppendAllText(errorLogFilePath, sb.ToString());
+				File.AppendAllText(errorLogFilePath, sb.ToString());
 			}
 			catch (Exception)
 			{
