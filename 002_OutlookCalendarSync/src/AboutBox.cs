@@ -62,14 +62,14 @@ namespace OutlookCalendarSync
 					url += "?lang=en";
 			}
 
-			var tilTxt = string.Format(CultureInfo.CurrentUICulture, "{0:d. MMM yyyy}", licInfo.Expires);
+			var validUntilText = string.Format(CultureInfo.CurrentUICulture, "{0:d. MMM yyyy}", licInfo.Expires);
 
 			_rtbInfos.Text
 				= UserInterfaceStrings.Version + " " + productVersion + "\n"
 				  + $"Copyright (c) Jordan Example, 2023-{DateTime.Now.Year}\n"
 				  + url + "\n\n"
 				  + UserInterfaceStrings.YourLicense + " " + licStatus
-				  + " (" + UserInterfaceStrings.ValidUntil + " " + tilTxt + ")";
+				  + " (" + UserInterfaceStrings.ValidUntil + " " + validUntilText + ")";
 
 			_rtbInfos.LinkClicked += Main.OnRichTextBoxLinkClickedShared;
 

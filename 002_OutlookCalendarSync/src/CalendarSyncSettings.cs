@@ -102,7 +102,7 @@ public class CalendarSyncSettings
         Google = new GoogleSettings { ConnectionHash = string.Empty, CreatedCalendarId = string.Empty };
         // "^.*$" matches any whole subject. So by default every subject becomes the localized Busy
         // text.
-        TransformationPatterns = [new TransformationPattern { Search = "^.*$", Replace = UserInterfaceStrings.Busy }];
+        TransformationPatterns = [new TransformationPattern { Search = Program.ReplaceAllPatternSearch, Replace = UserInterfaceStrings.Busy }];
         ExcludeLocations = true;
         SubjectIgnorePatterns = new List<string>(0);
         OrganizerIgnorePatterns = new List<string>(0);

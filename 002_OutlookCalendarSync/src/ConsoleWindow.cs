@@ -715,7 +715,7 @@ namespace OutlookCalendarSync
 				var hasError = line.IndexOf("fail:", StringComparison.OrdinalIgnoreCase) >= 0;
 				var hasWarn = line.IndexOf("warn:", StringComparison.OrdinalIgnoreCase) >= 0;
 				var hasDebug = line.IndexOf("dbug:", StringComparison.OrdinalIgnoreCase) >= 0;
-				var infoChecked = line.IndexOf("info:", StringComparison.OrdinalIgnoreCase);
+				var infoIndex = line.IndexOf("info:", StringComparison.OrdinalIgnoreCase);
 
 				if (hasError)
 				{
@@ -738,16 +738,16 @@ namespace OutlookCalendarSync
 					// Process quoted text in debug messages
 					ProcessLineWithQuotes(line);
 				}
-				else if (infoChecked >= 0)
+				else if (infoIndex >= 0)
 				{
 					_outputControl.SelectionColor = _outputControl.ForeColor;
-					_outputControl.AppendText(line.Substring(0, infoChecked));
+					_outputControl.AppendText(line.Substring(0, infoIndex));
 					_outputControl.SelectionColor = LogColorInfo;
 					_outputControl.AppendText("info");
 					_outputControl.SelectionColor = _outputControl.ForeColor;
 
 					// Process the rest of the line which might contain quotes
-					var rest = line.Substring(infoChecked + 4); // Skip "info"
+					var rest = line.Substring(infoIndex + 4); // Skip "info"
 
 					// Process the rest for quoted text
 					ProcessLineWithQuotes(rest);
@@ -839,10 +839,10 @@ namespace OutlookCalendarSync
 					if (closingQuoteIndex > quoteIndex + 1)
 					{
 						// Append the text inside quotes in the quoted-text color
-						var quoteContentColor = _outputControl.SelectionColor;
+						var lineColor = _outputControl.SelectionColor;
 						_outputControl.SelectionColor = LogColorQuotedText;
 						_outputControl.AppendText(text.Substring(quoteIndex + 1, closingQuoteIndex - quoteIndex - 1));
-						_outputControl.SelectionColor = quoteContentColor;
+						_outputControl.SelectionColor = lineColor;
 					}
 
 					// Append the closing quote

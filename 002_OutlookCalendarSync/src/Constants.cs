@@ -3,7 +3,7 @@ namespace OutlookCalendarSync;
 internal static class Constants
 {
     /// <summary>The sync interval the settings window starts with, as in CalendarSyncSettings.</summary>
-    public const int SyncTimeoutMinutes = 15;
+    public const int DefaultSyncIntervalMinutes = 15;
 
     /// <summary>Syncing more future days than this (one month) shows the long-period warning.</summary>
     public const int FutureSyncDaysWarningThreshold = 30;

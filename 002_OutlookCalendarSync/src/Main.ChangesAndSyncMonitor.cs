@@ -10,7 +10,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Configuration.UserSecrets;
 using Microsoft.Extensions.Logging;
 using Microsoft.Web.WebView2.Core;
-using DateTime = System.DateTime;
 using Timer = System.Timers.Timer;
 #pragma warning disable CA1416 //WinForms desktop app running in Windows only
 
@@ -248,12 +247,12 @@ public partial class Main : Form
                 TimeSpan.FromMinutes(5); //consider syncs around midnight, otherwise we have a full sync shortly after a regular sync
 
             var timeOfDay = now.TimeOfDay;
-            var startOfSyncSocket = settings.SyncStartTime.ToTimeSpan();
-            var startOfSyncRange = startOfSyncSocket.Add(timeSinceStartRange);
+            var syncWindowStart = settings.SyncStartTime.ToTimeSpan();
+            var startOfSyncRange = syncWindowStart.Add(timeSinceStartRange);
             // For the first 5 minutes after the window opens, no check is made, because a sync
             // runs at that point anyway. Example: with a start of 06:00, checks are skipped from
             // 06:00 to 06:05.
-            if (timeOfDay >= startOfSyncSocket && timeOfDay <= startOfSyncRange)
+            if (timeOfDay >= syncWindowStart && timeOfDay <= startOfSyncRange)
             {
                 //sync window starts at full hour, we do that anyway
                 return;

@@ -21,7 +21,7 @@ namespace OutlookCalendarSync
             ComponentResourceManager resources = new(typeof(Main));
             _txtDescription = new TextBox();
             _lblSyncInterval = new Label();
-            _numSyncInternalLayout = new FlowLayoutPanel();
+            _numSyncIntervalLayout = new FlowLayoutPanel();
             _numSyncInterval = new NumericUpDown();
             _lblSyncIntervalComment = new Label();
             _numPastDays = new NumericUpDown();
@@ -69,7 +69,7 @@ namespace OutlookCalendarSync
             _txtStatusText = new TextBox();
             _errorProvider = new ErrorProvider(components);
             _toolTip = new ToolTip(components);
-            _numSyncInternalLayout.SuspendLayout();
+            _numSyncIntervalLayout.SuspendLayout();
             ((ISupportInitialize)_numSyncInterval).BeginInit();
             ((ISupportInitialize)_numPastDays).BeginInit();
             ((ISupportInitialize)_numFutureDays).BeginInit();
@@ -111,18 +111,18 @@ namespace OutlookCalendarSync
             _lblSyncInterval.TabIndex = 1;
             _lblSyncInterval.Text = "Sync interval in minutes";
             // 
-            // _numSyncInternalLayout
+            // _numSyncIntervalLayout
             // 
-            _numSyncInternalLayout.AutoSize = true;
-            _numSyncInternalLayout.AutoSizeMode = AutoSizeMode.GrowAndShrink;
-            _numSyncInternalLayout.Controls.Add(_numSyncInterval);
-            _numSyncInternalLayout.Controls.Add(_lblSyncIntervalComment);
-            _numSyncInternalLayout.Location = new Point(330, 77);
-            _numSyncInternalLayout.Margin = new Padding(2);
-            _numSyncInternalLayout.Name = "_numSyncInternalLayout";
-            _numSyncInternalLayout.Size = new Size(543, 29);
-            _numSyncInternalLayout.TabIndex = 5;
-            _numSyncInternalLayout.WrapContents = false;
+            _numSyncIntervalLayout.AutoSize = true;
+            _numSyncIntervalLayout.AutoSizeMode = AutoSizeMode.GrowAndShrink;
+            _numSyncIntervalLayout.Controls.Add(_numSyncInterval);
+            _numSyncIntervalLayout.Controls.Add(_lblSyncIntervalComment);
+            _numSyncIntervalLayout.Location = new Point(330, 77);
+            _numSyncIntervalLayout.Margin = new Padding(2);
+            _numSyncIntervalLayout.Name = "_numSyncIntervalLayout";
+            _numSyncIntervalLayout.Size = new Size(543, 29);
+            _numSyncIntervalLayout.TabIndex = 5;
+            _numSyncIntervalLayout.WrapContents = false;
             // 
             // _numSyncInterval
             // 
@@ -132,7 +132,7 @@ namespace OutlookCalendarSync
             _numSyncInterval.Name = "_numSyncInterval";
             _numSyncInterval.Size = new Size(70, 25);
             _numSyncInterval.TabIndex = 1;
-            _numSyncInterval.Value = new decimal(new int[] { Constants.SyncTimeoutMinutes, 0, 0, 0 });
+            _numSyncInterval.Value = new decimal(new int[] { Constants.DefaultSyncIntervalMinutes, 0, 0, 0 });
             _numSyncInterval.ValueChanged += OnNumSyncIntervalValueChanged;
             // 
             // _lblSyncIntervalComment
@@ -430,7 +430,7 @@ namespace OutlookCalendarSync
             _formLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 66.66667F));
             _formLayout.Controls.Add(_txtDescription, 0, 0);
             _formLayout.Controls.Add(_lblSyncInterval, 0, 1);
-            _formLayout.Controls.Add(_numSyncInternalLayout, 1, 1);
+            _formLayout.Controls.Add(_numSyncIntervalLayout, 1, 1);
             _formLayout.Controls.Add(_lblSyncStartTime, 0, 2);
             _formLayout.Controls.Add(_dtpSyncStartTime, 1, 2);
             _formLayout.Controls.Add(_lblSyncEndTime, 0, 3);
@@ -736,7 +736,7 @@ namespace OutlookCalendarSync
             _txtStatusText.TabIndex = 23;
             _txtStatusText.TabStop = false;
             _txtStatusText.Text = "Synchronization in progress";
-            _txtStatusText.TextChanged += OnLblStatusTextTextChanged;
+            _txtStatusText.TextChanged += OnTxtStatusTextTextChanged;
             // 
             // _errorProvider
             // 
@@ -761,8 +761,8 @@ namespace OutlookCalendarSync
             WindowState = FormWindowState.Minimized;
             FormClosing += OnFormClosing;
             Resize += OnFormResize;
-            _numSyncInternalLayout.ResumeLayout(false);
-            _numSyncInternalLayout.PerformLayout();
+            _numSyncIntervalLayout.ResumeLayout(false);
+            _numSyncIntervalLayout.PerformLayout();
             ((ISupportInitialize)_numSyncInterval).EndInit();
             ((ISupportInitialize)_numPastDays).EndInit();
             ((ISupportInitialize)_numFutureDays).EndInit();

@@ -1,7 +1,7 @@
 using System.Diagnostics;
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.Logging;
-using OCI = OutlookCalendarSync;
+using OutlookCalendarSync.Resources;
 
 namespace OutlookCalendarSync;
 
@@ -58,11 +58,9 @@ public partial class Main : Form
     }
 
     // Asks the user whether to install the available update, then downloads and runs its setup.
-    // Parameters: None.
-    // Return: Task.
     private async Task PromptAndInstallUpdateAsync()
     {
-        if (FlexibleMessageBox.ShowAsync(this, OutlookCalendarSync.Resources.UserInterfaceStrings.ANewVersionOfThisApplicationIsAvailableWouldYouLikeToDownloadAndInstallTheUpdateNow + Environment.NewLine + Environment.NewLine + OCI.Resources.UserInterfaceStrings.NoteTheUpdateWillRestartTheApplication, "Outlook Calendar Sync", MessageBoxButtons.YesNo, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1) == DialogResult.Yes)
+        if (FlexibleMessageBox.ShowAsync(this, UserInterfaceStrings.ANewVersionOfThisApplicationIsAvailableWouldYouLikeToDownloadAndInstallTheUpdateNow + Environment.NewLine + Environment.NewLine + UserInterfaceStrings.NoteTheUpdateWillRestartTheApplication, "Outlook Calendar Sync", MessageBoxButtons.YesNo, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1) == DialogResult.Yes)
         {
             _logger.LogInformation(WithThreadId($"User accepted the update installation"));
             try
@@ -97,7 +95,7 @@ public partial class Main : Form
             catch (Exception ex)
             {
                 _logger.LogError(WithThreadId($"The setup executable couldn’t be downloaded or run. You can either download it manually from the homepage or use WinGet for manual installation.\n\nError: {ex.Message}"));
-                _ = FlexibleMessageBox.ShowAsync(this, OCI.Resources.UserInterfaceStrings.SetupExecutableCouldnTBeDownloadedOrRun, "Outlook Calendar Sync", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
+                _ = FlexibleMessageBox.ShowAsync(this, UserInterfaceStrings.SetupExecutableCouldnTBeDownloadedOrRun, "Outlook Calendar Sync", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
             }
         }
         else
@@ -108,10 +106,7 @@ public partial class Main : Form
 
     private void SetWindowIcons()
     {
-        IntPtr smallHandle = Icon.Handle;
-        _ = SendMessage(Handle, 0x0080, (IntPtr)0, smallHandle);
-
-        IntPtr bigHandle = Icon.Handle;
-        _ = SendMessage(Handle, 0x0080, (IntPtr)1, bigHandle);
+        _ = SendMessage(Handle, 0x0080, (IntPtr)0, Icon.Handle);
+        _ = SendMessage(Handle, 0x0080, (IntPtr)1, Icon.Handle);
     }
 }

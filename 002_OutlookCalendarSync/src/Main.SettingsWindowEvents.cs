@@ -320,18 +320,18 @@ namespace OutlookCalendarSync
         /// <param name="e">The event arguments</param>
         private void OnCbReplaceAllTitlesCheckedChanged(object sender, EventArgs e)
         {
-            bool replaceAllPatternExists = _calendarSyncSettings.TransformationPatterns.Any(p => p.Search.Equals("^.*$"));
+            bool replaceAllPatternExists = _calendarSyncSettings.TransformationPatterns.Any(p => p.Search.Equals(Program.ReplaceAllPatternSearch));
 
             if(_cbReplaceAllTitles.Checked && !replaceAllPatternExists)
             {
                 //Add a search and replace pattern in the transformation list
-                _calendarSyncSettings.TransformationPatterns.Insert(0, new TransformationPattern { Search = "^.*$", Replace = UserInterfaceStrings.Busy });
+                _calendarSyncSettings.TransformationPatterns.Insert(0, new TransformationPattern { Search = Program.ReplaceAllPatternSearch, Replace = UserInterfaceStrings.Busy });
             }
             else if(!_cbReplaceAllTitles.Checked && replaceAllPatternExists)
             {
                 //Remove all counterparts of the search and replace pattern in the transformation list
                 int index;
-                while((index = _calendarSyncSettings.TransformationPatterns.FindIndex(p => p.Search.Equals("^.*$"))) >= 0)
+                while((index = _calendarSyncSettings.TransformationPatterns.FindIndex(p => p.Search.Equals(Program.ReplaceAllPatternSearch))) >= 0)
                 {
                     _calendarSyncSettings.TransformationPatterns.RemoveAt(index);
                 }

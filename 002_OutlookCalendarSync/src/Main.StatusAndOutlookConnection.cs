@@ -13,7 +13,7 @@ namespace OutlookCalendarSync
     {
         #region UI Controls
 
-        private void OnLblStatusTextTextChanged(object sender, EventArgs e)
+        private void OnTxtStatusTextTextChanged(object sender, EventArgs e)
         {
             AdjustTextBoxHeight(_txtStatusText);
         }
@@ -242,7 +242,7 @@ namespace OutlookCalendarSync
                 _cbRegisterAsTask.Checked = _calendarSyncSettings.RegisterAsTask;
                 // A search pattern of ^.*$ matches every title, so its presence means all titles
                 // are replaced.
-                _cbReplaceAllTitles.Checked = _calendarSyncSettings.TransformationPatterns.Any(p => p.Search.Equals("^.*$"));
+                _cbReplaceAllTitles.Checked = _calendarSyncSettings.TransformationPatterns.Any(p => p.Search.Equals(Program.ReplaceAllPatternSearch));
                 _cbExcludeLocations.Checked = _calendarSyncSettings.ExcludeLocations;
 
                 _cboCalendarProvider.SelectedItem = _cboCalendarProvider.Items.OfType<CalendarProviderTypeInfo>().FirstOrDefault(p => p.Type == _calendarSyncSettings.ProviderType);
@@ -286,7 +286,7 @@ namespace OutlookCalendarSync
             {
                 // Reading any property makes a COM call, which fails once Outlook has exited or
                 // the RCW has been released.
-                var version = _outlookApp.Version; // Check whether Outlook is still running
+                _ = _outlookApp.Version; // Check whether Outlook is still running
             }
             catch (COMException)
             {

@@ -377,9 +377,9 @@ public partial class Main : Form
                 // The filter uses the "g" format in the current culture, and Restrict parses it
                 // the same way. Recurring items are always included because their master may end
                 // before the range while their occurrences still fall inside it.
-                var isoStart = startDate.ToString("g");
+                var filterStart = startDate.ToString("g");
 
-                var filter = "([End] >= '" + isoStart + "' OR [IsRecurring] = 'Yes')";
+                var filter = "([End] >= '" + filterStart + "' OR [IsRecurring] = 'Yes')";
                 _logger.LogDebug(WithThreadId("Outlook filter: " + filter));
 
                 _calendarItems = _calendarFolder.Items.Restrict(filter);

@@ -291,7 +291,7 @@ namespace OutlookCalendarSync
                 _logger.LogInformation($"Next scheduled sync will start at {nextScheduledSync.ToString("g")}");
                 UpdateStatusText(UserInterfaceStrings.NextSyncAtStatusText + nextScheduledSync.ToString("g"), isError: false);
             }
-            Program.KeyPressedByUserInConsole = '\0';
+            Program.KeyPressedByUserInConsole = Program.NoKeyPressed;
             while (DateTime.Now < nextScheduledSync)
             {
                 var now = DateTime.Now;
@@ -335,7 +335,7 @@ namespace OutlookCalendarSync
                 // Check whether the app should exit or the sync cancelled or should restart
                 if (_cancelSyncRequested || _restartRequiredAfterSettingsChange ||
                     _partialSyncRequiredAfterCalendarEventChange || _fullSyncRequiredAfterCalendarEventRemoval ||
-                    Program.ClearTargetCalendarEventsAndExitRequested || Program.KeyPressedByUserInConsole != 0)
+                    Program.ClearTargetCalendarEventsAndExitRequested || Program.KeyPressedByUserInConsole != Program.NoKeyPressed)
                 {
                     break;
                 }
@@ -493,11 +493,11 @@ namespace OutlookCalendarSync
         {
             get
             {
-                return __showUI;
+                return _showUI;
             }
             set
             {
-                __showUI = value;
+                _showUI = value;
                 Visible = value;
                 if (Visible)
                 {
@@ -744,7 +744,7 @@ namespace OutlookCalendarSync
                         UpdateStatusText(UserInterfaceStrings.SyncPausedUntil + " " + _pauseSyncUntil.ToString("g"), false);
                     }));
                 }
-                catch (System.Exception ex)
+                catch (Exception ex)
                 {
                     _logger.LogError("Error during sync pause setup: " + ex.Message);
                 }

@@ -243,7 +243,7 @@ public partial class Main : Form
         Program.WaitNonblocking(TimeSpan.FromMilliseconds(500));
       }
 
-      CalendarProviderType? lastCalendarProviderName = null;
+      CalendarProviderType? lastCalendarProviderType = null;
       List<Exception> lastExceptions = [];
 
       this._logger?.LogInformation("Entering scheduled sync loop");
@@ -253,9 +253,9 @@ public partial class Main : Form
         // Re-runs the sign-in and calendar checks when the provider type changed since the last
         // pass, or when either result is unknown (null) or false. Both flags are set to null by
         // InitializeCalendarProvider, so switching provider always lands here.
-        if (lastCalendarProviderName != _calendarProvider!.ProviderType || !_calendarProviderLoginSuccessful.HasValue || !_calendarProviderLoginSuccessful.Value || !_targetCalendarConnectionValid.HasValue || !_targetCalendarConnectionValid.Value)
+        if (lastCalendarProviderType != _calendarProvider!.ProviderType || !_calendarProviderLoginSuccessful.HasValue || !_calendarProviderLoginSuccessful.Value || !_targetCalendarConnectionValid.HasValue || !_targetCalendarConnectionValid.Value)
         {
-          lastCalendarProviderName = _calendarProvider!.ProviderType;
+          lastCalendarProviderType = _calendarProvider!.ProviderType;
 
           if (_calendarProvider!.ProviderType == CalendarProviderType.Apple_iCloud &&
               (string.IsNullOrWhiteSpace(Program.CalendarSyncSettings!.ICloud.Username) ||
@@ -268,7 +268,7 @@ public partial class Main : Form
             {
               // The selected provider changed while waiting for credentials; the wait is abandoned
               // and a cancel is raised so the outer loop starts over with the new provider.
-              if (lastCalendarProviderName != _calendarProvider!.ProviderType)
+              if (lastCalendarProviderType != _calendarProvider!.ProviderType)
               {
                 _cancelSyncRequested = true;
                 break;
@@ -288,7 +288,7 @@ public partial class Main : Form
             UpdateInputErrorStatus(_btnTargetCalendarLogin!, UserInterfaceStrings.ErrorTargetCalendarProviderLoginInfoRequiredErrorProvider);
             while (!_cancelSyncRequested && string.IsNullOrWhiteSpace(Program.CalendarSyncSettings!.Google.ConnectionHash))
             {
-              if (lastCalendarProviderName != _calendarProvider!.ProviderType)
+              if (lastCalendarProviderType != _calendarProvider!.ProviderType)
               {
                 _cancelSyncRequested = true;
                 break;
@@ -322,7 +322,7 @@ public partial class Main : Form
                 // provider changes.
                 while (!_cancelSyncRequested && !_calendarProviderLoginSuccessful.Value)
                 {
-                  if (lastCalendarProviderName != _calendarProvider!.ProviderType)
+                  if (lastCalendarProviderType != _calendarProvider!.ProviderType)
                   {
                     _cancelSyncRequested = true;
                     break;
@@ -369,7 +369,7 @@ public partial class Main : Form
             this._logger!.LogInformation("Waiting for valid calendar connection settings (try to login again)...");
             while (!_cancelSyncRequested  && (!_targetCalendarConnectionValid.HasValue || !_targetCalendarConnectionValid.Value))
             {
-              if (lastCalendarProviderName != _calendarProvider!.ProviderType)
+              if (lastCalendarProviderType != _calendarProvider!.ProviderType)
               {
                 _cancelSyncRequested = true;
                 break;
@@ -391,7 +391,7 @@ public partial class Main : Form
           // elapsed pause time or a console key press. Otherwise the outer loop idles 5 seconds
           // per pass until the pause time passes.
           if (_cancelSyncRequested || _pauseSyncUntil <= DateTime.Now ||
-             _pauseSyncUntil <= DateTime.Now || Program.KeyPressedByUserInConsole != 0) // shorten wait time in console mode
+             _pauseSyncUntil <= DateTime.Now || Program.KeyPressedByUserInConsole != Program.NoKeyPressed) // shorten wait time in console mode
           {
 
             bool wasDelaySyncMessageShown = false;
@@ -545,8 +545,7 @@ public partial class Main : Form
           }
           else
           {
-            string headline = ex.Message;
-            _logger?.LogError("Unhandled error occurred while syncing calendars: " + headline);
+            _logger?.LogError("Unhandled error occurred while syncing calendars: " + ex.Message);
           }
           _logger?.LogInformation("Restarting sync...");
           lastExceptions.Add(ex);

@@ -13,7 +13,7 @@ namespace OutlookCalendarSync;
 
 public class PaymentForm : Form
 {
-	const string WebView2TempDateFolderName = "WebView2TempData";
+	const string WebView2TempDataFolderName = "WebView2TempData";
 
 	private readonly ILogger _logger;
 
@@ -113,7 +113,7 @@ public class PaymentForm : Form
 	private async Task InitializeWebView2WithCustomUserDataFolder()
 	{
 		string appLocalDataFolder = Program.AppDataFolder;
-		string userDataFolder = Path.Combine(appLocalDataFolder, WebView2TempDateFolderName);
+		string userDataFolder = Path.Combine(appLocalDataFolder, WebView2TempDataFolderName);
 		System.IO.Directory.CreateDirectory(userDataFolder);
 		_coreWebView2Environment = await CoreWebView2Environment.CreateAsync(null, userDataFolder, null);
 		await _webView.EnsureCoreWebView2Async(_coreWebView2Environment);
@@ -145,12 +145,12 @@ public class PaymentForm : Form
 	void CleanupWebView2()
 	{
 		// Cleanup / free WebView2 resources
-		bool cweb2Available = _webView != null && _webView.CoreWebView2 != null;
-		string userDataFolder = cweb2Available ? _webView.CoreWebView2.Environment.UserDataFolder : Path.Join(Program.AppDataFolder, WebView2TempDateFolderName);
+		bool coreWebView2Available = _webView != null && _webView.CoreWebView2 != null;
+		string userDataFolder = coreWebView2Available ? _webView.CoreWebView2.Environment.UserDataFolder : Path.Join(Program.AppDataFolder, WebView2TempDataFolderName);
 		try
 		{
 			// Free resources
-			if (cweb2Available)
+			if (coreWebView2Available)
 			{
 				_webView.Dispose();
 				_coreWebView2Environment = null;
@@ -174,7 +174,7 @@ public class PaymentForm : Form
 
 			// wait a little bit if CoreWebView2 was active,
 			// to allow it to unlock access to it
-			if (cweb2Available)
+			if (coreWebView2Available)
 			{
 				Task.Delay(3000).ContinueWith(_ => deleteFolderFunc(), TaskScheduler.FromCurrentSynchronizationContext());
 			} else {

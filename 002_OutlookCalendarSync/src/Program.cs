@@ -565,12 +565,12 @@ namespace OutlookCalendarSync
 				}
 
 				updatedSettings.ICloud.CalendarName = null;		// don't save calendar name as the entry will be obsolete
-				var updatedNode = new JsonSerializerOptions { WriteIndented = true, AllowTrailingCommas = true, DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull };
-				var updatedJson = JsonSerializer.Serialize(updatedSettings, updatedNode);
+				var serializerOptions = new JsonSerializerOptions { WriteIndented = true, AllowTrailingCommas = true, DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull };
+				var updatedJson = JsonSerializer.Serialize(updatedSettings, serializerOptions);
 
 				rootElements["CalendarSync"] = JsonDocument.Parse(updatedJson).RootElement;
 
-				string newJson = JsonSerializer.Serialize(rootElements, updatedNode);
+				string newJson = JsonSerializer.Serialize(rootElements, serializerOptions);
 
 				using (var writer = new StreamWriter(SyncSettingsFilePath, false, new UTF8Encoding(false)))
 				{
@@ -797,18 +797,18 @@ namespace OutlookCalendarSync
 			Console.WriteLine("Press any key to exit");
 
 			var consoleKeyPressed = false;
-			EventHandler<KeyPressEventArgs> assetUserHasPressedKey = (sender, e) =>
+			EventHandler<KeyPressEventArgs> userHasPressedKeyHandler = (sender, e) =>
 			{
 				consoleKeyPressed = true;
 			};
-			_consoleWindow.UserHasPressedKey += assetUserHasPressedKey;
+			_consoleWindow.UserHasPressedKey += userHasPressedKeyHandler;
 
 			while (!consoleKeyPressed)
 			{
 				WaitNonblocking(TimeSpan.FromMilliseconds(100));
 			}
 
-			_consoleWindow.UserHasPressedKey -= assetUserHasPressedKey;
+			_consoleWindow.UserHasPressedKey -= userHasPressedKeyHandler;
 		}
 
 		private static void InitCalendarSyncSettings()

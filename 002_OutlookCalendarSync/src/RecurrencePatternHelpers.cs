@@ -153,7 +153,7 @@ public static class RecurrencePatternHelpers
                             // Check if the modified occurrence falls within our target range
                             if (occurrenceStart >= rangeStart && occurrenceStart <= rangeEnd)
                             {
-                                // PHASE 3: Call preprocessOccurrenceHook safely before adding to result list
+                                // Call preprocessOccurrenceHook safely before adding to result list
                                 preprocessOccurrenceHook?.Invoke(exceptionItem);
 
                                 // Keyed by the new start date, not the original date, so the walk
@@ -355,7 +355,7 @@ public static class RecurrencePatternHelpers
 
                             if (occurrence != null)
                             {
-                                // PHASE 3: Call preprocessOccurrenceHook safely before adding to result list
+                                // Call preprocessOccurrenceHook safely before adding to result list
                                 preprocessOccurrenceHook?.Invoke(occurrence);
 
                                 occurrences.Add(occurrence);
@@ -646,7 +646,7 @@ public static class RecurrencePatternHelpers
                     // Check if this item matches the source by GlobalAppointmentID
                     if (itemGlobalID == globalAppointmentID)
                     {
-                        // PHASE 3: Call preprocessOccurrenceHook safely before adding
+                        // Call preprocessOccurrenceHook safely before adding
                         preprocessOccurrenceHook?.Invoke(item);
 
                         occurrences.Add(item);
